@@ -1,0 +1,17 @@
+namespace JaldeZo.Core.Models;
+
+public enum GameEngineType
+{
+    /// <summary>
+    /// Explicit numbers; append new engines before or after Custom without renumbering the rest.
+    /// </summary>
+    UnrealEngine4 = 0,
+    UnrealEngine5 = 1,
+    ReEngine = 2,
+    MtFramework = 3,
+    RedEngine4 = 4,
+    Dantelion = 5,
+    Unity = 6,
+    Source2 = 7,
+    Custom = 8,
+}

@@ -1,0 +1,14 @@
+namespace JaldeZo.Core.Models;
+
+/// <summary>
+/// Commercial license tier granted by a signed license payload.
+/// </summary>
+public enum LicenseTier
+{
+    /// <summary>
+    /// Standard is 0, so an unset tier reads as the lowest tier.
+    /// </summary>
+    Standard = 0,
+    Pro = 1,
+    Enterprise = 2,
+}

@@ -1,0 +1,15 @@
+namespace JaldeZo.Core.Models;
+
+/// <summary>
+/// Overall network health status.
+/// </summary>
+public enum NetworkOverallStatus
+{
+    /// <summary>
+    /// Healthy is 0, so a default-initialized status reads as healthy.
+    /// </summary>
+    Healthy = 0,
+    Degraded = 1,
+    NoConnectivity = 2,
+    Error = 3
+}

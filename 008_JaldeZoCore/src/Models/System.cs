@@ -1,0 +1,196 @@
+namespace JaldeZo.Core.Models;
+
+public enum ProcessThreatLevel
+{
+    /// <summary>
+    /// Members are declared from least to most severe, so their numeric order follows threat
+    /// severity.
+    /// </summary>
+    Safe,
+    Low,
+    Medium,
+    High,
+    Malicious
+}
+
+public enum ThermalStatus
+{
+    /// <summary>
+    /// Ordered from coolest to critical; ThrottlingDetected comes last and sits outside that
+    /// temperature scale.
+    /// </summary>
+    Cool,
+    Normal,
+    Warm,
+    Hot,
+    Critical,
+    ThrottlingDetected
+}
+
+public enum StorageType
+{
+    Hdd,
+    SsdSata,
+    SsdNvme,
+    Unknown
+}
+
+public enum SmartAttributeStatus
+{
+    Ok,
+    Warning,
+    Critical,
+    Failed
+}
+
+public enum RepairStatus
+{
+    /// <summary>
+    /// Success and NoProblemFound both mean nothing is left to repair; the last three values mean
+    /// the repair did not finish.
+    /// </summary>
+    Success,
+    PartialSuccess,
+    Failed,
+    NoProblemFound,
+    RequiresReboot,
+    Cancelled,
+    RequiresAdmin
+}
+
+public enum ServiceCategory
+{
+    SystemCore,
+    Networking,
+    Security,
+    Printing,
+    Multimedia,
+    Telemetry,
+    ThirdParty,
+    Gaming,
+    CloudSync,
+    Update,
+    Bluetooth,
+    Biometric,
+    RemoteAccess,
+    Unknown
+}
+
+public enum ServiceRiskLevel
+{
+    /// <summary>
+    /// Risk grows from Safe to Critical, while Suspicious is a separate flag that is not a higher
+    /// level.
+    /// </summary>
+    Safe,
+    Low,
+    Medium,
+    High,
+    Critical,
+    Suspicious
+}
+
+public enum ServiceActionType
+{
+    Disable,
+    SetManual,
+    Enable,
+    Stop,
+    Restart,
+    NoChange
+}
+
+public enum ProFeature
+{
+    ProcessLassoEngine,
+    GamerAggressiveDebloat,
+    LowLatencyNetworkTweaks,
+    DriverStoreEradication,
+    DeepRegistryUninstaller,
+    SecuritySentinelHeuristic
+}
+
+public enum ProfileType
+{
+    Gaming,
+    Productivity,
+    LowResources,
+    PreFormatDiagnostic,
+    MaxPrivacy,
+    Custom
+}
+
+public enum RestorePointType
+{
+    ApplicationInstall,
+    ApplicationUninstall,
+    ModifySettings,
+    SystemCheckpoint,
+    Manual
+}
+
+public enum RollbackKind
+{
+    /// <summary>
+    /// Each kind names which store a rollback entry restores, such as the registry, a file or a
+    /// power setting.
+    /// </summary>
+    Registry,
+    File,
+    Service,
+    PowerCfg,
+    NetAdapterProperty,
+    ScheduledTask
+}
+
+public enum SensorType
+{
+    Temperature,
+    Voltage,
+    FanSpeed,
+    ClockFrequency,
+    Load,
+    Power,
+    Throughput,
+    Data
+}
+
+public enum StartupImpact
+{
+    None,
+    Low,
+    Medium,
+    High
+}
+
+public enum StartupLocation
+{
+    RegistryRunUser,
+    RegistryRunSystem,
+    StartupFolderUser,
+    StartupFolderSystem,
+    TaskScheduler
+}
+
+public enum StartupScope
+{
+    User,
+    System
+}
+
+public enum UninstallPhase
+{
+    /// <summary>
+    /// Phases are listed in run order: the official uninstaller first, then scans and cleanups of
+    /// what remains.
+    /// </summary>
+    OfficialUninstaller,
+    RegistryScan,
+    FileSystemScan,
+    AppDataCleanup,
+    ProgramDataCleanup,
+    ScheduledTaskRemoval,
+    ServiceRemoval,
+    FirewallRuleCleanup,
+    CertificateCleanup
+}
