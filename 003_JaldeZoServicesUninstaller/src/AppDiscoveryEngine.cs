@@ -383,7 +383,10 @@ public sealed class AppDiscoveryEngine : IAppDiscoveryEngine
         if (result.IsSuccess && !string.IsNullOrWhiteSpace(result.StandardOutput))
         {
             var lines = result.StandardOutput.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            bool headerParsed = false;
+            // Rows are aligned to the header's columns (Name | Id | Version | ...), and names may
+            // hold spaces, so each value is cut at the column starts of the header line.
+            int[]? columns = null;
+            string? previous = null;
 
             foreach (var line in lines)
             {
@@ -391,22 +394,23 @@ public sealed class AppDiscoveryEngine : IAppDiscoveryEngine
                 // it are read as packages.
                 if (line.StartsWith("---"))
                 {
-                    headerParsed = true;
+                    columns = previous is null ? null : HeaderColumns(previous);
                     continue;
                 }
 
+                previous = line;
+
                 // Only rows mentioning winget are kept, which limits the list to packages from
                 // that source.
-                if (headerParsed && line.Contains("winget", StringComparison.OrdinalIgnoreCase))
+                if (columns != null && line.Contains("winget", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Standard row format: Name | Id | Version | Source
-                    var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length >= 2)
+                    var name = Column(line, columns, 0);
+                    if (!string.IsNullOrWhiteSpace(name))
                     {
                         apps.Add(new InstalledApplication
                         {
-                            DisplayName = parts[0],
-                            DisplayVersion = parts.Length > 2 ? parts[2] : null,
+                            DisplayName = name,
+                            DisplayVersion = Column(line, columns, 2),
                             Source = AppSource.Winget,
                             IsSystemComponent = false
                         });
@@ -416,6 +420,26 @@ public sealed class AppDiscoveryEngine : IAppDiscoveryEngine
         }
 
         return apps;
+    }
+
+    /// <summary>
+    /// Start index of each header word; null when the header has fewer than the three columns
+    /// (name, id, version) that are read.
+    /// </summary>
+    private static int[]? HeaderColumns(string header)
+    {
+        var starts = Regex.Matches(header, @"\S+").Select(m => m.Index).ToArray();
+        return starts.Length >= 3 ? starts : null;
+    }
+
+    /// <summary>The trimmed text of column <paramref name="index"/>, or null when the row is shorter.</summary>
+    private static string? Column(string row, int[] columns, int index)
+    {
+        var start = columns[index];
+        if (start >= row.Length) return null;
+        var end = index + 1 < columns.Length ? Math.Min(columns[index + 1], row.Length) : row.Length;
+        var value = row[start..end].Trim();
+        return value.Length == 0 ? null : value;
     }
 
     private static DateTime? ParseInstallDate(string? dateString)

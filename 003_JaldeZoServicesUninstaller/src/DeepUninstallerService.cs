@@ -31,6 +31,13 @@ public sealed class DeepUninstallerService : IDeepUninstallerService
         @"\\Uninstall\\Steam App (?<id>\d+)$",
         RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
+    private const int MaxRestorePointDescription = 100;
+
+    /// <summary>Characters the restore point service refuses in a description.</summary>
+    private static readonly Regex DescriptionUnsafeChars = new(
+        @"[^\p{L}\p{N} _\-.,:;()\[\]#+/&']",
+        RegexOptions.CultureInvariant);
+
     private readonly IAppDiscoveryEngine _appDiscoveryEngine;
     private readonly IRegistryResidualScanner _registryResidualScanner;
     private readonly IFileSystemResidualScanner _fileSystemResidualScanner;
@@ -228,15 +235,14 @@ public sealed class DeepUninstallerService : IDeepUninstallerService
         // still installed, so purging residuals now would damage it.
         if (command != null)
         {
-            // Installer exit codes are not treated as clean here. Only a result that reports
-            // Succeeded lets the flow go on to the traces step.
+            // Only a result that reports Succeeded lets the flow go on to the traces step.
             var official = await _official.RunAsync(
                 app,
-                command.Command,
+                command.Command!,
                 options.UninstallerTimeout,
-                cleanInstallerExitCodes: false,
+                requiresElevation: true,
                 progress: options.Progress,
-                ct: ct).ConfigureAwait(false);
+                cancellationToken: ct).ConfigureAwait(false);
 
             if (!official.Succeeded)
             {
@@ -344,7 +350,7 @@ public sealed class DeepUninstallerService : IDeepUninstallerService
         try
         {
             await _safetyNetService.CreateRestorePointAsync(
-                "Before uninstalling " + app.DisplayName,
+                RestorePointDescription(app.DisplayName),
                 RestorePointType.Uninstall,
                 ct);
             return null;
@@ -356,6 +362,16 @@ public sealed class DeepUninstallerService : IDeepUninstallerService
                 ? null
                 : "No se pudo crear el punto de restauración; se aborta antes de desinstalar: " + ex.Message;
         }
+    }
+
+    /// <summary>
+    /// The restore point service accepts at most 100 characters of letters, digits, spaces and
+    /// safe punctuation, so the app name is cut down to that instead of aborting the uninstall.
+    /// </summary>
+    private static string RestorePointDescription(string displayName)
+    {
+        var text = "Before uninstalling " + DescriptionUnsafeChars.Replace(displayName, string.Empty);
+        return text[..Math.Min(text.Length, MaxRestorePointDescription)].Trim();
     }
 
     private static ResidualQuery QueryFor(InstalledApplication app)
@@ -452,52 +468,4 @@ public sealed class DeepUninstallerService : IDeepUninstallerService
         => _fileSystemResidualScanner is IFileSystemResidualQueryScanner spec
             ? spec.ScanAsync(query, null, ct)
             : _fileSystemResidualScanner.ScanResidualsAsync(query.AppName, query.Publisher, null, ct);
-}
-
-/// <summary>
-/// Default file-system accessor: defers every check and enumeration to the
-/// disk at the moment it runs, so a planning/purge session never serves a
-/// stale File.Exists (TOCTOU).
-/// </summary>
-internal sealed class DiskFileSystemProbe : IFileSystemAccessor
-{
-    public bool FileExists(string path) => File.Exists(path);
-
-    public bool DirectoryExists(string path) => Directory.Exists(path);
-
-    public IReadOnlyList<string> GetFiles(string directory, string searchPattern = "*", bool recursive = false)
-        => Directory.EnumerateFiles(directory, searchPattern, Options(recursive)).ToList();
-
-    public IReadOnlyList<string> GetDirectories(string directory, string searchPattern = "*", bool recursive = false)
-        => Directory.EnumerateDirectories(directory, searchPattern, Options(recursive)).ToList();
-
-    public long GetFileSize(string path) => new FileInfo(path).Length;
-
-    /// <summary>
-    /// Returns UTC, not local time, despite the interface name.
-    /// </summary>
-    public DateTime GetLastWriteTime(string path) => File.GetLastWriteTimeUtc(path);
-
-    public Task<string> ReadAllTextAsync(string path, CancellationToken cancellationToken = default)
-        => File.ReadAllTextAsync(path, cancellationToken);
-
-    public Task WriteAllTextAsync(string path, string content, CancellationToken cancellationToken = default)
-        => File.WriteAllTextAsync(path, content, cancellationToken);
-
-    public void DeleteFile(string path) => File.Delete(path);
-
-    public void DeleteDirectory(string path, bool recursive = false) => Directory.Delete(path, recursive);
-
-    public long GetDirectorySize(string path)
-        => new DirectoryInfo(path)
-            .EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
-            .Sum(f => f.Length);
-
-    public void CreateDirectory(string path) => Directory.CreateDirectory(path);
-
-    public void CopyFile(string sourceFileName, string destFileName, bool overwrite = false)
-        => File.Copy(sourceFileName, destFileName, overwrite);
-
-    private static EnumerationOptions Options(bool recursive)
-        => new() { RecurseSubdirectories = recursive, IgnoreInaccessible = true };
 }

@@ -5,6 +5,6 @@ namespace JaldeZo.Services.Uninstaller;
 /// </summary>
 public sealed record OfficialUninstallResult(
     bool Succeeded,
-    string Message,
+    string? Message,
     int ExitCode = 0,
     bool TimedOut = false);

@@ -477,7 +477,7 @@ public sealed class PurgeExecutor
     {
         var ok = true;
         // Items are restored in reverse order of quarantine.
-        foreach (var entry in manifest.Items.Reverse())
+        foreach (var entry in Enumerable.Reverse(manifest.Items))
         {
             var problem = validator.ValidateItem(entry);
             if (problem is not null)

@@ -18,7 +18,7 @@ public static class UninstallEntryTrust
         ArgumentNullException.ThrowIfNull(app);
 
         // Winget and Steam are host inventory sources, not registry hives.
-        if (app.Source != AppSource.Registry) return false;
+        if (app.Source is not (AppSource.RegistryHklm or AppSource.RegistryHkcu)) return false;
 
         // A blank or missing key path counts as machine-wide.
         var key = app.RegistryKeyPath?.Trim();

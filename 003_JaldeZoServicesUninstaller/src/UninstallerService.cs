@@ -48,7 +48,7 @@ public sealed class UninstallerService : IUninstallerService
         _fileSystemAccessor = fileSystemAccessor;
         // Built eagerly so every standard uninstall shares one runner; a missing file accessor is
         // replaced by a disk probe here, though _fileSystemAccessor itself stays null.
-        _official = new OfficialUninstaller(processRunner, fileSystemAccessor ?? new DiskFileSystemProbe(), registryAccessor, steamWaiter);
+        _official = new OfficialUninstaller(processRunner, fileSystemAccessor ?? new FileSystemAccessor(), registryAccessor, steamWaiter);
     }
 
     /// <summary>
@@ -188,7 +188,7 @@ public sealed class UninstallerService : IUninstallerService
 
         // parsed.Command is non-null here because IsValid was checked above.
         OfficialUninstallResult result = await _official
-            .RunAsync(app, parsed.Command!, StandardTimeout, useSilentFlags: true, cancellationToken: cancellationToken)
+            .RunAsync(app, parsed.Command!, StandardTimeout, requiresElevation: true, progress: null, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
         return new UninstallExecutionResult

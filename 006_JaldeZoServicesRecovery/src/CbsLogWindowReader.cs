@@ -1,5 +1,4 @@
 using System.Globalization;
-using JaldeZo.Core.Helpers;
 
 namespace JaldeZo.Services.Recovery;
 

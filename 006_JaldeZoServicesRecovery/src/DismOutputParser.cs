@@ -263,11 +263,11 @@ public sealed class DismOutputParser : IDismOutputParser
             // Empty output is Failed with zeroed figures; resetBase is still echoed back to the
             // caller.
             return new ComponentCleanupResult(
-                SpaceReclaimedBytes: 0,
-                PackagesRemoved: 0,
-                ResetBase: resetBase,
+                SpaceFreedBytes: 0,
+                ComponentsRemoved: 0,
+                ResetBaseApplied: resetBase,
                 Status: RepairStatus.Failed,
-                Summary: "No output received from DISM.");
+                Details: "No output received from DISM.");
         }
 
         long reclaimedBytes = 0;
@@ -309,11 +309,11 @@ public sealed class DismOutputParser : IDismOutputParser
         if (RebootRegex().IsMatch(output))
         {
             return new ComponentCleanupResult(
-                SpaceReclaimedBytes: reclaimedBytes,
-                PackagesRemoved: packagesRemovedCount,
-                ResetBase: resetBase,
+                SpaceFreedBytes: reclaimedBytes,
+                ComponentsRemoved: packagesRemovedCount,
+                ResetBaseApplied: resetBase,
                 Status: RepairStatus.Scheduled,
-                Summary: "Component store cleanup completed. System reboot is required.");
+                Details: "Component store cleanup completed. System reboot is required.");
         }
 
         if (exitCode != 0 || output.Contains("Error:", StringComparison.OrdinalIgnoreCase))
@@ -322,18 +322,18 @@ public sealed class DismOutputParser : IDismOutputParser
             var errorMessage = errorMatch.Success ? errorMatch.Value : $"Exit code {exitCode}";
 
             return new ComponentCleanupResult(
-                SpaceReclaimedBytes: reclaimedBytes,
-                PackagesRemoved: packagesRemovedCount,
-                ResetBase: resetBase,
+                SpaceFreedBytes: reclaimedBytes,
+                ComponentsRemoved: packagesRemovedCount,
+                ResetBaseApplied: resetBase,
                 Status: RepairStatus.Failed,
-                Summary: $"Component store cleanup failed: {errorMessage}.");
+                Details: $"Component store cleanup failed: {errorMessage}.");
         }
 
         return new ComponentCleanupResult(
-            SpaceReclaimedBytes: reclaimedBytes,
-            PackagesRemoved: packagesRemovedCount,
-            ResetBase: resetBase,
+            SpaceFreedBytes: reclaimedBytes,
+            ComponentsRemoved: packagesRemovedCount,
+            ResetBaseApplied: resetBase,
             Status: RepairStatus.Success,
-            Summary: "Component store cleanup completed successfully.");
+            Details: "Component store cleanup completed successfully.");
     }
 }
