@@ -10,5 +10,12 @@ public enum DebloatCategory
     ArtificialIntelligence,
     Animations,
     SuperfluousServices,
-    Gamer
+    Gamer,
+    Application = Bloatware,
+    PreinstalledApps = Bloatware,
+    BuiltInApps = Bloatware,
+    Services = SuperfluousServices,
+    Copilot = ArtificialIntelligence,
+    AiCopilot = ArtificialIntelligence,
+    GamingMode = Gamer,
 }

@@ -6,13 +6,19 @@ namespace JaldeZo.Core.Interfaces;
 public enum DebloatProfile
 {
     RecommendedSafe,
-    AggressiveGamer
+    AggressiveGamer,
+    Recommended = RecommendedSafe,
+    GamerAggressive = AggressiveGamer,
 }
 
 public enum DebloatItemStatus
 {
     NotApplied,
-    Applied
+    Applied,
+    Enabled = NotApplied,
+    Disabled = Applied,
+    RequiresAdmin,
+    Success,
 }
 
 /// <summary>
@@ -22,7 +28,10 @@ public enum DebloatRiskLevel
 {
     LowRisk,
     MediumRisk,
-    HighRisk
+    HighRisk,
+    Low = LowRisk,
+    Medium = MediumRisk,
+    High = HighRisk,
 }
 
 public enum DebloatItemType

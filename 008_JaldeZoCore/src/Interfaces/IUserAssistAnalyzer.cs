@@ -15,7 +15,7 @@ public interface IUserAssistAnalyzer
     /// <summary>
     /// valueName is the ROT13-encoded registry value name; rawData is the value's binary payload.
     /// </summary>
-    UserAssistEntry ParseEntry(string valueName, byte[] rawData);
+    UserAssistEntry? ParseEntry(string valueName, byte[] rawData);
     IReadOnlyList<UserAssistEntry> ScanEntries();
     /// <summary>
     /// Accepts a name or a path; null when nothing matches.

@@ -28,4 +28,6 @@ public enum MeasurementStatus
     NotAvailable = 1,
     Stale = 2,
     Suspect = 3,
+    Unavailable = NotAvailable,
+    Suspicious = Suspect,
 }

@@ -71,7 +71,7 @@ public static class TemperatureSelector
 
         foreach (var r in readings)
         {
-            if (r.Type != SensorReadingType.Temperature) continue;
+            if (r.Type != SensorType.Temperature) continue;
 
             // La clasificación se hace con el nombre del sensor separado del nombre
             // del componente de hardware.
@@ -112,7 +112,7 @@ public static class TemperatureSelector
         var sensed = ToUtcOffset(r.Timestamp);
         // The self check runs first, and the Tctl adjustment below applies only if it left the
         // status Ok. A reading it already flagged keeps its own reason.
-        var v = SensorSelfCheck.Temperature(r.Value, Source, sensed, confidence, hardwareMaximum: 125d);
+        var v = SensorSelfCheck.Temperature(r.Value, Source, sensed, confidence, maxCelsius: 125d);
 
         var sensor = Split(r.SensorName, r.HardwareComponent).Part;
 
@@ -196,7 +196,7 @@ public static class TemperatureSelector
         // on which readings count.
         foreach (var r in readings)
         {
-            if (r.Type != SensorReadingType.Temperature) continue;
+            if (r.Type != SensorType.Temperature) continue;
             var (_, part) = Split(r.SensorName, r.HardwareComponent);
             if (SensorNameClassifier.IsThresholdPart(part)) continue;
             if (!part.Contains("gpu", StringComparison.OrdinalIgnoreCase)) continue;

@@ -13,5 +13,7 @@ public enum AdapterType
     Virtual = 2,
     Loopback = 3,
     Vpn = 4,
-    Unknown = 5
+    Unknown = 5,
+    VPN = Vpn,
+    Wireless = WiFi,
 }

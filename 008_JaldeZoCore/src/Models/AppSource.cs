@@ -38,5 +38,8 @@ public enum AppSource
     /// <summary>
     /// Microsoft Store installed app (non-UWP, e.g. Registry-based MSIX).
     /// </summary>
-    StoreApp = 6
+    StoreApp = 6,
+    AppX = AppxPackage,
+    RegistryHKLM = RegistryHklm,
+    RegistryHKCU = RegistryHkcu,
 }

@@ -21,5 +21,14 @@ public enum CleanupCategory
     /// <summary>
     /// Add any new bit here as well, or All will not include it.
     /// </summary>
-    All = UserTemp | SystemTemp | WindowsUpdate | CrashDumps | ThumbnailCache | OldDownloads | WindowsLogs
+    All = UserTemp | SystemTemp | WindowsUpdate | CrashDumps | ThumbnailCache | OldDownloads | WindowsLogs,
+    UserTemporary = UserTemp,
+    Temporary = UserTemp,
+    SystemTemporary = SystemTemp,
+    System = SystemTemp,
+    WindowsUpdateCache = WindowsUpdate,
+    Crash = CrashDumps,
+    Thumbnails = ThumbnailCache,
+    Downloads = OldDownloads,
+    Logs = WindowsLogs,
 }

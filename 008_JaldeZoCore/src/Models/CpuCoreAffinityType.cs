@@ -11,4 +11,10 @@ public enum CpuCoreAffinityType
     AllCores = 0,
     PerformanceCoresOnly = 1,
     EfficiencyCoresOnly = 2,
+    Performance = PerformanceCoresOnly,
+    PerformanceCores = PerformanceCoresOnly,
+    PCoresOnly = PerformanceCoresOnly,
+    EfficiencyCores = EfficiencyCoresOnly,
+    Generic = 3,
+    Unchanged = Generic,
 }

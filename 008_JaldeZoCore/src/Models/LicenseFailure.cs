@@ -23,4 +23,6 @@ public enum LicenseFailure
     /// Append new reasons with new numbers; the values are machine-readable and must not shift.
     /// </summary>
     ClockTampered = 11,
+    ClockRolledBack = ClockTampered,
+    LicenseRevoked = 12,
 }

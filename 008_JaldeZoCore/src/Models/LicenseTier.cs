@@ -11,4 +11,8 @@ public enum LicenseTier
     Standard = 0,
     Pro = 1,
     Enterprise = 2,
+    Free = 3,
+    Monthly = 4,
+    SemiAnnual = 5,
+    Lifetime = 6,
 }

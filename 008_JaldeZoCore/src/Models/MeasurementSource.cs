@@ -23,6 +23,8 @@ public enum MeasurementSource
     /// XInput estimate. A synthetic gamepad polling anchor, not true hardware polling.
     /// </summary>
     XInputEstimate = 3,
+    RawInput = RawInputMouse,
+    XInputEstimated = XInputEstimate,
 }
 
 /// <summary>

@@ -32,7 +32,9 @@ public enum StorageType
     Hdd,
     SsdSata,
     SsdNvme,
-    Unknown
+    Unknown,
+    Ssd = SsdSata,
+    Nvme = SsdNvme,
 }
 
 public enum SmartAttributeStatus
@@ -107,7 +109,10 @@ public enum ProFeature
     LowLatencyNetworkTweaks,
     DriverStoreEradication,
     DeepRegistryUninstaller,
-    SecuritySentinelHeuristic
+    SecuritySentinelHeuristic,
+    Pro,
+    CpuAffinityEngine = ProcessLassoEngine,
+    DeepUninstaller = DeepRegistryUninstaller,
 }
 
 public enum ProfileType
@@ -126,7 +131,12 @@ public enum RestorePointType
     ApplicationUninstall,
     ModifySettings,
     SystemCheckpoint,
-    Manual
+    Manual,
+    DriverInstall = 3,
+    ManualCheckpoint = Manual,
+    Uninstall = ApplicationUninstall,
+    BeforeOptimization = ModifySettings,
+    Restore = ModifySettings,
 }
 
 public enum RollbackKind
@@ -140,7 +150,16 @@ public enum RollbackKind
     Service,
     PowerCfg,
     NetAdapterProperty,
-    ScheduledTask
+    ScheduledTask,
+    RegistryValue = Registry,
+    ServiceStartType = Service,
+    PowerSetting = PowerCfg,
+    PowerPlan = PowerCfg,
+    AdapterProperty = NetAdapterProperty,
+    NetworkAdapterSetting = NetAdapterProperty,
+    NetworkAdapter = NetAdapterProperty,
+    ScheduledTaskState = ScheduledTask,
+    PolicyOverride,
 }
 
 public enum SensorType

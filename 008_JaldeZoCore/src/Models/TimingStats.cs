@@ -8,4 +8,8 @@ public readonly record struct TimingStats(
     double MeanUs,
     double MaxUs,
     double P99Us
-);
+)
+{
+    /// <summary>No samples: every field is zero.</summary>
+    public static TimingStats Empty => default;
+}

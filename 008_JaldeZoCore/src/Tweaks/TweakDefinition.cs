@@ -23,6 +23,13 @@ public enum HardwareConditions
     IntelGpu  = 1 << 4,
     Ssd       = 1 << 5,
     Hdd       = 1 << 6,
+    IntelCpu = 1 << 7,
+    AmdCpu = 1 << 8,
+    IntegratedIntelGpu = 1 << 9,
+    IntegratedAmdGpu = 1 << 10,
+    IntegratedOtherGpu = 1 << 11,
+    DesktopNvidiaGpu = 1 << 12,
+    DesktopAmdGpu = 1 << 13,
 }
 
 public enum TweakCategory
@@ -37,6 +44,21 @@ public enum TweakCategory
     Storage,
     WindowsExplorer,
     SecurityHardening,
+    Explorer = WindowsExplorer,
+    InputDevices = Peripherals,
+    Keyboard = Peripherals,
+    Security = SecurityHardening,
+    Memory = CpuMemory,
+    Desktop,
+    DesktopExperience = Desktop,
+    Performance,
+    Interface,
+    System,
+    Updates,
+    RiskyServices,
+    Services,
+    Shell,
+    Windows11,
 }
 
 public enum TweakRisk
@@ -47,6 +69,12 @@ public enum TweakRisk
     Safe,
     Caution,
     Risky,
+    Probado = Safe,
+    Low = Safe,
+    Moderate = Caution,
+    High = Risky,
+    AdvancedWithRollback = Caution,
+    Expert = Risky,
 }
 
 /// <summary>Measured = has real before/after numbers; Documented = cites a known effect; Preference = personal taste, no measurement.</summary>
@@ -58,6 +86,15 @@ public enum TweakEffect
     Measured,
     Documented,
     Preference,
+    Immediate,
+    RequiresReboot,
+    RequiresLogoff,
+    AfterSignOut = RequiresLogoff,
+    RevertedInstantlyByApp,
+    Both,
+    PerformanceGain,
+    Convenience,
+    Security,
 }
 
 public enum RegistryHive
@@ -74,6 +111,7 @@ public enum RegistryValueKindEx
     ExpandString,
     MultiString,
     Binary,
+    Dword = DWord,
 }
 
 public enum ServiceStartKind
@@ -87,6 +125,51 @@ public enum ServiceStartKind
 public interface ITweakCatalog
 {
     IReadOnlyList<TweakDefinition> All { get; }
-    TweakDefinition Find(string id);
+    TweakDefinition? Find(string id);
     IReadOnlyList<TweakDefinition> ByCategory(TweakCategory category);
+}
+
+/// <summary>
+/// One catalogue entry: what the tweak is, how risky it is and the operations it applies.
+/// </summary>
+public sealed record TweakDefinition
+{
+    public string Id { get; init; } = string.Empty;
+
+    public TweakCategory Category { get; init; }
+
+    public string Title { get; init; } = string.Empty;
+
+    public string Description { get; init; } = string.Empty;
+
+    public TweakRisk Risk { get; init; }
+
+    public TweakEffect Effect { get; init; }
+
+    /// <summary>
+    /// Texts the validator demands for risky tweaks; null where the risk needs none.
+    /// </summary>
+    public string? WhatCanBreak { get; init; }
+
+    public string? ForWhom { get; init; }
+
+    public string? HowToUndo { get; init; }
+
+    public TweakRequirements Requirements { get; init; } = new();
+
+    public IReadOnlyList<TweakOperation> Operations { get; init; } = [];
+
+    public IReadOnlyList<string> Sources { get; init; } = [];
+
+    public IReadOnlyList<string> SearchTerms { get; init; } = [];
+
+    /// <summary>
+    /// Ids of tweaks that must not be applied together with this one.
+    /// </summary>
+    public IReadOnlyList<string> Conflicts { get; init; } = [];
+
+    /// <summary>
+    /// True when the change cannot be rolled back by the application.
+    /// </summary>
+    public bool IsIrreversible { get; init; }
 }
