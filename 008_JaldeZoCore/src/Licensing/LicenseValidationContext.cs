@@ -5,5 +5,5 @@ namespace JaldeZo.Core.Licensing;
 /// </summary>
 public sealed record LicenseValidationContext(
     DateTimeOffset NowUtc,
-    string MachineHardwareId,
+    string? MachineHardwareId,
     DateTimeOffset? LastSeenUtc = null);
