@@ -8,6 +8,6 @@ namespace JaldeZo.Services.Uninstaller;
 /// </summary>
 public sealed record ResidualQuery(
     string AppName,
-    string Publisher,
-    string InstallLocation,
+    string? Publisher,
+    string? InstallLocation,
     IReadOnlyList<string> Guids);

@@ -57,7 +57,14 @@ public enum RepairStatus
     NoProblemFound,
     RequiresReboot,
     Cancelled,
-    RequiresAdmin
+    RequiresAdmin,
+    /// <summary>Problems were found and left in place (read-only scan, repairable store).</summary>
+    NeedsAttention = 7,
+    /// <summary>Corrupt files remain that could not be repaired (SFC).</summary>
+    CorruptoNoRecuperable = 8,
+    SinProblemas = NoProblemFound,
+    NoIssuesFound = NoProblemFound,
+    Scheduled = RequiresReboot
 }
 
 public enum ServiceCategory
@@ -211,5 +218,11 @@ public enum UninstallPhase
     ScheduledTaskRemoval,
     ServiceRemoval,
     FirewallRuleCleanup,
-    CertificateCleanup
+    CertificateCleanup,
+    RemovingRegistry = 9,
+    RemovingDirectories = 10,
+    RemovingFiles = 11,
+    OfficialUninstall = OfficialUninstaller,
+    RemovingScheduledTasks = ScheduledTaskRemoval,
+    RemovingServices = ServiceRemoval
 }
