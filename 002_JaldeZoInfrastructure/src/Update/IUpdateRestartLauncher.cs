@@ -10,5 +10,5 @@ public interface IUpdateRestartLauncher
         string targetExecutable,
         IReadOnlyList<string> backupsToDelete,
         string workDirectory,
-        out string error);
+        out string? error);
 }

@@ -5,4 +5,4 @@ namespace JaldeZo.Infrastructure.Update;
 /// </summary>
 public sealed record PackageFile(string Source, string Target, string? Sha256);
 
-public sealed record SwappedFile(string Target, string BackupPath);
+public sealed record SwappedFile(string Target, string? BackupPath);
