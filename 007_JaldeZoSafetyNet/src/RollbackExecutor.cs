@@ -80,9 +80,9 @@ internal sealed class RollbackExecutor
                 _ => throw new NotSupportedException("Tipo de rollback no soportado: " + entry.Kind)
             };
 
-            // Only a successful restore gives Succeeded true. Obsolete entries report false
+            // Only a successful restore gives Success true. Obsolete entries report false
             // together with ObsoleteReason.
-            return new RollbackEntryResult(entry, Succeeded: true, detail);
+            return new RollbackEntryResult(entry, Success: true, detail);
         }
         catch (OperationCanceledException)
         {
@@ -98,7 +98,7 @@ internal sealed class RollbackExecutor
         }
         catch (Exception ex)
         {
-            return new RollbackEntryResult(entry, Succeeded: false, ex.Message);
+            return new RollbackEntryResult(entry, Success: false, ex.Message);
         }
     }
 
@@ -192,7 +192,7 @@ internal sealed class RollbackExecutor
         // nombre start= tipo directo vía IProcessRunner.
         ProcessRunResult result = await _processRunner.RunAsync(
             @"sc.exe", $"config {entry.Target} start= {startType}",
-            CommandTimeout, elevateIfNeeded: true, ct);
+            CommandTimeout, requiresElevation: true, ct);
 
         // Servicio eliminado del SO: el objetivo YA no existe, así que la reversión ya
         // "está aplicada" de facto. Es OBSOLESCENCIA (resuelta), NO un fallo. Detección
@@ -232,7 +232,7 @@ internal sealed class RollbackExecutor
 
         ProcessRunResult result = await _processRunner.RunAsync(
             @"powercfg.exe", $"{adapter} {parts[0]} {parts[1]} {parts[2]} {original}",
-            CommandTimeout, elevateIfNeeded: true, ct);
+            CommandTimeout, requiresElevation: true, ct);
         return Require(result, "Ajuste de energía restaurado.");
     }
 
@@ -256,7 +256,7 @@ internal sealed class RollbackExecutor
 
         ProcessRunResult result = await _processRunner.RunAsync(
             @"schtasks.exe", $"/Change /TN \"{entry.Target}\" {change}",
-            CommandTimeout, elevateIfNeeded: true, ct);
+            CommandTimeout, requiresElevation: true, ct);
         return Require(result, $"Tarea '{entry.Target}' restaurada a '{state}'.");
     }
 
@@ -286,7 +286,7 @@ internal sealed class RollbackExecutor
                         " -RegistryValue " + PowerShellQuoting.QuoteLiteral(entry.OriginalValue ?? string.Empty) +
                         " -ErrorAction Stop";
 
-        ProcessRunResult result = await _processRunner.RunPowerShellAsync(script, CommandTimeout, elevateIfNeeded: true, ct);
+        ProcessRunResult result = await _processRunner.RunPowerShellAsync(script, CommandTimeout, requiresElevation: true, ct);
         return Require(result, $"Propiedad '{entry.Name}' del adaptador restaurada.");
     }
 

@@ -98,7 +98,7 @@ public sealed class SafetyNetService : ISafetyNetService
         ProcessRunResult result;
         try
         {
-            result = await _processRunner.RunPowerShellAsync(script, TimeSpan.FromMinutes(2), elevate: true, cancellationToken: cancellationToken);
+            result = await _processRunner.RunPowerShellAsync(script, TimeSpan.FromMinutes(2), requiresElevation: true, cancellationToken: cancellationToken);
             completed = result.IsSuccess;
         }
         finally
@@ -171,7 +171,7 @@ public sealed class SafetyNetService : ISafetyNetService
         var enableResult = await _processRunner.RunPowerShellAsync(
             RestorePointScripts.EnableProtection(),
             TimeSpan.FromSeconds(60),
-            elevate: true,
+            requiresElevation: true,
             cancellationToken: cancellationToken);
 
         if (!enableResult.IsSuccess)
@@ -264,7 +264,7 @@ public sealed class SafetyNetService : ISafetyNetService
         var result = await _processRunner.RunPowerShellAsync(
             "Get-ComputerRestorePoint | Select-Object SequenceNumber, Description, CreationTime, RestorePointType | ConvertTo-Json",
             TimeSpan.FromSeconds(30),
-            elevate: false,
+            requiresElevation: false,
             cancellationToken: cancellationToken);
 
         // A failed or empty query yields an empty list rather than an exception.
