@@ -31,10 +31,10 @@ namespace JaldeZo.Core.Models
         /// Optional strings such as this default to null when not supplied, so consumers must
         /// handle a missing command line, publisher or certificate subject.
         /// </summary>
-        public string CommandLine { get; init; }
-        public string Publisher { get; init; }
+        public string? CommandLine { get; init; }
+        public string? Publisher { get; init; }
         public required bool HasValidSignature { get; init; }
-        public string CertificateSubject { get; init; }
+        public string? CertificateSubject { get; init; }
         public required string Sha256Hash { get; init; }
         public required ProcessThreatLevel ThreatLevel { get; init; }
         /// <summary>

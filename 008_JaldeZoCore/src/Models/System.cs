@@ -10,7 +10,14 @@ public enum ProcessThreatLevel
     Low,
     Medium,
     High,
-    Malicious
+    Malicious,
+    /// <summary>Unwanted but not malicious software; the security audit never assigns it.</summary>
+    Bloatware,
+    Legitimate = Safe,
+    Unknown = Low,
+    Suspicious = High,
+    Dangerous = Malicious,
+    Critical = Malicious,
 }
 
 public enum ThermalStatus
