@@ -17,6 +17,15 @@ public enum TweakState
 
     /// <summary>No se pudo determinar.</summary>
     Unknown,
+
+    /// <summary>Nombre que lee la interfaz para <see cref="Applied"/>.</summary>
+    Active = Applied,
+
+    /// <summary>Nombre que lee la interfaz para <see cref="NotApplied"/>.</summary>
+    Inactive = NotApplied,
+
+    /// <summary>Nombre que lee la interfaz para <see cref="Unknown"/>.</summary>
+    Unavailable = Unknown,
 }
 
 /// <summary>

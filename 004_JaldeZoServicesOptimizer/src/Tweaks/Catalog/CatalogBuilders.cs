@@ -27,11 +27,12 @@ internal static class CatalogBuilders
         new(RegistryHive.LocalMachine, path, name, RegistryValueKindEx.Dword, value);
 
     /// <summary>
-    /// The signOut flag maps onto RequiresReboot, so any tweak that needs a logoff is reported as
-    /// needing a reboot. Admin rights are never required here.
+    /// The requiresSignOut flag maps onto RequiresReboot, so any tweak that needs a logoff is reported as
+    /// needing a reboot. A restart of Explorer needs neither, so that flag adds no requirement.
+    /// Admin rights are never required here.
     /// </summary>
-    internal static TweakRequirements UserOnly(bool signOut = false) =>
-        new() { RequiresAdmin = false, RequiresReboot = signOut };
+    internal static TweakRequirements UserOnly(bool requiresSignOut = false, bool requiresExplorerRestart = false) =>
+        new() { RequiresAdmin = false, RequiresReboot = requiresSignOut };
 
     internal static TweakRequirements MachineWide() =>
         new() { RequiresAdmin = true };
