@@ -119,8 +119,8 @@ public sealed class GameConfigOptimizerService : IGameConfigOptimizer
 
     /// <summary>La mitad de la VRAM, entre 1 y 8 GB; sin VRAM conocida, el tamaño conservador.</summary>
     private int PoolSizeMb() =>
-        _vramMb() is > 0 and var vram
-            ? (int)Math.Clamp(vram.Value / 2, 1024, 8192)
+        _vramMb() is long vram and > 0
+            ? (int)Math.Clamp(vram / 2, 1024, 8192)
             : GameConfigTweakCatalog.ConservativePoolSizeMb;
 
     private static bool IsJson(string path) => path.EndsWith(".json", StringComparison.OrdinalIgnoreCase);

@@ -47,7 +47,7 @@ public sealed class GpuProfileService : IGpuProfileService
             ProcessRunResult result = await _processRunner.RunPowerShellAsync(
                 command,
                 TimeSpan.FromSeconds(5),
-                runElevated: false,
+                requiresElevation: false,
                 cancellationToken);
 
             // A failed run, a timeout or empty output falls through to the placeholder values

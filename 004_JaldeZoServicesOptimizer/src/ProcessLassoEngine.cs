@@ -396,7 +396,7 @@ public sealed class ProcessLassoEngine : IProcessLassoEngine, IDisposable
         if (originalPriority.Value != settings.BoostPriority)
             _processAccessor.SetProcessPriority(pid, settings.BoostPriority);
 
-        var args = new ForegroundBoostEventArgs(pid, name, originalPriority.Value, settings.BoostPriority, isBoosting: true);
+        var args = new ForegroundBoostEventArgs(pid, name, originalPriority.Value, settings.BoostPriority, IsBoosted: true);
         pending.Add(() => ForegroundBoostChanged?.Invoke(this, args));
     }
 
@@ -417,7 +417,7 @@ public sealed class ProcessLassoEngine : IProcessLassoEngine, IDisposable
 
         // The event reports the current BoostPriority setting as the old value, which may differ
         // from what was applied if settings changed since.
-        var args = new ForegroundBoostEventArgs(proc.Pid, proc.Name, _settings.BoostPriority, proc.OriginalPriority, isBoosting: false);
+        var args = new ForegroundBoostEventArgs(proc.Pid, proc.Name, _settings.BoostPriority, proc.OriginalPriority, IsBoosted: false);
         pending.Add(() => ForegroundBoostChanged?.Invoke(this, args));
     }
 
@@ -478,7 +478,7 @@ public sealed class ProcessLassoEngine : IProcessLassoEngine, IDisposable
         var args = new ProBalanceEventArgs(
             item.ProcessId, item.ProcessName, item.CpuPercent,
             originalPriority.Value, _settings.ProBalanceThrottledPriority,
-            isThrottling: true);
+            IsThrottled: true);
         pending.Add(() => ProBalanceChanged?.Invoke(this, args));
     }
 
@@ -493,7 +493,7 @@ public sealed class ProcessLassoEngine : IProcessLassoEngine, IDisposable
         var args = new ProBalanceEventArgs(
             item.ProcessId, item.ProcessName, item.CpuPercent,
             _settings.ProBalanceThrottledPriority, saved.OriginalPriority,
-            isThrottling: false);
+            IsThrottled: false);
         pending.Add(() => ProBalanceChanged?.Invoke(this, args));
     }
 
@@ -506,7 +506,7 @@ public sealed class ProcessLassoEngine : IProcessLassoEngine, IDisposable
             var args = new ProBalanceEventArgs(
                 pid, name, 0,
                 _settings.ProBalanceThrottledPriority, originalPriority,
-                isThrottling: false);
+                IsThrottled: false);
             pending.Add(() => ProBalanceChanged?.Invoke(this, args));
         }
         _throttledProcesses.Clear();

@@ -517,7 +517,7 @@ public sealed class SuperBoostGamerOrchestrator : ISuperBoostGamerOrchestrator
         }
 
         return SuperBoostChoices.BuildPreview(new SuperBoostCurrentValues(
-            ReadCurrent: ReadRegistryText,
+            Registry: ReadRegistryText,
             PowerPlan: plan,
             Timer: ReadTimerText(),
             Lasso: ReadLassoText()));

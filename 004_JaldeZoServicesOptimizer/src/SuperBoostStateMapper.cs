@@ -44,13 +44,13 @@ internal static class SuperBoostStateMapper
         // This is inferred from whether any original tweak touched the Tcpip parameters key,
         // because the snapshot itself is not persisted.
         var tcpip = p.Original.RegistryTweaks.Any(t => t.KeyPath.StartsWith("HKLM\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters", StringComparison.OrdinalIgnoreCase));
-        // MMCSS is rebuilt as off because the persisted form does not record it.
-        var snapshot = new SuperBoostGamerSnapshot(p.SnapshotId, p.Original.CreatedAtUtc, p.Original.PowerSchemeGuid, p.Original.OriginalTimerResolution100ns, MmcssEnabled: false, tcpip);
+        // The standby purge is rebuilt as not done because the persisted form does not record it.
+        var snapshot = new SuperBoostGamerSnapshot(p.SnapshotId, p.Original.CreatedAtUtc, p.Original.PowerSchemeGuid, p.Original.OriginalTimerResolution100ns, StandbyMemoryFreed: false, tcpip);
         // The zero counters mean that no processes were touched in this session.
         var result = new SuperBoostGamerResult(true, RestoredMessage, p.Original.RegistryTweaks.Count, p.SnapshotId, 0, 0, 0);
         // The timer is marked not applied because a timer resolution does not survive the process
         // restart.
-        return new BoostState(snapshot, tweaks, p.Original.LassoSettings, p.Original.LassoWasRunning, p.LassoPending, p.Original.PowerSchemeGuid, p.PowerPending, TimerBoostApplied: false, result, p.Original)
+        return new BoostState(snapshot, tweaks, p.Original.LassoSettings, p.Original.LassoWasRunning, p.LassoPending, p.Original.PowerSchemeGuid, p.PowerPending, TimerPending: false, result, p.Original)
         {
             Recovered = true,
             PendingProcesses = p.Processes.ToList(),

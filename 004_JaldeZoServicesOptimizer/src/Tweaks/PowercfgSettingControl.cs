@@ -53,7 +53,7 @@ public sealed class PowercfgSettingControl : IPowerSettingControl
         // Invariant culture keeps the index as plain digits, e.g. 300 stays "300" whatever the
         // user's locale.
         var text = value.ToString(CultureInfo.InvariantCulture);
-        var result = await _runner.RunAsync(Tool, $"{verb} {scheme} {subgroup} {setting} {text}", Timeout, allowElevation: true, cancellationToken: cancellationToken);
+        var result = await _runner.RunAsync(Tool, $"{verb} {scheme} {subgroup} {setting} {text}", Timeout, requiresElevation: true, cancellationToken: cancellationToken);
         if (!result.IsSuccess)
         {
             throw new InvalidOperationException($"powercfg no pudo cambiar el ajuste (código {result.ExitCode}).");
@@ -78,7 +78,7 @@ public sealed class PowercfgSettingControl : IPowerSettingControl
             return;
         }
 
-        var reapply = await _runner.RunAsync(Tool, $"/setactive {scheme}", Timeout, allowElevation: true, cancellationToken: cancellationToken);
+        var reapply = await _runner.RunAsync(Tool, $"/setactive {scheme}", Timeout, requiresElevation: true, cancellationToken: cancellationToken);
         if (!reapply.IsSuccess)
         {
             throw new InvalidOperationException($"powercfg no pudo reaplicar el plan activo (código {reapply.ExitCode}).");

@@ -74,7 +74,7 @@ public sealed class ScTweakServiceControl : ITweakServiceControl
         }
 
         // sc.exe exige el espacio tras 'start='.
-        var result = await _runner.RunAsync("sc.exe", $"config {serviceName} start= {startType}", Timeout, allowElevation: true, cancellationToken: cancellationToken);
+        var result = await _runner.RunAsync("sc.exe", $"config {serviceName} start= {startType}", Timeout, requiresElevation: true, cancellationToken: cancellationToken);
         if (!result.IsSuccess)
         {
             throw new InvalidOperationException($"sc.exe no pudo cambiar '{serviceName}' (código {result.ExitCode}).");

@@ -45,7 +45,7 @@ public sealed class SchtasksTaskControl : IScheduledTaskControl
 
         var flag = enabled ? "/ENABLE" : "/DISABLE";
         // Only the change needs elevation; queries run without it.
-        var result = await _runner.RunAsync(Tool, $"/Change /TN \"{taskPath}\" {flag}", Timeout, allowElevation: true, cancellationToken: cancellationToken);
+        var result = await _runner.RunAsync(Tool, $"/Change /TN \"{taskPath}\" {flag}", Timeout, requiresElevation: true, cancellationToken: cancellationToken);
         if (!result.IsSuccess)
         {
             throw new InvalidOperationException($"schtasks no pudo cambiar la tarea (código {result.ExitCode}).");

@@ -226,7 +226,7 @@ public sealed class TweakEngine : ITweakEngine
 
     private async Task<List<RollbackEntry>> PendingOfAsync(string origin, CancellationToken ct)
     {
-        var pending = await _journal.GetPendingAsync(ct: ct);
+        var pending = await _journal.GetPendingAsync(cancellationToken: ct);
         // Only entries whose origin matches this tweak are returned, so one tweak never reverts
         // another's changes.
         return pending.Where(e => e.Origin == origin).ToList();

@@ -14,4 +14,11 @@ public enum GameEngineType
     Unity = 6,
     Source2 = 7,
     Custom = 8,
+    CapcomDragonsDogma = 9,
+    CapcomREEngine = ReEngine,
+    RedEngine = RedEngine4,
+    FromSoftwareDantelion = Dantelion,
+    HavokVision = Dantelion,
+    Unreal5 = UnrealEngine5,
+    UnityIL2CPP = Unity,
 }

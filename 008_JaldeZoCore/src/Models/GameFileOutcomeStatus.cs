@@ -8,4 +8,6 @@ public enum GameFileOutcomeStatus
     Applied = 0,
     Skipped = 1,
     Failed = 2,
+    Modified = Applied,
+    Unchanged = Skipped,
 }

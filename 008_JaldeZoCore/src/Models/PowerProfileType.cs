@@ -12,4 +12,9 @@ public enum PowerProfileType
     Balanced = 1,
     GamerUltimate = 2,
     Custom = 3,
+    HighPerformance = 4,
+    Eco = EcoMeetings,
+    PowerSaver = EcoMeetings,
+    Gamer = GamerUltimate,
+    UltimatePerformance = GamerUltimate,
 }
