@@ -427,6 +427,11 @@ public sealed class GameOptimizerService : IGameOptimizerService
 
             "Dota2" => text.Contains("\"setting.mat_vsync\"\t\t\"0\"") || text.Contains("fps_max 0"),
 
+            // Engine-optimized games carry their engine tweaks as key=value lines.
+            _ when DemandingGameProfiles.FindById(gameId) is { HandledByEsportsPipeline: false } engine =>
+                GameConfigTweakCatalog.Build(engine.EngineType, string.Empty, GameConfigTweakCatalog.ConservativePoolSizeMb)
+                    .Any(t => Has(text, $"{t.Key}={t.Value}")),
+
             _ => false
         };
     }
