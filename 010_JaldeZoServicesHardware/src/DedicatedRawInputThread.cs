@@ -373,10 +373,10 @@ public sealed class DedicatedRawInputThread : IRawInputRegistrar, IDisposable
             if (blocks == uint.MaxValue)
             {
                 var lastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                _aggregator.Diagnostics.RecordError(lastError);
-                // ERROR_INSUFFICIENT_BUFFER doubles the buffer and retries, up to 1 MB; past that
-                // the drain stops.
+                // ERROR_INSUFFICIENT_BUFFER doubles the buffer and re-reads the same queued data, up
+                // to 1 MB, so nothing is lost and no error is recorded; past that the drain stops.
                 if (lastError == ErrorInsufficientBuffer && TryGrowBatch()) continue;
+                _aggregator.Diagnostics.RecordError(lastError);
                 return;
             }
             _aggregator.Diagnostics.RecordBufferCall(blocks);

@@ -24,7 +24,7 @@ public static class GpuVramResolver
         {
             return MeasurementResult<long>.Ok(registryBytes.Value, "B",
                 "Registro (HardwareInformation.qwMemorySize)", now,
-                MeasurementConfidence.AuthorativeBios);
+                MeasurementConfidence.High);
         }
 
         // Un valor cercano a la saturación de 32 bits (4 GiB) no es la VRAM real: AdapterRAM no tiene
@@ -33,7 +33,7 @@ public static class GpuVramResolver
         {
             return MeasurementResult<long>.Ok(adapterRamBytes.Value, "B",
                 "CIM Win32_VideoController.AdapterRAM", now,
-                MeasurementConfidence.Interpreted);
+                MeasurementConfidence.Medium);
         }
 
         // A positive but rejected AdapterRAM means the 32-bit cap was hit; a missing or

@@ -135,7 +135,7 @@ public sealed class RawInputAggregator : IRawReportSink
     }
 
     /// <summary>
-    /// Olvida únicamente las fuentes de un tipo (ratón o teclado). Prepara una prueba nueva
+    /// Olvida únicamente las fuentes de un tipo (ratón o mando). Prepara una prueba nueva
     /// sin descartar la actividad del otro tipo, que puede seguir en uso.
     /// </summary>
     public void Reset(PollingDeviceKind kind)
@@ -189,7 +189,7 @@ public sealed class RawInputAggregator : IRawReportSink
         var snap = tracker.Counter.Snapshot(now);
         var kind = tracker.Description.Kind;
         return new DevicePollingInfo(
-            DeviceId: $"0x{tracker.Handle.ToInt64():X}",
+            Id: $"0x{tracker.Handle.ToInt64():X}",
             Name: tracker.Description.Name,
             ShortName: tracker.Description.ShortName,
             Kind: ToKind(kind),
@@ -199,7 +199,7 @@ public sealed class RawInputAggregator : IRawReportSink
             TotalReports: snap.TotalReports,
             JitterMicroseconds: snap.JitterMicroseconds,
             IsActive: snap.IsActive,
-            Source: kind == RawDeviceKind.Mouse ? MeasurementSource.RawInputMouse : MeasurementSource.RawInputKeyboard)
+            Source: kind == RawDeviceKind.Mouse ? MeasurementSource.RawInputMouse : MeasurementSource.RawInputHid)
         {
             Sustained1sHz = snap.Sustained1sHz,
             P95Hz = snap.P95Hz,
@@ -208,7 +208,7 @@ public sealed class RawInputAggregator : IRawReportSink
         };
     }
 
-    private static PollingDeviceKind ToKind(RawDeviceKind kind) => kind == RawDeviceKind.Mouse ? PollingDeviceKind.Mouse : PollingDeviceKind.Keyboard;
+    private static PollingDeviceKind ToKind(RawDeviceKind kind) => kind == RawDeviceKind.Mouse ? PollingDeviceKind.Mouse : PollingDeviceKind.Gamepad;
 
     private sealed class Tracker(nint handle, RawDeviceDescription description, long ticksPerSecond)
     {

@@ -94,7 +94,7 @@ public static class RawInputParser
             if (reportCount is > 0 and <= int.MaxValue
                 && reportSize is > 0 && reportSize * reportCount <= payload.Length - HidPrefixSize)
             {
-                sink.OnReport(device, RawDeviceKind.Hid, (int)reportCount, hasData: true);
+                sink.OnReport(device, RawDeviceKind.Hid, (int)reportCount, hasMotion: true);
             }
         }
     }

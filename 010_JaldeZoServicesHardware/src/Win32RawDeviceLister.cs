@@ -24,9 +24,9 @@ public static class Win32RawDeviceLister
             var productName = path.Length > 0 ? Win32RawDeviceCatalog.ReadProductName(path) : null;
 
             entries.Add(new RawDeviceListEntry(
-                TypeName: TypeName(device.dwType),
-                Identifier: path.Length > 0 ? path : $"0x{device.hDevice.ToInt64():X}",
-                ProductName: productName));
+                Type: TypeName(device.dwType),
+                Path: path.Length > 0 ? path : $"0x{device.hDevice.ToInt64():X}",
+                Product: productName));
         }
 
         return entries;

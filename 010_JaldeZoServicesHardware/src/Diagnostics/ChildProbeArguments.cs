@@ -1,5 +1,4 @@
 using System.Globalization;
-using JaldeZo.Verdict;
 
 namespace JaldeZo.Services.Hardware.Diagnostics;
 

@@ -24,7 +24,7 @@ internal static class MotionDiagnosisRules
         }
         // Absolute coordinates are not motion counts, so they are reported before the expected
         // rate is looked at, even when --expect is given.
-        if (pattern is MotionPattern.AbsolutePosition)
+        if (pattern is MotionPattern.Absolute)
         {
             return new DiagnosisFinding(DiagnosisCode.AbsolutePosition, AbsoluteText());
         }
@@ -43,8 +43,8 @@ internal static class MotionDiagnosisRules
         // batches them. Any other pattern is treated as ambiguous.
         return pattern switch
         {
-            MotionPattern.Counts11 => new DiagnosisFinding(DiagnosisCode.MotionInsufficient, InsufficientText(input, expected)),
-            MotionPattern.CountsGt1 => new DiagnosisFinding(DiagnosisCode.DeviceLowRate, LowRateText(input)),
+            MotionPattern.SlowMovement => new DiagnosisFinding(DiagnosisCode.MotionInsufficient, InsufficientText(input, expected)),
+            MotionPattern.LowPollingRate => new DiagnosisFinding(DiagnosisCode.DeviceLowRate, LowRateText(input)),
             _ => new DiagnosisFinding(DiagnosisCode.MotionAmbiguous, AmbiguousText(motion)),
         };
     }

@@ -39,7 +39,7 @@ public static class MotionReportFormatter
         var m = device.Motion;
         // Only relative mice get a line, and only when there is motion data or at least one
         // absolute report; otherwise null means no line.
-        if (device.Kind != PollingDeviceKind.RelativeMouse || (!m.HasData && m.AbsoluteReports <= 0))
+        if (device.Kind != PollingDeviceKind.Mouse || (!m.HasData && m.AbsoluteReports <= 0))
         {
             return null;
         }

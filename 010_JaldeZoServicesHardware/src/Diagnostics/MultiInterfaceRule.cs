@@ -23,7 +23,7 @@ public static class MultiInterfaceRule
     public static DiagnosisFinding? Evaluate(IReadOnlyList<DevicePollingInfo> devices)
     {
         var active = devices
-            .Where(d => d.Kind == PollingDeviceKind.RelativeMouse && d.TotalReports > 0)
+            .Where(d => d.Kind == PollingDeviceKind.Mouse && d.TotalReports > 0)
             .OrderByDescending(Rate)
             .ToList();
         if (active.Count < 2)

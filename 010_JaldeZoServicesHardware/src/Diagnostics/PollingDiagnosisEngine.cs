@@ -229,7 +229,7 @@ public static class PollingDiagnosisEngine
         }
 
         return new DiagnosisFinding(
-            DiagnosisCode.DeliveredAtOneKilohertz,
+            DiagnosisCode.DeliveryAround1kHz,
             $"El sistema/dispositivo entrega ~1 kHz: llegan informes de uno en uno cada ≈1 ms (lote medio {capture.MeanBatchSize:F1}, "
             + $"hueco medio {capture.BatchGapUs.MeanUs:F0} µs, máximo {capture.PeakSecondMotionReports} informes/s). Revisa el modo del "
             + "dispositivo (Synapse/driver), el puerto USB y el ancho de banda; no parece un límite de nuestra captura.");
