@@ -18,8 +18,11 @@ public sealed record HostSecond(
     double Inside,
     long? ReferenceReports);
 
+/// <summary>
+/// Either host may be missing (no CSV, too few rows); the rules then skip what needs it.
+/// </summary>
 public sealed record HostComparisonInput(
-    HostRunSummary Window,
-    HostRunSummary Message,
+    HostRunSummary? Window,
+    HostRunSummary? Message,
     double ForegroundFraction,
     IReadOnlyList<HostSecond> Seconds);
