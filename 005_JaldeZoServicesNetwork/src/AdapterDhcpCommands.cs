@@ -49,7 +49,7 @@ internal static class AdapterDhcpCommands
 
     public static async Task<CommandOutcome> RunAsync(IProcessRunner runner, NetworkCommand command, CancellationToken cancellationToken)
     {
-        var result = await runner.RunAsync(command.FileName, command.Arguments, TimeSpan.FromSeconds(30), requireElevation: true, cancellationToken);
+        var result = await runner.RunAsync(command.FileName, command.Arguments, TimeSpan.FromSeconds(30), requiresElevation: true, cancellationToken);
         if (result.IsSuccess)
         {
             return new CommandOutcome(true, command.Label + ": correcto.");

@@ -127,7 +127,7 @@ internal sealed class AdapterPropertyTweaks
             + "    catch { \"FAIL:${kw}:\" + $_.Exception.Message }\r\n"
             + "}";
 
-        var result = await _processRunner.RunPowerShellAsync(script, TimeSpan.FromSeconds(60), requireElevation: true, cancellationToken: ct);
+        var result = await _processRunner.RunPowerShellAsync(script, TimeSpan.FromSeconds(60), requiresElevation: true, cancellationToken: ct);
         // Each property reports its own OK or FAIL line, so partial success is visible even when
         // the process itself succeeds.
         var failed = result.StandardOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)

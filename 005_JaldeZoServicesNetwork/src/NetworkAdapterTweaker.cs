@@ -70,7 +70,7 @@ public sealed class NetworkAdapterTweaker
 
     public async Task<NetworkOptimizationReport> GetOptimizationReportAsync(string? adapterName = null, CancellationToken cancellationToken = default)
     {
-        var resolution = await _resolver.ResolveAsync(adapterName, explicitRequested: false, cancellationToken);
+        var resolution = await _resolver.ResolveAsync(adapterName, requireActive: false, cancellationToken);
         if (resolution.Adapter is null)
         {
             return new NetworkOptimizationReport
@@ -109,7 +109,7 @@ public sealed class NetworkAdapterTweaker
             return Result("Optimización de Red Gaming & Baja Latencia", false, "No se aplicó ningún cambio: no se pudo preparar el registro de cambios necesario para restaurar.", "Reinicia JaldeZo como administrador e inténtalo de nuevo.");
         }
 
-        var resolution = await _resolver.ResolveAsync(adapterName, explicitRequested: true, cancellationToken);
+        var resolution = await _resolver.ResolveAsync(adapterName, requireActive: true, cancellationToken);
         if (resolution.Adapter is null)
         {
             return Result("Optimización de Red Gaming & Baja Latencia", false, resolution.Error ?? "Adaptador no encontrado.", "Se optimiza únicamente el adaptador activo.");

@@ -52,9 +52,9 @@ public sealed class NetworkStackRepair
 
         // The adapter is looked up only after the DNS, Winsock and firewall steps, because those
         // steps do not need one.
-        var resolution = await _resolver.ResolveAsync(adapterName: null, requireIpv4: true, cancellationToken: cancellationToken);
+        var resolution = await _resolver.ResolveAsync(requestedName: null, requireActive: true, cancellationToken: cancellationToken);
 
-        // With no IPv4 adapter, both adapter steps are still reported as failed, so the list has
+        // With no active adapter, both adapter steps are still reported as failed, so the list has
         // the same entries as a full run.
         if (resolution.Adapter is null)
         {

@@ -22,8 +22,8 @@ public sealed class PingTester
     double loss=count>0?(count-got)/(double)count*100.0:100.0;
     // Null when no reply arrived, rather than an average of zero.
     double? latency=got>0?total/(double)got:null;
-    // Strictly below 20%, so exactly 2 lost out of 10 already fails.
-    bool passed=loss<20.0;
+    // At most 25%, so 1 lost out of 4 (the health check's count) passes and 2 out of 4 fail.
+    bool passed=loss<=25.0;
     string recommendation=passed?"La latencia de red y la integridad de los paquetes son óptimas para navegar y jugar sin cortes.":"Se detectó pérdida de paquetes alta. Verifica el cable de red, la señal Wi-Fi o el router.";
     return new NetworkDiagnosticResult{TestName=$"Prueba de Latencia / Ping ({host})",Passed=passed,Details=$"Paquetes enviados: {count}, Recibidos: {got}, Pérdida: {loss:F1}%, Latencia promedio: {(latency.HasValue?$"{latency.Value:F1} ms":"No disponible")}",LatencyMs=latency,PacketLossPercent=loss,Recommendation=recommendation};
   }
