@@ -7,7 +7,7 @@ namespace JaldeZo.Services.Network;
 /// </summary>
 internal sealed record GamingRegistryState(bool? TcpProfile, bool? Nagle, bool? Qos)
 {
-    public static GamingRegistryState Read(IRegistryAccessor registry, string interfaceGuid)
+    public static GamingRegistryState Read(IRegistryAccessor? registry, string interfaceGuid)
     {
         if (registry is null)
         {

@@ -11,5 +11,6 @@ public enum NetworkOverallStatus
     Healthy = 0,
     Degraded = 1,
     NoConnectivity = 2,
-    Error = 3
+    Error = 3,
+    Critical = NoConnectivity,
 }
