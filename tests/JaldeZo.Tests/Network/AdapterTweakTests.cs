@@ -1,6 +1,7 @@
 using JaldeZo.Core.Interfaces;
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Network;
+using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Network;
 
@@ -12,8 +13,7 @@ public sealed class AdapterTweakTests
     [Fact]
     public async Task ApplyJournalsOriginalsBeforeSetting_ThenRestoreRollsBackNetworkOrigin()
     {
-        var registry = new MemoryRegistry();
-        registry.CreateKey(InterfaceKey);
+        var registry = new FakeRegistry();
         registry.SetValue(InterfaceKey, "TcpAckFrequency", 2);
         var journal = new MemoryJournal();
         var runner = new ScriptedProcessRunner(command =>
@@ -50,7 +50,7 @@ public sealed class AdapterTweakTests
     [Fact]
     public async Task Report_ReadsAdapterPropertiesAndRegistryState()
     {
-        var registry = new MemoryRegistry();
+        var registry = new FakeRegistry();
         registry.SetValue(SystemProfile, "NetworkThrottlingIndex", -1);
         registry.SetValue(SystemProfile, "SystemResponsiveness", 0);
         var runner = new ScriptedProcessRunner(command => ScriptedProcessRunner.Exit(0, command.Contains("Get-NetRoute")
@@ -69,7 +69,7 @@ public sealed class AdapterTweakTests
     {
         var runner = new ScriptedProcessRunner(_ => ScriptedProcessRunner.Exit(0, """[{"Name":"Wi-Fi","Guid":"","Status":"Up","HasDefaultRoute":false}]"""));
         var withoutJournal = new NetworkDiagnosticService(new OfflineProviders(), new OfflineProviders(), new OfflineProviders(), runner);
-        var noActive = OfflineProviders.Service(runner, new MemoryRegistry(), new MemoryJournal());
+        var noActive = OfflineProviders.Service(runner, new FakeRegistry(), new MemoryJournal());
 
         Assert.False((await withoutJournal.ApplyGamingAdapterTweaksAsync()).Passed);
         Assert.Empty(runner.Commands);
