@@ -19,9 +19,9 @@ internal static class SmartctlExitCode
     public static bool CommandFailed(int exitCode) => (exitCode & (CommandLineError | DeviceOpenFailed)) != 0;
 
     /// <summary>
-    /// Salud mínima que imponen los bits de estado, o null si no hay ninguno. Sigue la escala de
-    /// <see cref="DriveHealthCalculator"/>: SMART fallido es Degraded y un atributo en su umbral
-    /// es Critical.
+    /// Salud mínima que imponen los bits de estado, o null si no hay ninguno: «DISK FAILING» o un
+    /// atributo prefail en su umbral es Critical, como en <see cref="DriveHealthCalculator"/>; los
+    /// errores pasados o registrados son Caution.
     /// </summary>
     public static DriveHealthStatus? MinimumHealth(int exitCode)
     {
@@ -30,29 +30,17 @@ internal static class SmartctlExitCode
             return null;
         }
 
-        if ((exitCode & PrefailBelowThreshold) != 0)
+        if ((exitCode & (DiskFailing | PrefailBelowThreshold)) != 0)
         {
             return DriveHealthStatus.Critical;
         }
 
-        if ((exitCode & DiskFailing) != 0)
-        {
-            return DriveHealthStatus.Degraded;
-        }
-
-        return (exitCode & PastOrLoggedErrors) != 0 ? DriveHealthStatus.Warning : null;
+        return (exitCode & PastOrLoggedErrors) != 0 ? DriveHealthStatus.Caution : null;
     }
 
     /// <summary>El peor de los dos estados; un estado conocido pesa más que Unknown.</summary>
     public static DriveHealthStatus Worse(DriveHealthStatus a, DriveHealthStatus b) => Severity(a) >= Severity(b) ? a : b;
 
-    private static int Severity(DriveHealthStatus status) => status switch
-    {
-        DriveHealthStatus.Healthy => 1,
-        DriveHealthStatus.Warning => 2,
-        DriveHealthStatus.Degraded => 3,
-        DriveHealthStatus.Critical => 4,
-        DriveHealthStatus.Unknown => 0,
-        _ => 5
-    };
+    // Los valores de Core van de Healthy a Failed en orden de gravedad.
+    private static int Severity(DriveHealthStatus status) => status == DriveHealthStatus.Unknown ? -1 : (int)status;
 }

@@ -113,10 +113,8 @@ public sealed partial class StorageAnalyzerService : IStorageAnalyzerService
 
         var drive = await ScanDrivesViaNativeWindowsAsync(cancellationToken).ConfigureAwait(false);
 
-        // Fallback order: exact device path, then the first native disk of any path, then an
-        // exception. A mismatched drive can therefore be returned when the path is not found.
+        // Only the exact device path is accepted, so another disk is never reported in its place.
         return drive.FirstOrDefault(d => d.DevicePath.Equals(devicePath, StringComparison.OrdinalIgnoreCase))
-               ?? drive.FirstOrDefault()
                ?? throw new InvalidOperationException($"No storage device found matching '{devicePath}'.");
     }
 

@@ -31,4 +31,5 @@ public enum CleanupCategory
     Thumbnails = ThumbnailCache,
     Downloads = OldDownloads,
     Logs = WindowsLogs,
+    AllSafe = All,
 }

@@ -13,4 +13,7 @@ public enum DriveHealthStatus
     Critical = 2,
     Failed = 3,
     Unknown = 4,
+    Warning = Caution,
+    Degraded = Critical,
+    Unhealthy = Failed,
 }
