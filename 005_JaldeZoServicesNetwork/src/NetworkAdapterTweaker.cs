@@ -34,8 +34,7 @@ public sealed class NetworkAdapterTweaker
     /// </summary>
     public async Task<NetworkDiagnosticResult> RestoreDefaultDhcpAsync(string? adapterName = null, System.Threading.CancellationToken cancellationToken = default)
     {
-        // An explicit request is assumed only when no name is given, which is the reverse of what
-        // the parameter name suggests.
+        // Without a name only the active adapter is taken; a named adapter may be down.
         var resolution = await _resolver.ResolveAsync(adapterName, string.IsNullOrWhiteSpace(adapterName), cancellationToken);
         if (resolution.Adapter is null)
         {
