@@ -33,8 +33,8 @@ public sealed class SteamUninstallWaiter
     }
 
     /// <summary>
-    /// Opens <c>steam://uninstall/&lt;appId&gt;</c> through the shell, so Steam runs as the desktop
-    /// user and never elevated, then polls every <paramref name="pollInterval"/>.
+    /// Opens <c>steam://uninstall/&lt;appId&gt;</c> through the shell (never as a process of its own,
+    /// so the running Steam client takes the request), then polls every <paramref name="pollInterval"/>.
     /// <paramref name="directExe"/> (steam.exe from the uninstall command, or <c>null</c>) locates
     /// the Steam folder whose manifest is watched. Cancellation of the token propagates.
     /// </summary>
