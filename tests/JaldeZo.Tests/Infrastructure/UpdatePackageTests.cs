@@ -1,0 +1,88 @@
+using System.IO.Compression;
+using JaldeZo.Infrastructure.Update;
+
+namespace JaldeZo.Tests.Infrastructure;
+
+public sealed class UpdatePackageTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "jaldezo-upd-" + Guid.NewGuid().ToString("N"));
+
+    public UpdatePackageTests() => Directory.CreateDirectory(_root);
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private static MemoryStream Zip(params (string Name, int Size)[] entries)
+    {
+        var stream = new MemoryStream();
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            foreach (var (name, size) in entries)
+            {
+                using var entry = archive.CreateEntry(name).Open();
+                entry.Write(new byte[size]);
+            }
+        }
+
+        stream.Position = 0;
+        return stream;
+    }
+
+    [Theory]
+    [InlineData("../fuera.dll")]
+    [InlineData("app.exe:oculto")]
+    [InlineData("sub/../../fuera.dll")]
+    public async Task EntriesEscapingTheFolderAreRefused(string name)
+    {
+        string target = Path.Combine(_root, "extract");
+
+        await Assert.ThrowsAsync<UpdateSecurityException>(() => SafeZipExtractor.ExtractAsync(Zip((name, 4)), target, 1024));
+        Assert.False(File.Exists(Path.Combine(_root, "fuera.dll")));
+    }
+
+    [Fact]
+    public async Task SizeBudgetIsSharedAcrossEntriesAndDuplicatesAbort()
+    {
+        string target = Path.Combine(_root, "extract");
+        await Assert.ThrowsAsync<UpdateSecurityException>(() =>
+            SafeZipExtractor.ExtractAsync(Zip(("a.dll", 600), ("b.dll", 600)), target, 1000));
+
+        await Assert.ThrowsAsync<IOException>(() =>
+            SafeZipExtractor.ExtractAsync(Zip(("c.dll", 1), ("c.dll", 1)), Path.Combine(_root, "dup"), 1000));
+
+        var files = await SafeZipExtractor.ExtractAsync(Zip(("bin/d.dll", 3)), Path.Combine(_root, "ok"), 1000);
+        Assert.Equal(await UpdateHashVerifier.ComputeSha256Async(files[0].Path), Assert.Single(files).Sha256);
+    }
+
+    [Fact]
+    public async Task SwapKeepsOldVersionAsBackupAndRollbackRestoresIt()
+    {
+        string source = Path.Combine(_root, "new.dll");
+        string target = Path.Combine(_root, "app.dll");
+        await File.WriteAllTextAsync(source, "nueva");
+        await File.WriteAllTextAsync(target, "vieja");
+        string hash = await UpdateHashVerifier.ComputeSha256Async(source);
+
+        var swap = await PackageSwapper.SwapAsync([new PackageFile(source, target, hash)]);
+
+        Assert.True(swap.Success, swap.Error);
+        Assert.Equal("nueva", await File.ReadAllTextAsync(target));
+        Assert.Equal([target + ".old"], swap.Backups);
+        Assert.True(PackageSwapper.Rollback(swap.Swapped));
+        Assert.Equal("vieja", await File.ReadAllTextAsync(target));
+    }
+
+    [Fact]
+    public async Task SourceNotMatchingTheVerifiedHashCancelsBeforeTouchingTargets()
+    {
+        string source = Path.Combine(_root, "new.dll");
+        string target = Path.Combine(_root, "app.dll");
+        await File.WriteAllTextAsync(source, "manipulada");
+        await File.WriteAllTextAsync(target, "vieja");
+
+        var swap = await PackageSwapper.SwapAsync([new PackageFile(source, target, new string('0', 64))]);
+
+        Assert.False(swap.Success);
+        Assert.Empty(swap.Swapped);
+        Assert.Equal("vieja", await File.ReadAllTextAsync(target));
+    }
+}
