@@ -53,13 +53,19 @@ public sealed class UpdatePackageTests : IDisposable
         Assert.Equal(await UpdateHashVerifier.ComputeSha256Async(files[0].Path), Assert.Single(files).Sha256);
     }
 
-    [Fact]
-    public async Task SwapKeepsOldVersionAsBackupAndRollbackRestoresIt()
+    private async Task<(string Source, string Target)> StageAsync(string newContent)
     {
         string source = Path.Combine(_root, "new.dll");
         string target = Path.Combine(_root, "app.dll");
-        await File.WriteAllTextAsync(source, "nueva");
+        await File.WriteAllTextAsync(source, newContent);
         await File.WriteAllTextAsync(target, "vieja");
+        return (source, target);
+    }
+
+    [Fact]
+    public async Task SwapKeepsOldVersionAsBackupAndRollbackRestoresIt()
+    {
+        var (source, target) = await StageAsync("nueva");
         string hash = await UpdateHashVerifier.ComputeSha256Async(source);
 
         var swap = await PackageSwapper.SwapAsync([new PackageFile(source, target, hash)]);
@@ -74,10 +80,7 @@ public sealed class UpdatePackageTests : IDisposable
     [Fact]
     public async Task SourceNotMatchingTheVerifiedHashCancelsBeforeTouchingTargets()
     {
-        string source = Path.Combine(_root, "new.dll");
-        string target = Path.Combine(_root, "app.dll");
-        await File.WriteAllTextAsync(source, "manipulada");
-        await File.WriteAllTextAsync(target, "vieja");
+        var (source, target) = await StageAsync("manipulada");
 
         var swap = await PackageSwapper.SwapAsync([new PackageFile(source, target, new string('0', 64))]);
 
