@@ -90,7 +90,7 @@ public sealed class AutoUpdateService : IAutoUpdateService
             };
         }
         catch (Exception ex) when (ex is HttpRequestException or UpdateSecurityException or InvalidDataException
-            or JsonException or TimeoutException or InvalidOperationException)
+            or JsonException or TimeoutException or InvalidOperationException or FormatException or NotSupportedException)
         {
             return new UpdateCheckResult { HasError = true, ErrorMessage = ex.Message, CurrentVersion = current };
         }

@@ -47,7 +47,7 @@ public sealed class ProcessRunner : IProcessRunner
         TimeSpan? timeout = null,
         bool requiresElevation = false,
         CancellationToken cancellationToken = default)
-        => RunCoreAsync(fileName, arguments, timeout, requiresElevation, cancellationToken);
+        => RunCoreAsync(fileName, arguments, timeout, requiresElevation, encoding: null, cancellationToken);
 
     /// <inheritdoc />
     public Task<ProcessRunResult> RunPowerShellAsync(
@@ -63,11 +63,12 @@ public sealed class ProcessRunner : IProcessRunner
             "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded,
             timeout,
             requiresElevation,
+            Encoding.UTF8,
             cancellationToken);
     }
 
     private async Task<ProcessRunResult> RunCoreAsync(
-        string fileName, string arguments, TimeSpan? timeout, bool requiresElevation, CancellationToken ct)
+        string fileName, string arguments, TimeSpan? timeout, bool requiresElevation, Encoding? encoding, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         var stopwatch = Stopwatch.StartNew();
@@ -92,8 +93,10 @@ public sealed class ProcessRunner : IProcessRunner
                 CreateNoWindow = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8,
-                StandardErrorEncoding = Encoding.UTF8,
+                // Tools write in the console code page (null keeps the platform default); the
+                // PowerShell prologue switches its output to UTF-8.
+                StandardOutputEncoding = encoding,
+                StandardErrorEncoding = encoding,
             },
         };
 
