@@ -59,7 +59,8 @@ public sealed class AutoUpdateService : IAutoUpdateService
     {
         _options = options ?? throw new ArgumentNullException(nameof(options));
         _signatureVerifier = signatureVerifier ?? throw new ArgumentNullException(nameof(signatureVerifier));
-        _http = httpClient ?? new HttpClient();
+        // The manifest and download timeouts of the options bound every request, not the client's.
+        _http = httpClient ?? new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         _manifestVerifier = manifestVerifier ?? new EcdsaManifestVerifier(UpdateSigningPublicKey.SpkiBase64);
         _launcher = restartLauncher ?? new PowerShellUpdateRestartLauncher();
         _currentVersion = Normalize(currentVersion ?? Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0));
