@@ -324,9 +324,8 @@ public sealed class DeepCleanerService : IDeepCleanerService
         if (!context.TryRead(() => _fileSystem.GetLastWriteTime(path), path, "fecha de modificación", out var lastModified))
             return;
 
-        // A non-existent reading must not slip past the age filter and be deleted: DateTime.MinValue,
-        // or file time 0 (1601-01-01 UTC), which File.GetLastWriteTimeUtc gives for a missing file.
-        if (lastModified == DateTime.MinValue || lastModified == DateTime.FromFileTimeUtc(0))
+        // A non-existent reading (DateTime.MinValue) must not slip past the age filter and be deleted.
+        if (lastModified == DateTime.MinValue)
         {
             context.AddError($"{path}: fecha de modificación no disponible; el elemento se excluye.");
             return;

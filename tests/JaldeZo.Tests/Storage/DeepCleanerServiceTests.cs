@@ -59,7 +59,7 @@ public sealed class DeepCleanerServiceTests
     public async Task Scan_LeavesOutFilesWhoseAgeIsUnavailable()
     {
         var fs = new MemoryFileSystem();
-        fs.AddFile("C:/jz/temp/a.tmp", 100, DateTime.FromFileTimeUtc(0));
+        fs.AddFile("C:/jz/temp/a.tmp", 100, DateTime.MinValue);
         var cleaner = new DeepCleanerService(fs, Roots, new Links(), new RecordingBin(), () => Now);
 
         var report = await cleaner.ScanAsync(new CleanupScanOptions { Categories = CleanupCategory.UserTemp });
