@@ -53,4 +53,24 @@ public sealed class AppDiscoveryTests
         Assert.False(UninstallEntryTrust.IsMachineWide(apps[1]));
         Assert.False(UninstallEntryTrust.IsMachineWide(apps[4]));
     }
+
+    [Fact]
+    public async Task Discovery_SteamEntry_TakesFolderAndSizeFromTheGameManifest()
+    {
+        const string steam = @"D:\Steam";
+        var registry = new FakeRegistry();
+        registry.SetValue(@"HKCU\Software\Valve\Steam", "SteamPath", steam);
+        registry.SetValue($@"{Hklm}\Steam App 440", "DisplayName", "Team Fortress 2");
+        registry.SetValue($@"{Hklm}\Steam App 440", "UninstallString", @"""C:\Program Files (x86)\Steam\steam.exe"" steam://uninstall/440");
+        var files = new InMemoryFiles();
+        files.Files[Path.Combine(steam, "steamapps", "libraryfolders.vdf")] = "\"libraryfolders\" { \"0\" { \"path\" \"D:\\\\Steam\" } }";
+        files.Files[Path.Combine(steam, "steamapps", "appmanifest_440.acf")] =
+            "\"AppState\" { \"appid\" \"440\" \"name\" \"Team Fortress 2\" \"installdir\" \"Team Fortress 2\" \"SizeOnDisk\" \"26000000000\" }";
+        var engine = new AppDiscoveryEngine(registry, new FakeProcessRunner(), gameCatalogProvider: new GameCatalogProvider(registry, files));
+
+        var game = Assert.Single(await engine.DiscoverApplicationsAsync());
+
+        Assert.Equal(Path.Combine(steam, "steamapps", "common", "Team Fortress 2"), game.InstallLocation);
+        Assert.Equal(26_000_000_000, game.EstimatedSizeBytes);
+    }
 }
