@@ -17,6 +17,10 @@ public sealed class CbsLogParser : ICbsLogParser
 
     private static readonly Regex QuotedRegex = new("\"([^\"]+)\"", RegexOptions.CultureInvariant);
 
+    /// <summary>An unquoted file name ends where the line goes on with "from", "by", "of" or ";".</summary>
+    private static readonly Regex UnquotedFileRegex =
+        new(@"^\s*(?<file>.+?)(?:\s+(?:from|by|of)\s|;|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
     /// <summary>Markers of a file that was found corrupt and repaired.</summary>
     private static readonly string[] RepairedMarkers = ["Repairing corrupted file", "Repaired file"];
 
@@ -58,14 +62,16 @@ public sealed class CbsLogParser : ICbsLogParser
 
     /// <summary>
     /// The file a line names: its quoted folder and name joined (<c>"\??\C:\Windows\System32"\[..]"a.dll"</c>
-    /// gives <c>C:\Windows\System32\a.dll</c>), or the text after the marker when nothing is quoted.
+    /// gives <c>C:\Windows\System32\a.dll</c>), or the path after the marker when nothing is quoted
+    /// (<c>Repaired file \??\C:\Windows\a.dll by copying from store</c>).
     /// </summary>
     private static string FileOf(string line, string marker)
     {
         var quoted = QuotedRegex.Matches(line).Select(m => m.Groups[1].Value).ToArray();
         var file = quoted.Length switch
         {
-            0 => line[(line.IndexOf(marker, StringComparison.OrdinalIgnoreCase) + marker.Length)..].Trim(),
+            0 => UnquotedFileRegex.Match(line[(line.IndexOf(marker, StringComparison.OrdinalIgnoreCase) + marker.Length)..])
+                .Groups["file"].Value.Trim(),
             1 => quoted[0],
             _ => quoted[^2].TrimEnd('\\') + "\\" + quoted[^1]
         };

@@ -29,6 +29,8 @@ public sealed class RecoveryServiceTests
             "2024-05-01 10:00:00, Info CSI 00000002 [SR] Verifying 100 (0x0000000000000064) components",
             "2024-05-01 10:00:01, Info CSI 00000003 [SR] Repairing corrupted file [ml:520{260},l:36{18}]\"\\??\\C:\\Windows\\System32\"\\[l:10]\"a.dll\" from store",
             "2024-05-01 10:00:02, Info CSI 00000004 [SR] Cannot repair member file [l:10]\"b.dll\" of B, hash mismatch",
+            "2024-05-01 10:00:02, Info CSI 00000006 [SR] Repairing corrupted file \\??\\C:\\WINDOWS\\hosts from store",
+            "2024-05-01 10:00:02, Info CSI 00000007 [SR] Repaired file \\??\\C:\\WINDOWS\\hosts by copying from store",
             "2024-05-01 10:00:03, Info CSI 00000005 [SR] Verifying 50 (0x0000000000000032) components"));
         var runner = new FakeProcessRunner();
 
@@ -36,8 +38,8 @@ public sealed class RecoveryServiceTests
 
         Assert.Equal(("sfc.exe", "/scannow", true), runner.Calls.Single());
         Assert.Equal(RepairStatus.CorruptoNoRecuperable, result.Status);
-        Assert.Equal((150, 1, 1), (result.FilesScanned, result.FilesRepaired, result.FilesCorrupt));
-        Assert.Equal([@"C:\Windows\System32\a.dll", "b.dll"], result.AffectedFiles);
+        Assert.Equal((150, 2, 1), (result.FilesScanned, result.FilesRepaired, result.FilesCorrupt));
+        Assert.Equal([@"C:\Windows\System32\a.dll", @"C:\WINDOWS\hosts", "b.dll"], result.AffectedFiles);
     }
 
     [Theory]
