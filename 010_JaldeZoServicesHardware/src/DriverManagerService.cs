@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using JaldeZo.Core.Interfaces;
 using JaldeZo.Core.Models;
+using static JaldeZo.Services.Hardware.PowerShellJson;
 
 namespace JaldeZo.Services.Hardware;
 
@@ -217,20 +218,6 @@ public sealed partial class DriverManagerService : IDriverManagerService
         }
         return (inUse, sizes);
     }
-
-    private static JsonElement Child(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var child) ? child : default;
-
-    // ConvertTo-Json writes a single item as a bare value and several as an array.
-    private static IEnumerable<JsonElement> Items(JsonElement element) => element.ValueKind switch
-    {
-        JsonValueKind.Array => element.EnumerateArray(),
-        JsonValueKind.Undefined or JsonValueKind.Null => [],
-        _ => [element],
-    };
-
-    private static string Text(JsonElement element, string name) =>
-        Child(element, name) is { ValueKind: JsonValueKind.String } value ? value.GetString()!.Trim() : string.Empty;
 
     private static string Or(string value, string fallback) => string.IsNullOrWhiteSpace(value) ? fallback : value;
 

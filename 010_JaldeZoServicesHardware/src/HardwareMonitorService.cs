@@ -3,6 +3,7 @@ using System.Text.Json;
 using JaldeZo.Core.Interfaces;
 using JaldeZo.Core.Measurements;
 using JaldeZo.Core.Models;
+using static JaldeZo.Services.Hardware.PowerShellJson;
 using LibreHardwareMonitor.Hardware;
 using CoreSensorType = JaldeZo.Core.Models.SensorType;
 using LhmSensorType = LibreHardwareMonitor.Hardware.SensorType;
@@ -230,28 +231,6 @@ public sealed class HardwareMonitorService : IHardwareMonitorService, ISensorDri
         {
             return null; // no comprobado
         }
-    }
-
-    private static JsonElement Child(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var child) ? child : default;
-
-    // ConvertTo-Json writes a single item as a bare object and several as an array.
-    private static IEnumerable<JsonElement> Items(JsonElement element) => element.ValueKind switch
-    {
-        JsonValueKind.Array => element.EnumerateArray(),
-        JsonValueKind.Object => [element],
-        _ => [],
-    };
-
-    private static string Text(JsonElement element, string name)
-    {
-        var value = Child(element, name);
-        return value.ValueKind switch
-        {
-            JsonValueKind.String => value.GetString()!.Trim(),
-            JsonValueKind.Number => value.GetRawText(),
-            _ => string.Empty,
-        };
     }
 
     private static long Number(JsonElement element, string name)
