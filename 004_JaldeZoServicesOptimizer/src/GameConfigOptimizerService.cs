@@ -77,6 +77,13 @@ public sealed class GameConfigOptimizerService : IGameConfigOptimizer
         foreach (var file in tweaks.GroupBy(t => FullPathOf(t.TargetFileRelativePath, gameInstallPath), StringComparer.OrdinalIgnoreCase))
         {
             ct.ThrowIfCancellationRequested();
+            if (file.Key.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
+            {
+                // No editor here understands XML; writing INI lines into it would break the file.
+                results.Add(new GameFileApplyResult(file.Key, 0, false, "Formato de configuración no compatible (XML)."));
+                continue;
+            }
+
             try
             {
                 string content = _fs.FileExists(file.Key)

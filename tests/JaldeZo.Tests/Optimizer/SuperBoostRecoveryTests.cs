@@ -1,0 +1,62 @@
+using JaldeZo.Core.Models;
+using JaldeZo.SafetyNet;
+using JaldeZo.Services.Optimizer;
+using JaldeZo.Tests.Fakes;
+using JaldeZo.Tests.SafetyNet;
+
+namespace JaldeZo.Tests.Optimizer;
+
+public sealed class SuperBoostRecoveryTests : IDisposable
+{
+    private const string GameDvr = "HKCU\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\GameDVR";
+    private static readonly Guid Balanced = new("381b4222-f694-41f0-9685-ff5bb260df2e");
+
+    private readonly string _directory = Path.Combine(Path.GetTempPath(), "jaldezo-superboost-" + Guid.NewGuid().ToString("N"));
+    private readonly FakeRegistry _registry = new();
+    private readonly FakeProcessRunner _runner = new();
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_directory))
+            Directory.Delete(_directory, recursive: true);
+    }
+
+    private string StatePath => Path.Combine(_directory, "superboost-state.json");
+
+    private SuperBoostGamerOrchestrator NewOrchestrator() =>
+        new(new SafetyNetService(_runner, _registry), new PowerPlanService(_runner), new ProcessLassoEngine(), _registry,
+            memoryCleaner: null, processRunner: _runner, timerManager: new WindowsTimerResolutionManager(), stateStore: new SuperBoostStateFile(StatePath));
+
+    [Fact]
+    public async Task BoostLeftPendingByACrashIsRecoveredAndRolledBackInTheNextSession()
+    {
+        _registry.SetValue(GameDvr, "AppCaptureEnabled", 0);
+        var tweak = SuperBoostRegistryTweakState.Capture(GameDvr, "AppCaptureEnabled", true, 1, null);
+        var original = new SuperBoostOriginalState("sb-1", DateTime.UtcNow, Balanced, PowerProfileType.Balanced, 0, false,
+            new ProcessLassoSettings(), [tweak]);
+        var state = new SuperBoostPersistedState(1, DateTime.UtcNow, "1.0", "sb-1", original, [tweak], false, true, false, []);
+        Assert.True(new SuperBoostStateFile(StatePath).TrySave(state, out var error), error);
+
+        var orchestrator = NewOrchestrator();
+
+        Assert.True(await orchestrator.RecoverPendingAsync());
+        Assert.True(orchestrator.IsRestoredFromPreviousSession);
+        Assert.True(await orchestrator.DeactivateSuperBoostAsync("sb-1"));
+        Assert.Equal(1, _registry.GetValue(GameDvr, "AppCaptureEnabled"));
+        Assert.Contains(_runner.Calls, c => c.Arguments == "/setactive " + Balanced.ToString("D"));
+        Assert.False(File.Exists(StatePath));
+    }
+
+    [Fact]
+    public async Task TamperedStateIsSetAsideWithAWarningInsteadOfBeingTrusted()
+    {
+        Directory.CreateDirectory(_directory);
+        File.WriteAllText(StatePath, "{\"schemaVersion\":1,\"snapshotId\":\"../../x\"}");
+
+        var orchestrator = NewOrchestrator();
+
+        Assert.False(await orchestrator.RecoverPendingAsync());
+        Assert.NotNull(orchestrator.RecoveryWarning);
+        Assert.False(File.Exists(StatePath));
+    }
+}
