@@ -10,7 +10,14 @@ public enum ProcessThreatLevel
     Low,
     Medium,
     High,
-    Malicious
+    Malicious,
+    /// <summary>Unwanted but not malicious software; the security audit never assigns it.</summary>
+    Bloatware,
+    Legitimate = Safe,
+    Unknown = Low,
+    Suspicious = High,
+    Dangerous = Malicious,
+    Critical = Malicious,
 }
 
 public enum ThermalStatus
@@ -57,7 +64,14 @@ public enum RepairStatus
     NoProblemFound,
     RequiresReboot,
     Cancelled,
-    RequiresAdmin
+    RequiresAdmin,
+    /// <summary>Problems were found and left in place (read-only scan, repairable store).</summary>
+    NeedsAttention = 7,
+    /// <summary>Corrupt files remain that could not be repaired (SFC).</summary>
+    CorruptoNoRecuperable = 8,
+    SinProblemas = NoProblemFound,
+    NoIssuesFound = NoProblemFound,
+    Scheduled = RequiresReboot
 }
 
 public enum ServiceCategory
@@ -211,5 +225,11 @@ public enum UninstallPhase
     ScheduledTaskRemoval,
     ServiceRemoval,
     FirewallRuleCleanup,
-    CertificateCleanup
+    CertificateCleanup,
+    RemovingRegistry = 9,
+    RemovingDirectories = 10,
+    RemovingFiles = 11,
+    OfficialUninstall = OfficialUninstaller,
+    RemovingScheduledTasks = ScheduledTaskRemoval,
+    RemovingServices = ServiceRemoval
 }
