@@ -3,18 +3,11 @@ using JaldeZo.Services.Optimizer;
 
 namespace JaldeZo.Tests.Optimizer;
 
-public sealed class GameOptimizerServiceTests : IDisposable
+public sealed class GameOptimizerServiceTests : TempFolderTest
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "jaldezo-games-" + Guid.NewGuid().ToString("N"));
     private readonly DiskFileSystem _fs = new();
 
-    public void Dispose()
-    {
-        if (Directory.Exists(_root))
-            Directory.Delete(_root, recursive: true);
-    }
-
-    private string Dir(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
+    private string Dir(string name) => Directory.CreateDirectory(Path.Combine(Folder, name)).FullName;
 
     private GameOptimizerService NewService(GameConfigOptimizerService? engine = null) =>
         new(new InstalledSteamGames(Dir("install")), _fs, new WindowsCpuTopologyProvider(), new TempPaths(Dir("local")),

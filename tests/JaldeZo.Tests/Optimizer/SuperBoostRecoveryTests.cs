@@ -6,31 +6,21 @@ using JaldeZo.Tests.SafetyNet;
 
 namespace JaldeZo.Tests.Optimizer;
 
-public sealed class SuperBoostRecoveryTests : IDisposable
+public sealed class SuperBoostRecoveryTests : TempFolderTest
 {
     private const string GameDvr = "HKCU\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\GameDVR";
     private static readonly Guid Balanced = new("381b4222-f694-41f0-9685-ff5bb260df2e");
 
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "jaldezo-superboost-" + Guid.NewGuid().ToString("N"));
-    private readonly FakeRegistry _registry = new();
-    private readonly FakeProcessRunner _runner = new();
-
-    public void Dispose()
-    {
-        if (Directory.Exists(_directory))
-            Directory.Delete(_directory, recursive: true);
-    }
-
-    private string StatePath => Path.Combine(_directory, "superboost-state.json");
+    private string StatePath => Path.Combine(Folder, "superboost-state.json");
 
     private SuperBoostGamerOrchestrator NewOrchestrator() =>
-        new(new SafetyNetService(_runner, _registry), new PowerPlanService(_runner), new ProcessLassoEngine(), _registry,
-            memoryCleaner: null, processRunner: _runner, timerManager: new WindowsTimerResolutionManager(), stateStore: new SuperBoostStateFile(StatePath));
+        new(new SafetyNetService(Runner, Registry), new PowerPlanService(Runner), new ProcessLassoEngine(), Registry,
+            memoryCleaner: null, processRunner: Runner, timerManager: new WindowsTimerResolutionManager(), stateStore: new SuperBoostStateFile(StatePath));
 
     [Fact]
     public async Task BoostLeftPendingByACrashIsRecoveredAndRolledBackInTheNextSession()
     {
-        _registry.SetValue(GameDvr, "AppCaptureEnabled", 0);
+        Registry.SetValue(GameDvr, "AppCaptureEnabled", 0);
         var tweak = SuperBoostRegistryTweakState.Capture(GameDvr, "AppCaptureEnabled", true, 1, null);
         var original = new SuperBoostOriginalState("sb-1", DateTime.UtcNow, Balanced, PowerProfileType.Balanced, 0, false,
             new ProcessLassoSettings(), [tweak]);
@@ -42,15 +32,15 @@ public sealed class SuperBoostRecoveryTests : IDisposable
         Assert.True(await orchestrator.RecoverPendingAsync());
         Assert.True(orchestrator.IsRestoredFromPreviousSession);
         Assert.True(await orchestrator.DeactivateSuperBoostAsync("sb-1"));
-        Assert.Equal(1, _registry.GetValue(GameDvr, "AppCaptureEnabled"));
-        Assert.Contains(_runner.Calls, c => c.Arguments == "/setactive " + Balanced.ToString("D"));
+        Assert.Equal(1, Registry.GetValue(GameDvr, "AppCaptureEnabled"));
+        Assert.Contains(Runner.Calls, c => c.Arguments == "/setactive " + Balanced.ToString("D"));
         Assert.False(File.Exists(StatePath));
     }
 
     [Fact]
     public async Task TamperedStateIsSetAsideWithAWarningInsteadOfBeingTrusted()
     {
-        Directory.CreateDirectory(_directory);
+        Directory.CreateDirectory(Folder);
         File.WriteAllText(StatePath, "{\"schemaVersion\":1,\"snapshotId\":\"../../x\"}");
 
         var orchestrator = NewOrchestrator();
