@@ -1,50 +1,60 @@
 using JaldeZo.Core.Interfaces;
 using JaldeZo.Core.Models;
+using JaldeZo.SafetyNet;
 using JaldeZo.Services.Network;
 using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Network;
 
-public sealed class AdapterTweakTests
+/// <summary>Apply and restore run through SafetyNet's journal, kept in a temporary folder.</summary>
+public sealed class AdapterTweakTests : IDisposable
 {
+    private readonly string _journalDirectory = Path.Combine(Path.GetTempPath(), "jaldezo-net-" + Guid.NewGuid().ToString("N"));
     private const string InterfaceKey = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{01234567-89AB-CDEF-0123-456789ABCDEF}";
     private const string SystemProfile = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
 
+    public void Dispose()
+    {
+        if (Directory.Exists(_journalDirectory))
+            Directory.Delete(_journalDirectory, recursive: true);
+    }
+
     [Fact]
-    public async Task ApplyJournalsOriginalsBeforeSetting_ThenRestoreRollsBackNetworkOrigin()
+    public async Task ApplyJournalsOriginalsBeforeSetting_ThenRestorePutsThemBack()
     {
         var registry = new FakeRegistry();
         registry.SetValue(InterfaceKey, "TcpAckFrequency", 2);
-        var journal = new MemoryJournal();
+        FileRollbackJournal? journal = null;
         var runner = new ScriptedProcessRunner(command =>
         {
-            if (command.Contains("Set-NetAdapterAdvancedProperty"))
+            if (command.Contains("foreach") && command.Contains("Set-NetAdapterAdvancedProperty"))
             {
                 // Every original must be journaled before the set script runs.
-                Assert.Contains(journal.Entries, e => e.Kind == RollbackKind.AdapterProperty && e.Name == "*EEE" && e.OriginalValue == "1");
+                Assert.Equal(2, journal!.GetPendingAsync().Result.Count(e => e.Kind == RollbackKind.AdapterProperty));
                 return ScriptedProcessRunner.Exit(0, "OK:*EEE\nOK:*FlowControl");
             }
 
-            return command.Contains("Get-NetRoute")
-                ? ScriptedProcessRunner.Exit(0, OfflineProviders.ActiveEthernet)
-                : ScriptedProcessRunner.Exit(0, """[{"Keyword":"*EEE","Value":"1"},{"Keyword":"*FlowControl","Value":"3"}]""");
+            return ScriptedProcessRunner.Exit(0, command.Contains("Get-NetRoute") ? OfflineProviders.ActiveEthernet
+                : command.Contains("Get-NetAdapterAdvancedProperty") ? """[{"Keyword":"*EEE","Value":"1"},{"Keyword":"*FlowControl","Value":"3"}]"""
+                : "");
         });
+        journal = new FileRollbackJournal(runner, registry, directory: _journalDirectory);
         var service = OfflineProviders.Service(runner, registry, journal);
 
         var applied = await service.ApplyGamingAdapterTweaksAsync();
 
         Assert.True(applied.Passed, applied.Details);
         Assert.Equal(1, registry.GetValue(InterfaceKey, "TcpAckFrequency"));
-        var ack = Assert.Single(journal.Entries, e => e.Name == "TcpAckFrequency");
-        Assert.Equal(("2", RollbackKind.RegistryValue, "Network"), (ack.OriginalValue, ack.Kind, ack.Origin));
         // Two adapter properties plus the nine registry values whose keys exist or may be created.
-        Assert.Equal(11, journal.Entries.Count);
+        Assert.Equal(11, (await journal.GetPendingAsync()).Count);
 
         var restored = await service.RestoreDefaultAdapterTweaksAsync();
 
         Assert.True(restored.Passed, restored.Details);
-        Assert.Equal(["Network"], journal.RolledBackOrigins);
-        Assert.Contains("11", restored.Details);
+        Assert.Equal(2, registry.GetValue(InterfaceKey, "TcpAckFrequency"));
+        Assert.Null(registry.GetValue(SystemProfile, "SystemResponsiveness"));
+        Assert.Contains(runner.Commands, c => c.Contains("-RegistryKeyword '*EEE' -RegistryValue '1'"));
+        Assert.Empty(await journal.GetPendingAsync());
     }
 
     [Fact]
@@ -69,42 +79,12 @@ public sealed class AdapterTweakTests
     {
         var runner = new ScriptedProcessRunner(_ => ScriptedProcessRunner.Exit(0, """[{"Name":"Wi-Fi","Guid":"","Status":"Up","HasDefaultRoute":false}]"""));
         var withoutJournal = new NetworkDiagnosticService(new OfflineProviders(), new OfflineProviders(), new OfflineProviders(), runner);
-        var noActive = OfflineProviders.Service(runner, new FakeRegistry(), new MemoryJournal());
+        var noActive = OfflineProviders.Service(runner, new FakeRegistry(), new FileRollbackJournal(runner, new FakeRegistry(), directory: _journalDirectory));
 
         Assert.False((await withoutJournal.ApplyGamingAdapterTweaksAsync()).Passed);
         Assert.Empty(runner.Commands);
         var result = await noActive.ApplyGamingAdapterTweaksAsync();
         Assert.False(result.Passed);
         Assert.Single(runner.Commands);
-    }
-
-    private sealed class MemoryJournal : IRollbackJournal
-    {
-        public List<RollbackEntry> Entries { get; } = new();
-
-        public List<string> RolledBackOrigins { get; } = new();
-
-        public string CurrentSessionId => "session";
-
-        public Task RecordAsync(RollbackEntry entry, CancellationToken cancellationToken = default)
-        {
-            Entries.Add(entry);
-            return Task.CompletedTask;
-        }
-
-        public Task<IReadOnlyList<RollbackEntryResult>> RollbackOriginAsync(string origin, CancellationToken cancellationToken = default)
-        {
-            RolledBackOrigins.Add(origin);
-            return Task.FromResult<IReadOnlyList<RollbackEntryResult>>(
-                Entries.Where(e => e.Origin == origin).Select(e => new RollbackEntryResult(e, true, "ok")).ToList());
-        }
-
-        public Task<IReadOnlyList<RollbackEntry>> GetPendingAsync(string? sessionId = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-
-        public Task<IReadOnlyList<RollbackEntryResult>> RollbackAllAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-
-        public Task<int> DiscardAsync(IReadOnlyCollection<string> entryIds, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-
-        public Task<IReadOnlyList<RollbackEntryResult>> RollbackSessionAsync(string sessionId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 }
