@@ -46,7 +46,8 @@ public class AppLicenseService : IAppLicenseService
     {
         _registry = registry ?? throw new ArgumentNullException(nameof(registry));
         _protector = protector ?? new DpapiLicenseStorageProtector();
-        _verifier = verifier ?? new EcdsaLicenseVerifier(LicensePublicKey.SpkiBase64);
+        _verifier = verifier ?? new EcdsaLicenseVerifier(
+            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEBJyVFHH3mg9lEw4Vxv4LSdpXsP5OBHKi/45bon5KUcQ7jN0cnJR5815xSws0QjmfVHJTIo6h7etcqHL+0bNC8Q==");
         _time = timeProvider ?? TimeProvider.System;
         _storageFilePath = !string.IsNullOrWhiteSpace(storageFilePath)
             ? storageFilePath
