@@ -9,7 +9,6 @@ using JaldeZo.Core.Models;
 using JaldeZo.Ui.Dialogs;
 using JaldeZo.Ui.Logging;
 using JaldeZo.Ui.Platform;
-using JaldeZo.Ui.Resources;
 
 namespace JaldeZo.Ui.ViewModels;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using JaldeZo.Services.Analyzer.Processes;
 
 namespace JaldeZo.Ui.ZeroMode;
 
