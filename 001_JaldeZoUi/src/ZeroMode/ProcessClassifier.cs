@@ -205,11 +205,11 @@ public sealed class ProcessClassifier
         bool locked = false,
         bool @dynamic = false)
         => new(
-            Snapshot: p,
+            Process: p,
             Category: category,
             Reason: reason,
             IsProtected: isProtected,
-            IsLockedProtection: locked,
+            IsLocked: locked,
             IsDynamic: @dynamic,
             AppKey: null,
             AppName: null);

@@ -78,9 +78,8 @@ public sealed class WindowsProcessSnapshotSource : IProcessSnapshotSource
             MemoryBytes: SafeMemory(p),
             HasWindow: _windows.HasTopLevelWindow(p.Id),
             IsBusy: busy,
-            Title: string.Empty,
             ParentProcessId: parents.GetValueOrDefault(p.Id),
-            HasVisibleWindow: _windows.HasVisibleWindow(p.Id));
+            VisibleWindow: _windows.HasVisibleWindow(p.Id));
     }
 
     private static Dictionary<int, TimeSpan> SampleCpu(Process[] all)

@@ -113,8 +113,8 @@ public sealed class ZeroModeForcer
 
     /// <summary>¿Admite ZERO forzarse el cierre de esta categoría comprobada? Decisión pura, testeable.</summary>
     public static bool CanForce(ZeroModeCategory category)
-        => category is ZeroModeCategory.Background or ZeroModeCategory.Helper
-           or ZeroModeCategory.MinorWindow or ZeroModeCategory.Stale;
+        => category is ZeroModeCategory.UserProgram or ZeroModeCategory.GameLauncher
+           or ZeroModeCategory.GameRunning or ZeroModeCategory.CloudSync;
 
     /// <summary>
     /// Strips a trailing ".exe" in any case, e.g. "Nvidia Share.EXE" becomes "Nvidia Share", so

@@ -50,9 +50,8 @@ public sealed record ZeroModeProgram(
     /// Verdadero cuando la categoría corresponde a una aplicación de usuario.
     /// </summary>
     public bool IsUserApp => Category is
-        ZeroModeCategory.AIAgent or
-        ZeroModeCategory.GraphicsDriver or
-        ZeroModeCategory.SecurityControl or
-        ZeroModeCategory.VpnRemote or
-        ZeroModeCategory.PlatformComponent;
+        ZeroModeCategory.UserProgram or
+        ZeroModeCategory.GameLauncher or
+        ZeroModeCategory.GameRunning or
+        ZeroModeCategory.CloudSync;
 }

@@ -68,13 +68,13 @@ public sealed class ZeroModeReport
 
     /// <summary>Your own programs and their knowable parts.</summary>
     private static bool IsUserApp(ZeroModeCategory c) => c is
-        ZeroModeCategory.UserProgram or ZeroModeCategory.Browser or
-        ZeroModeCategory.Communication or ZeroModeCategory.Game or
-        ZeroModeCategory.Installer;
+        ZeroModeCategory.UserProgram or ZeroModeCategory.GameLauncher or
+        ZeroModeCategory.GameRunning or ZeroModeCategory.CloudSync or
+        ZeroModeCategory.InstallerUpdater;
 
     /// <summary>Core pieces of Windows, security software and this tool itself.</summary>
     private static bool IsEssential(ZeroModeCategory c) => c is
-        ZeroModeCategory.System or ZeroModeCategory.Security or ZeroModeCategory.Own;
+        ZeroModeCategory.WindowsCritical or ZeroModeCategory.Security or ZeroModeCategory.Own;
 
     private IEnumerable<ZeroModeReportProgram> OpenUserApps =>
         Programs.Where(p => IsOpen(p.Outcome) && IsUserApp(p.Category));

@@ -77,7 +77,7 @@ public sealed class ZeroModeSession
     {
         get
         {
-            // Open means the last recorded outcome was NotClosed or AccessDenied; kept (Protected)
+            // Open means the last recorded outcome was StillOpen, NotResponding or Failed; kept (Protected)
             // processes never count, so a program kept in full never survives here.
             var open = OpenPids();
             return Programs
@@ -223,15 +223,15 @@ public sealed class ZeroModeSession
                 var any = g.FirstOrDefault(c => c.ProgramKey == g.Key) ?? g.First();
                 return new ZeroModeProgram(
                     Key: g.Key,
-                    DisplayName: any.Process.Name,
-                    ExecutablePath: any.Process.ExecutablePath,
+                    Name: any.Process.Name,
+                    Path: any.Process.ExecutablePath ?? string.Empty,
                     Category: any.Category,
                     Reason: any.Reason,
                     IsProtected: allProtected,
                     IsLocked: g.Any(c => c.IsLocked),
                     IsDynamic: g.Any(c => c.IsDynamic),
                     Processes: g.ToList(),
-                    AppName: any.DisplayAppName,
+                    DisplayName: any.DisplayAppName,
                     CanChange: true);
             })
             .OrderBy(p => p.DisplayName, StringComparer.OrdinalIgnoreCase)
@@ -373,7 +373,7 @@ public sealed class ZeroModeSession
     }
 
     private HashSet<int> OpenPids() =>
-        _results.Where(r => r.Outcome is ZeroModeOutcome.NotClosed or ZeroModeOutcome.AccessDenied)
+        _results.Where(r => r.Outcome is ZeroModeOutcome.StillOpen or ZeroModeOutcome.NotResponding or ZeroModeOutcome.Failed)
             .Select(r => r.Process.Process.ProcessId).ToHashSet();
 
     private void Require(ZeroModeStage expected, string message)
