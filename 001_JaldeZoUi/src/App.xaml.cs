@@ -170,7 +170,7 @@ public partial class App : Application
         }
 
         // Started after the marker so the beat belongs to the session just begun.
-        _heartbeat = new Heartbeat(diagnosticsDirectory, actionTrail: ActionTrail.Shared);
+        _heartbeat = new Heartbeat(diagnosticsDirectory, trail: ActionTrail.Shared);
         _heartbeat.Start();
 
         // The notice is queued at ApplicationIdle so it appears after the main window is shown,

@@ -83,15 +83,15 @@ public partial class LicenseActivationWindow : Window
                 return;
             }
 
-            // If the license is inactive and Failure is None, no license is stored, and the status
-            // area is left empty on purpose.
+            // If the license is inactive and Failure is null or None, no license is stored, and
+            // the status area is left empty on purpose.
             if (current.IsActive)
             {
                 ShowActiveLicense(current);
             }
-            else if (current.Failure != LicenseFailure.None)
+            else if (current.Failure is { } failure && failure != LicenseFailure.None)
             {
-                ShowMessage("Hay una licencia guardada pero no es válida: " + LicenseMessages.For(current.Failure, fingerprint), CautionBrush);
+                ShowMessage("Hay una licencia guardada pero no es válida: " + LicenseMessages.For(failure, fingerprint), CautionBrush);
             }
         }
         catch (Exception ex)

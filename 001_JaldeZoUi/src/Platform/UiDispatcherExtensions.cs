@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using JaldeZo.Ui.Logging;
 
 namespace JaldeZo.Ui.Platform;
@@ -11,9 +12,10 @@ public static class UiDispatcherExtensions
 {
     /// <summary>
     /// Publica una acción hacia el dispatcher de WPF sin esperar a que termine y
-    /// dejando constancia de cualquier error en el diario de diagnóstico.
+    /// dejando constancia de cualquier error en el diario de diagnóstico. Sin contexto, el
+    /// diario nombra al miembro que publicó la acción.
     /// </summary>
-    public static void Post(this IUiDispatcher dispatcher, Action action, IAppLogger logger, string context)
+    public static void Post(this IUiDispatcher dispatcher, Action action, IAppLogger logger, [CallerMemberName] string context = "")
     {
         _ = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
         _ = action ?? throw new ArgumentNullException(nameof(action));

@@ -1,0 +1,83 @@
+using System.ComponentModel;
+using System.Diagnostics;
+
+namespace JaldeZo.Ui.Platform;
+
+/// <summary><see cref="IProcessActions"/> sobre <see cref="Process"/> y explorer.exe.</summary>
+public sealed class WindowsProcessActions : IProcessActions
+{
+    public ProcessIdentity? TryGetIdentity(int processId)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(processId);
+            return new ProcessIdentity(processId, process.StartTime.ToUniversalTime(), TryGetPath(process));
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception or NotSupportedException)
+        {
+            return null;
+        }
+    }
+
+    public ProcessKillOutcome KillIfUnchanged(ProcessIdentity identity)
+    {
+        ArgumentNullException.ThrowIfNull(identity);
+        Process process;
+        try
+        {
+            process = Process.GetProcessById(identity.ProcessId);
+        }
+        catch (ArgumentException)
+        {
+            return ProcessKillOutcome.NotRunning;
+        }
+
+        using (process)
+        {
+            var current = TryGetIdentity(identity.ProcessId);
+            if (current is null)
+            {
+                return ProcessKillOutcome.Unverifiable;
+            }
+
+            if (!identity.Matches(current))
+            {
+                return ProcessKillOutcome.IdentityChanged;
+            }
+
+            try
+            {
+                process.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+                // It exited between the check and the kill.
+                return ProcessKillOutcome.NotRunning;
+            }
+
+            return ProcessKillOutcome.Killed;
+        }
+    }
+
+    public void OpenFolder(string path) => Explorer($"\"{path}\"");
+
+    public void StartShell(string target) =>
+        Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
+
+    public void RevealInExplorer(string path) => Explorer($"/select,\"{path}\"");
+
+    private static void Explorer(string arguments) =>
+        Process.Start(new ProcessStartInfo("explorer.exe", arguments) { UseShellExecute = true })?.Dispose();
+
+    private static string? TryGetPath(Process process)
+    {
+        try
+        {
+            return process.MainModule?.FileName;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or NotSupportedException)
+        {
+            return null;
+        }
+    }
+}
