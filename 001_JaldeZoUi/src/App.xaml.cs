@@ -197,7 +197,8 @@ public partial class App : Application
     {
         // The container is built here, inside StartupGuard, so a failure while resolving services
         // ends startup with the failure exit code instead of an unhandled error.
-        _services = AppBootstrapper.BuildServiceProvider(null);
+        // The container shares this logger, so one FileAppLogger writes the daily file.
+        _services = AppBootstrapper.BuildServiceProvider(services => services.AddSingleton(_logger!));
         _mainWindow = new MainWindow(_services);
         MainWindow = _mainWindow;
         _mainWindow.Show();
@@ -276,5 +277,14 @@ public partial class App : Application
             // SetObserved is handed over so the handler decides whether the task error escalates.
             handler.HandleUnobservedTaskException(args.Exception, args.SetObserved);
         };
+    }
+
+    // Botón de cierre de la plantilla de Toast (App.xaml): cierra la banda que lo contiene.
+    private void ToastClose_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.TemplatedParent is Controls.Toast toast)
+        {
+            toast.IsOpen = false;
+        }
     }
 }

@@ -16,16 +16,11 @@ public sealed class NavigationService : INavigationService
     private readonly IAppLogger _logger;
 
     public NavigationService(IServiceProvider services, IAppLogger logger)
-        : this(services, logger, NavigationCatalog.Sections)
-    {
-    }
-
-    internal NavigationService(IServiceProvider services, IAppLogger logger, IReadOnlyList<NavSection> sections)
     {
         _services = services ?? throw new ArgumentNullException(nameof(services));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        Sections = sections;
-        AllItems = sections.SelectMany(s => s.Items).ToList();
+        Sections = NavigationCatalog.Sections;
+        AllItems = Sections.SelectMany(s => s.Items).ToList();
     }
 
     public IReadOnlyList<NavSection> Sections { get; }
