@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
 using JaldeZo.Core.Interfaces;
+using JaldeZo.Core.Models;
 using JaldeZo.Core.Tweaks;
 using JaldeZo.Services.Optimizer.Tweaks;
 using JaldeZo.Ui.Dialogs;

@@ -15,6 +15,7 @@ public enum TweakRowState
     /// starts here without being assigned, which matches the initial "Comprobando..." text.
     /// </summary>
     Checking,
+    Loading = Checking,
     Active,
     Inactive,
     Partial,

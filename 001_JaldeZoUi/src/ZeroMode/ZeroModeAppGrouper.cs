@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace JaldeZo.Ui.ZeroMode;
 
 /// <summary>

@@ -37,5 +37,6 @@ public enum DebloatRiskLevel
 public enum DebloatItemType
 {
     Standard,
-    Aggressive
+    Aggressive,
+    AppPackage
 }

@@ -9,6 +9,10 @@ public enum ActivationStatus
     /// Unknown sits last at 4 rather than 0, so a default-initialized value reads as Activated.
     /// </summary>
     Activated = 0,
+    Licensed = Activated,
+    Unlicensed = NotActivated,
+    OutOfGraceTimeReunningGrace = GracePeriod,
+    OutOfToleranceTimeInGrace = Blocked,
     NotActivated = 1,
     GracePeriod = 2,
     Blocked = 3,

@@ -9,6 +9,7 @@ public enum DriveHealthStatus
     /// Healthy is 0, so a default-initialized value reads as healthy rather than Unknown.
     /// </summary>
     Healthy = 0,
+    Failing = Failed,
     Caution = 1,
     Critical = 2,
     Failed = 3,

@@ -9,6 +9,8 @@ public enum LicenseType
     /// Unknown is 4, not 0, so a default value reads as Retail.
     /// </summary>
     Retail = 0,
+    OEM_SLP = Oem,
+    KMS = Digital,
     Oem = 1,
     Volume = 2,
     Digital = 3,

@@ -8,6 +8,7 @@ public enum MeasurementSource
 {
     /// <summary>Nothing measured.</summary>
     None = 0,
+    RawInputFallback = RawInputHid,
 
     /// <summary>
     /// Raw Input mouse polling. Tells you the <em>device/driver</em> rate, not what a game consumes.
@@ -36,6 +37,9 @@ public enum MotionPattern
     /// Motion was classified but no specific cause was flagged.
     /// </summary>
     Unknown = 0,
+    PointerAbsolute = Absolute,
+    Event = SlowMovement,
+    Continuous = LowPollingRate,
 
     /// <summary>
     /// The movement is physically too slow (or the mouse too inactive) for the effective-rate

@@ -10,6 +10,7 @@ public enum NetworkOverallStatus
     /// </summary>
     Healthy = 0,
     Degraded = 1,
+    HasIssues = Error,
     NoConnectivity = 2,
     Error = 3
 }

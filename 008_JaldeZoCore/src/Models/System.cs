@@ -57,7 +57,10 @@ public enum RepairStatus
     NoProblemFound,
     RequiresReboot,
     Cancelled,
-    RequiresAdmin
+    RequiresAdmin,
+    CompletedWithWarnings = PartialSuccess,
+    NoProblems = NoProblemFound,
+    RestartRequired = RequiresReboot
 }
 
 public enum ServiceCategory
