@@ -53,14 +53,14 @@ public enum RepairStatus
     /// </summary>
     Success,
     PartialSuccess,
+    CompletedWithWarnings = PartialSuccess,
     Failed,
     NoProblemFound,
-    RequiresReboot,
-    Cancelled,
-    RequiresAdmin,
-    CompletedWithWarnings = PartialSuccess,
     NoProblems = NoProblemFound,
-    RestartRequired = RequiresReboot
+    RequiresReboot,
+    RestartRequired = RequiresReboot,
+    Cancelled,
+    RequiresAdmin
 }
 
 public enum ServiceCategory
