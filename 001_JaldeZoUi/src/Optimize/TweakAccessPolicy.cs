@@ -59,7 +59,15 @@ public static class TweakAccessPolicy
             [TweakCategory.Services] = TweakAccess.Pro,
             [TweakCategory.Gaming] = TweakAccess.Pro,
             [TweakCategory.Power] = TweakAccess.Pro,
-            [TweakCategory.Updates] = TweakAccess.Pro
+            [TweakCategory.Updates] = TweakAccess.Pro,
+            // Categorías del catálogo, con el acceso de su equivalente de arriba.
+            [TweakCategory.CpuMemory] = TweakAccess.Free,
+            [TweakCategory.Storage] = TweakAccess.Free,
+            [TweakCategory.Background] = TweakAccess.Pro,
+            [TweakCategory.RiskyServices] = TweakAccess.Pro,
+            [TweakCategory.Desktop] = TweakAccess.Pro,
+            [TweakCategory.Shell] = TweakAccess.Pro,
+            [TweakCategory.Windows11] = TweakAccess.Pro
         };
 
     /// <summary>Perfiles curados disponibles sin Pro; el resto pertenece a Pro.</summary>
