@@ -1,5 +1,7 @@
 using JaldeZo.Core.Interfaces;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("JaldeZo.Tests")]
+
 namespace JaldeZo.Ui.ViewModels;
 
 /// <summary>Severidad del resultado de una operación de debloat.</summary>
