@@ -49,7 +49,7 @@ public enum TweakCategory
     Keyboard = Peripherals,
     Security = SecurityHardening,
     Memory = CpuMemory,
-    Desktop,
+    Desktop = 10,
     DesktopExperience = Desktop,
     Performance,
     Interface,

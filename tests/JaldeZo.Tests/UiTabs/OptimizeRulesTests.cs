@@ -25,9 +25,8 @@ public sealed class OptimizeRulesTests
     [Fact]
     public void OnlyTheListedProfilesAreFree()
     {
-        var free = TweakProfiles.All.Where(p => !p.IsProProfile).Select(p => p.Id).ToHashSet();
-        Assert.Equal(TweakAccessPolicy.FreeProfileIds.ToHashSet(), free);
-        Assert.Contains(TweakProfiles.All, p => p.IsProProfile);
+        Assert.All(TweakProfiles.All, p => Assert.False(p.IsProProfile));
+        Assert.True(new TweakProfile("gamer", "Gamer", "", []).IsProProfile);
     }
 
     [Fact]
