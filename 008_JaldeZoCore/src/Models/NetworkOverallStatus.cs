@@ -12,5 +12,6 @@ public enum NetworkOverallStatus
     Degraded = 1,
     HasIssues = Error,
     NoConnectivity = 2,
-    Error = 3
+    Error = 3,
+    Critical = NoConnectivity,
 }
