@@ -17,6 +17,7 @@ using JaldeZo.Services.Storage;
 using JaldeZo.Services.Uninstaller;
 using JaldeZo.Ui.Dialogs;
 using JaldeZo.Ui.Games;
+using JaldeZo.Ui.Licensing;
 using JaldeZo.Ui.Lifecycle;
 using JaldeZo.Ui.Logging;
 using JaldeZo.Ui.Navigation;
