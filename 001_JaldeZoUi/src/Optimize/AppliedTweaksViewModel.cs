@@ -44,8 +44,6 @@ public sealed class AppliedTweaksViewModel : ViewModelBase
     /// <summary>Ajustes con cambios registrados, el más reciente primero.</summary>
     public ObservableCollection<TweakAppliedItem> Items { get; } = new();
 
-    public bool IsEmpty => Items.Count == 0;
-
     public IAsyncRelayCommand RefreshCommand { get; }
 
     /// <summary>Revierte el ajuste pasado como parámetro.</summary>
@@ -79,7 +77,6 @@ public sealed class AppliedTweaksViewModel : ViewModelBase
         {
             Items.Clear();
             foreach (TweakAppliedItem row in rows.OrderByDescending(r => r.AppliedAtUtc)) Items.Add(row);
-            OnPropertyChanged(nameof(IsEmpty));
             StatusText = rows.Count == 0 ? "No hay ajustes aplicados por JaldeZo." : $"{rows.Count} ajustes aplicados se pueden revertir.";
         }, ct).ConfigureAwait(true);
     }
