@@ -60,9 +60,12 @@ public enum RepairStatus
     /// </summary>
     Success,
     PartialSuccess,
+    CompletedWithWarnings = PartialSuccess,
     Failed,
     NoProblemFound,
+    NoProblems = NoProblemFound,
     RequiresReboot,
+    RestartRequired = RequiresReboot,
     Cancelled,
     RequiresAdmin,
     /// <summary>Problems were found and left in place (read-only scan, repairable store).</summary>
