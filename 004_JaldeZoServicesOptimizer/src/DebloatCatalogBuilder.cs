@@ -19,14 +19,14 @@ internal static class DebloatCatalogBuilder
     /// <summary>
     /// Builds an app entry. For package "Clipchamp" the pattern becomes "*Clipchamp*", a wildcard
     /// that matches any package name containing the fragment. App entries keep the tier badge from
-    /// Create and the default values of RiskLevel and IsProtected.
+    /// Create and the default values of RiskLevel and IsProtected, and are typed as app packages.
     /// </summary>
     public static DebloatItem App(string key, string name, string description, string recommendation, string package, DebloatTier tier, string? warning = null)
     {
         // Create runs first and `with` then returns a copy with one more property set, so the
         // shared defaults are set in one place only.
         var item = Create(DebloatCategory.PreinstalledApps, key, name, description, recommendation, tier, warning);
-        return item with { TargetPackagePattern = $"*{package}*" };
+        return item with { TargetPackagePattern = $"*{package}*", ItemType = DebloatItemType.AppPackage };
     }
 
     /// <summary>
