@@ -5,11 +5,11 @@ namespace JaldeZo.Ui.Navigation;
 
 /// <summary>
 /// Índice de búsqueda de la paleta de comandos (Ctrl+K) sobre las entradas del panel: título,
-/// palabras clave y sección, sin distinguir mayúsculas ni tildes.
+/// palabras clave y sección, por comienzo de palabra y sin distinguir mayúsculas ni tildes.
 /// </summary>
 public sealed class CommandPaletteIndex
 {
-    private readonly IReadOnlyList<(CommandPaletteResult Result, string Title, string Keywords)> _entries;
+    private readonly IReadOnlyList<(CommandPaletteResult Result, string Title, string[] TitleWords, string[] OtherWords)> _entries;
 
     public CommandPaletteIndex(IReadOnlyList<NavItem> items, Func<string, string> sectionTitle)
     {
@@ -19,9 +19,9 @@ public sealed class CommandPaletteIndex
             .Select(item =>
             {
                 var section = sectionTitle(item.SectionId);
-                return (new CommandPaletteResult(item, section),
-                    Normalize(item.Title),
-                    Normalize(string.Join(' ', item.SearchKeywords.Append(section))));
+                var title = Normalize(item.Title);
+                return (new CommandPaletteResult(item, section), title, Words(title),
+                    Words(Normalize(string.Join(' ', item.SearchKeywords.Append(section)))));
             })
             .ToList();
         All = _entries.Select(e => e.Result).ToList();
@@ -31,25 +31,30 @@ public sealed class CommandPaletteIndex
     public IReadOnlyList<CommandPaletteResult> All { get; }
 
     /// <summary>
-    /// Entradas en las que aparece cada palabra de la consulta: primero las que empiezan por
-    /// ella en el título, luego las que la contienen en el título y al final las que solo
-    /// coinciden por palabra clave o sección.
+    /// Entradas en las que cada palabra de la consulta empieza alguna palabra del título, de las
+    /// palabras clave o de la sección: primero las que el título empieza por la consulta, luego
+    /// las que la tienen toda en el título y al final las que coinciden por palabra clave o sección.
     /// </summary>
     public IReadOnlyList<CommandPaletteResult> Search(string query)
     {
-        var words = Normalize(query ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var words = Words(Normalize(query ?? string.Empty));
         if (words.Length == 0)
         {
             return All;
         }
 
         return _entries
-            .Where(e => words.All(w => e.Title.Contains(w, StringComparison.Ordinal) || e.Keywords.Contains(w, StringComparison.Ordinal)))
+            .Where(e => words.All(w => StartsAny(e.TitleWords, w) || StartsAny(e.OtherWords, w)))
             .OrderBy(e => e.Title.StartsWith(words[0], StringComparison.Ordinal) ? 0
-                : words.All(w => e.Title.Contains(w, StringComparison.Ordinal)) ? 1 : 2)
+                : words.All(w => StartsAny(e.TitleWords, w)) ? 1 : 2)
             .Select(e => e.Result)
             .ToList();
     }
+
+    private static bool StartsAny(string[] words, string prefix) =>
+        words.Any(w => w.StartsWith(prefix, StringComparison.Ordinal));
+
+    private static string[] Words(string text) => text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
     private static string Normalize(string text)
     {
