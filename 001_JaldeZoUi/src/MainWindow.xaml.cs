@@ -198,9 +198,9 @@ public partial class MainWindow : Window
         // With "minimize to tray" on, closing hides the window; the tray's Exit really closes it.
         if (!_exiting && _power.MinimizeToTray)
         {
+            // During Application.Shutdown the cancel is ignored and the window closes anyway.
             e.Cancel = true;
             Hide();
-            ShowBalloon("JaldeZo", "JaldeZo sigue activo en la bandeja del sistema.");
             return;
         }
 
