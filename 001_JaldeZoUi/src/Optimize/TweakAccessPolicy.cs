@@ -62,12 +62,7 @@ public static class TweakAccessPolicy
             [TweakCategory.Updates] = TweakAccess.Pro,
             // Categorías del catálogo, con el acceso de su equivalente de arriba.
             [TweakCategory.CpuMemory] = TweakAccess.Free,
-            [TweakCategory.Storage] = TweakAccess.Free,
-            [TweakCategory.Background] = TweakAccess.Pro,
-            [TweakCategory.RiskyServices] = TweakAccess.Pro,
-            [TweakCategory.Desktop] = TweakAccess.Pro,
-            [TweakCategory.Shell] = TweakAccess.Pro,
-            [TweakCategory.Windows11] = TweakAccess.Pro
+            [TweakCategory.Storage] = TweakAccess.Free
         };
 
     /// <summary>Perfiles curados disponibles sin Pro; el resto pertenece a Pro.</summary>

@@ -49,16 +49,16 @@ public enum TweakCategory
     Keyboard = Peripherals,
     Security = SecurityHardening,
     Memory = CpuMemory,
-    Desktop = 10,
+    Desktop = WindowsExplorer,
     DesktopExperience = Desktop,
-    Performance,
+    Performance = 10,
     Interface,
     System,
     Updates,
-    RiskyServices,
-    Services,
-    Shell,
-    Windows11,
+    RiskyServices = Background,
+    Services = Background,
+    Shell = WindowsExplorer,
+    Windows11 = WindowsExplorer,
 }
 
 public enum TweakRisk

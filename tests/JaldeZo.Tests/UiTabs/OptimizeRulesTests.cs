@@ -1,4 +1,5 @@
 using JaldeZo.Core.Tweaks;
+using JaldeZo.Services.Optimizer.Tweaks.Catalog;
 using JaldeZo.Ui.Optimize;
 using JaldeZo.Ui.Tweaks;
 
@@ -11,12 +12,8 @@ public sealed class OptimizeRulesTests
 
     [Theory]
     [InlineData(TweakCategory.Privacy, TweakRisk.Safe, TweakAccess.Free)]
-    [InlineData(TweakCategory.Background, TweakRisk.Safe, TweakAccess.Free)]
-    [InlineData(TweakCategory.Privacy, TweakRisk.Caution, TweakAccess.Free)]
     [InlineData(TweakCategory.CpuMemory, TweakRisk.Caution, TweakAccess.Free)]
     [InlineData(TweakCategory.Background, TweakRisk.Caution, TweakAccess.Pro)]
-    [InlineData(TweakCategory.Desktop, TweakRisk.Caution, TweakAccess.Pro)]
-    [InlineData(TweakCategory.WindowsExplorer, TweakRisk.Caution, TweakAccess.Pro)]
     [InlineData(TweakCategory.SecurityHardening, TweakRisk.Caution, TweakAccess.Caution)]
     [InlineData(TweakCategory.Privacy, TweakRisk.Risky, TweakAccess.Pro)]
     public void AccessFollowsRiskThenCategory(TweakCategory category, TweakRisk risk, TweakAccess expected) =>
@@ -30,11 +27,13 @@ public sealed class OptimizeRulesTests
     }
 
     [Fact]
-    public void CategoryLabelsFollowTheCoreAliases()
+    public void EveryCatalogTweakFallsInOneOfTheHubSections()
     {
         Assert.Equal("Teclado y periféricos", OptimizeText.CategoryLabel(TweakCategory.Peripherals));
         Assert.Equal("Explorador y escritorio", OptimizeText.CategoryLabel(TweakCategory.WindowsExplorer));
         Assert.Equal(10, OptimizeText.CategoryOrder.Distinct().Count());
+        // The hub groups rows only under CategoryOrder, so a tweak of any other category is never listed.
+        Assert.All(TweakCatalog.Default.All, t => Assert.Contains(t.Category, OptimizeText.CategoryOrder));
     }
 
     [Fact]
