@@ -1,14 +1,9 @@
 // STAND-IN member of the LibreHardwareMonitorLib replacement (see Computer.cs).
 namespace LibreHardwareMonitor.Hardware;
 
-/// <summary>Kind of a hardware unit: the groups <see cref="Computer"/> can enable.</summary>
+/// <summary>Kind of a hardware unit: only the kinds JaldeZo names.</summary>
 public enum HardwareType
 {
-    Motherboard,
     Cpu,
-    Memory,
-    GpuNvidia,
-    GpuAmd,
-    GpuIntel,
     Storage,
 }

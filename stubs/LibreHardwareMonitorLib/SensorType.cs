@@ -2,8 +2,8 @@
 namespace LibreHardwareMonitor.Hardware;
 
 /// <summary>
-/// Kind of a sensor reading. Temperature (4) and Level (10) keep the numbers the storage service
-/// compares against.
+/// Kind of a sensor reading: only the kinds JaldeZo maps. Temperature keeps the number (4) the
+/// storage service compares against.
 /// </summary>
 public enum SensorType
 {
@@ -12,6 +12,5 @@ public enum SensorType
     Fan,
     Voltage,
     Clock,
-    Level = 10,
     Power,
 }
