@@ -198,7 +198,7 @@ public static class DiagnosticReportFormatter
 
     /// <summary>
     /// The host comparison block for a two-host session (WP-7.4): one finding
-    /// per device, produced by <see cref="BackgroundInputRules.Evaluate"/>. Rendered
+    /// per device, produced by <c>DiagnosisEngine.CompareHosts</c>. Rendered
     /// in addition to the regular summary, never instead of it.
     /// </summary>
     public static IReadOnlyList<string> FormatHostComparison(IReadOnlyList<DiagnosisFinding> findings)
