@@ -1,7 +1,8 @@
 // STAND-IN, not the real sensor library. The real LibreHardwareMonitorLib reads sensors through
 // kernel device drivers and is not served by the package registries this build uses. This plain
 // stand-in keeps JaldeZo's code compiling and running: it finds no hardware, and Open() reports
-// that the sensor engine is unavailable, which JaldeZo already shows as "sensores no disponibles".
+// that the sensor engine is unavailable, which JaldeZo already handles (no temperatures, and the
+// CPU sensor notice gives the failure).
 namespace LibreHardwareMonitor.Hardware;
 
 /// <summary>
