@@ -64,8 +64,8 @@ public partial class MainWindow : Window
         var dialogs = services.GetRequiredService<IUserDialogs>();
         _shell.UpdateModalPresenter = result =>
             new UpdateModalWindow(updates, result, dialogs) { Owner = this }.ShowDialog();
-        var licenseKeys = services.GetRequiredService<LicenseKeyService>();
-        _pro.ActivationPrompt = () => licenseKeys.PromptForKey(this);
+        _pro.ActivationPrompt = () =>
+            new LicenseActivationWindow(_licenses, dialogs) { Owner = this }.ShowDialog() == true;
         // A completed activation reloads the open section with what was unlocked.
         _pro.ActivationCompleted += (_, _) => Track(ReloadCurrentSectionAsync());
 
