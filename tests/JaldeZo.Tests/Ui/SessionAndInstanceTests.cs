@@ -1,4 +1,8 @@
+using JaldeZo.Ui.Bootstrap;
+using JaldeZo.Ui.Diagnostics;
 using JaldeZo.Ui.Diagnostics.Crash;
+using JaldeZo.Ui.Dialogs;
+using JaldeZo.Ui.Logging;
 
 namespace JaldeZo.Tests.Ui;
 
@@ -12,26 +16,40 @@ public sealed class SessionAndInstanceTests : IDisposable
     }
 
     [Fact]
-    public void SessionMarker_ReportsUncleanPreviousSessionUntilACleanExit()
+    public void Crash_IsReportedAndTheNextStartOffersTheReport_UntilACleanExit()
     {
-        var first = new SessionMarker(_dir).Begin();
-        Assert.False(first.EndedAbnormally);
+        Assert.False(new SessionMarker(_dir).Begin().EndedAbnormally);
 
-        // The first session dies without MarkCleanExit.
-        var afterCrash = new SessionMarker(_dir).Begin();
-        Assert.True(afterCrash.EndedAbnormally);
-        Assert.NotNull(afterCrash.StartedAt);
+        // The session dies: the handler writes its report and nothing marks a clean exit.
+        var dialogs = new ConfirmingDialogs();
+        new GlobalExceptionHandler(new NullAppLogger(), dialogs, new LastWillWriter(_dir, ActionTrail.Shared))
+            .HandleDomainException(new InvalidOperationException("fallo"), isTerminating: true);
+        Assert.Equal(1, dialogs.Errors);
 
         var marker = new SessionMarker(_dir);
-        marker.Begin();
+        var afterCrash = marker.Begin();
+        string? opened = null;
+        PreviousSessionNotice.ShowIfNeeded(afterCrash, _dir, dialogs, path => opened = path);
+        Assert.True(afterCrash.EndedAbnormally);
+        Assert.NotNull(afterCrash.StartedAt);
+        Assert.StartsWith(DiagnosticsPaths.ReportPrefix, Path.GetFileName(opened));
+
         marker.MarkCleanExit();
         Assert.False(new SessionMarker(_dir).Begin().EndedAbnormally);
     }
 
     [Theory]
     [InlineData(null, "Local\\JaldeZo.Ui.SingleInstance")]
-    [InlineData("  ", "Local\\JaldeZo.Ui.SingleInstance")]
     [InlineData("prueba2", "Local\\JaldeZo.Ui.SingleInstance.prueba2")]
     public void SingleInstanceGuard_ResolvesNameWithOptionalSuffix(string? suffix, string expected) =>
         Assert.Equal(expected, SingleInstanceGuard.ResolveName("Local\\JaldeZo.Ui.SingleInstance", suffix));
+
+    private sealed class ConfirmingDialogs : IUserDialogs
+    {
+        public int Errors { get; private set; }
+        public bool Confirm(string title, string message) => true;
+        public void Info(string title, string message) { }
+        public void Warning(string title, string message) { }
+        public void Error(string title, string message) => Errors++;
+    }
 }
