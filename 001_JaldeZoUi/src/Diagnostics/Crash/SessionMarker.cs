@@ -13,13 +13,11 @@ public sealed class SessionMarker
     public const string FileName = "sesion-abierta.txt";
 
     private readonly string _path;
-    private readonly Func<DateTime> _now;
 
-    public SessionMarker(string directory, Func<DateTime>? now = null)
+    public SessionMarker(string directory)
     {
         ArgumentNullException.ThrowIfNull(directory);
         _path = Path.Combine(directory, FileName);
-        _now = now ?? (() => DateTime.Now);
     }
 
     /// <summary>
@@ -33,7 +31,7 @@ public sealed class SessionMarker
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             File.WriteAllText(_path,
-                _now().ToString("o", CultureInfo.InvariantCulture) + Environment.NewLine +
+                DateTime.Now.ToString("o", CultureInfo.InvariantCulture) + Environment.NewLine +
                 "pid " + Environment.ProcessId.ToString(CultureInfo.InvariantCulture) + Environment.NewLine);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
