@@ -9,11 +9,26 @@ namespace JaldeZo.Services.Uninstaller;
 
 /// <summary>
 /// Implementación por sistema de archivos del almacén de cuarentena. Asegura la carpeta de
-/// cuarentena y su carpeta padre con el DACL protegido de SafetyNet (SYSTEM y Administradores)
-/// y mueve el ítem dentro; si el DACL no puede aplicarse, usa una carpeta corriente.
+/// cuarentena y su carpeta padre con un DACL protegido y mueve el ítem dentro; si el DACL no
+/// puede aplicarse, usa una carpeta corriente.
 /// </summary>
 public sealed class FileSystemQuarantineStore : IQuarantineStore
 {
+    private readonly ProtectedAcl _acl;
+
+    /// <summary>Crea el almacén con el DACL protegido de producción.</summary>
+    public FileSystemQuarantineStore()
+        : this(ProtectedAcl.Default)
+    {
+    }
+
+    /// <summary>Crea el almacén con una fábrica de DACL protegido explícita.</summary>
+    internal FileSystemQuarantineStore(ProtectedAcl acl)
+    {
+        // A null factory fails here at construction rather than at the first move.
+        _acl = acl ?? throw new ArgumentNullException(nameof(acl));
+    }
+
     /// <summary>Último resultado de aseguración de la carpeta de cuarentena (diagnóstica).</summary>
     public ProtectedDirectoryResult? LastAclResult { get; private set; }
 
@@ -71,11 +86,12 @@ public sealed class FileSystemQuarantineStore : IQuarantineStore
         // A quarantine folder at a drive root has no parent, so only the folder itself is secured.
         ProtectedDirectoryResult? rootSecurity = string.IsNullOrEmpty(rootParent)
             ? null
-            : ProtectedDirectory.EnsureSecure(rootParent);
+            : ProtectedDirectory.EnsureSecure(rootParent, _acl);
 
         // The parent is secured before the folder, so the folder is created under an
         // already-protected parent.
-        ProtectedDirectoryResult folderSecurity = ProtectedDirectory.EnsureSecure(quarantineFolder);
+        ProtectedDirectoryResult folderSecurity = ProtectedDirectory.EnsureSecure(
+            quarantineFolder, _acl);
         if (folderSecurity.Status is ProtectedDirectoryStatus.Failed)
         {
             // Sin DACL protegido se usa una carpeta corriente.
