@@ -54,7 +54,7 @@ public sealed class NetworkStackRepair
         // steps do not need one.
         var resolution = await _resolver.ResolveAsync(requestedName: null, requireActive: true, cancellationToken: cancellationToken);
 
-        // With no active adapter, both adapter steps are still reported as failed, so the list has
+        // With no IPv4 adapter, both adapter steps are still reported as failed, so the list has
         // the same entries as a full run.
         if (resolution.Adapter is null)
         {
