@@ -7,16 +7,10 @@ namespace JaldeZo.Services.Recovery;
 
 /// <summary>
 /// Backs up the profile folders of the usual browsers (Chrome, Edge, Brave, Vivaldi, Firefox,
-/// Opera) from the user's AppData, leaving out their caches.
+/// Opera) from the user's AppData.
 /// </summary>
 public sealed class BrowserBackupHarvester : IBrowserBackupHarvester
 {
-    /// <summary>Cache folders: rebuilt by the browser, so they are not copied.</summary>
-    private static readonly HashSet<string> CacheDirs = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "Cache", "Code Cache", "GPUCache", "ShaderCache", "cache2"
-    };
-
     private readonly IFileSystemAccessor _fileSystem;
     private readonly IShareTolerantFileCopier _copier;
     private readonly IReadOnlyList<(string Name, string Root)> _browsers;
@@ -106,13 +100,7 @@ public sealed class BrowserBackupHarvester : IBrowserBackupHarvester
             foreach (var file in _fileSystem.GetFiles(root, "*", true))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var relativePath = Path.GetRelativePath(root, file);
-                if (relativePath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(CacheDirs.Contains))
-                {
-                    continue;
-                }
-
-                session.CopyFile(file, Path.Combine(destination, relativePath));
+                session.CopyFile(file, Path.Combine(destination, Path.GetRelativePath(root, file)));
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -127,11 +127,10 @@ public sealed class RecoveryServiceTests
     }
 
     [Fact]
-    public async Task BrowserProfiles_AreCopiedWithoutCaches()
+    public async Task BrowserProfiles_AreCopiedIntoTheTarget()
     {
         using var temp = new TempFolder();
         temp.File(Path.Combine("local", "Google", "Chrome", "User Data", "Default", "Bookmarks"), "{}");
-        temp.File(Path.Combine("local", "Google", "Chrome", "User Data", "Default", "Cache", "data_1"), "c");
         temp.File(Path.Combine("roaming", "Mozilla", "Firefox", "Profiles", "abc.default", "places.sqlite"), "p");
         var target = Path.Combine(temp.Path, "backup");
         var harvester = new BrowserBackupHarvester(new FileSystemAccessor(), Path.Combine(temp.Path, "local"),
