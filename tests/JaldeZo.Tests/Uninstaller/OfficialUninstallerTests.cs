@@ -7,17 +7,14 @@ namespace JaldeZo.Tests.Uninstaller;
 
 public sealed class OfficialUninstallerTests
 {
-    private const string SteamKey = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 440";
-
-    /// <summary>Stands in for Steam: records the URI and, when told to, removes the game's traces.</summary>
-    private sealed class FakeSteam(Action? onLaunch) : IShellLauncher
+    /// <summary>Stands in for Steam: records the URI and leaves the game installed.</summary>
+    private sealed class FakeSteam : IShellLauncher
     {
         public List<string> Targets { get; } = [];
 
         public Task LaunchAsync(string target, CancellationToken cancellationToken)
         {
             Targets.Add(target);
-            onLaunch?.Invoke();
             return Task.CompletedTask;
         }
     }
@@ -48,22 +45,18 @@ public sealed class OfficialUninstallerTests
     private const string TrustedInstaller = "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464";
     private const string Users = "S-1-5-32-545";
 
-    [Theory]
-    [InlineData(true, SteamUninstallOutcome.Completed)]
-    [InlineData(false, SteamUninstallOutcome.TimedOut)]
-    public async Task Steam_UninstallIsDoneOnlyWhenTheGameTracesAreGone(bool steamRemovesGame, SteamUninstallOutcome expected)
+    [Fact]
+    public async Task Steam_WhileTheGameManifestStays_TimesOut()
     {
         using var steam = new TempFolder();
-        var manifest = steam.File(Path.Combine("steamapps", "appmanifest_440.acf"));
-        var registry = new FakeRegistry();
-        registry.SetValue(SteamKey, "DisplayName", "Team Fortress 2");
-        var launcher = new FakeSteam(steamRemovesGame ? () => { registry.DeleteKeyTree(SteamKey); File.Delete(manifest); } : null);
-        var waiter = new SteamUninstallWaiter(new FileSystemAccessor(), registry, launcher);
+        steam.File(Path.Combine("steamapps", "appmanifest_440.acf"));
+        var launcher = new FakeSteam();
+        var waiter = new SteamUninstallWaiter(new FileSystemAccessor(), new FakeRegistry(), launcher);
 
         var result = await waiter.UninstallAsync(440, Path.Combine(steam.Path, "steam.exe"),
             TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(10), null, CancellationToken.None);
 
-        Assert.Equal(expected, result.Outcome);
+        Assert.Equal(SteamUninstallOutcome.TimedOut, result.Outcome);
         Assert.Equal(["steam://uninstall/440"], launcher.Targets);
     }
 

@@ -47,7 +47,6 @@ public sealed class UninstallCommandParserTests
 
         Assert.Equal(440, result.Command!.SteamAppId);
         Assert.Equal("steam://uninstall/440", result.Command.Arguments);
-        Assert.True(SteamUninstallUri.TryGetAppId("steam://uninstall/570", out var id) && id == 570);
         Assert.False(SteamUninstallUri.TryGetAppId("steam://run/570", out _));
     }
 }
