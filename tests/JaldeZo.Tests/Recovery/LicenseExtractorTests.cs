@@ -1,17 +1,25 @@
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Recovery;
+using JaldeZo.Services.Uninstaller;
+using JaldeZo.Tests.Fakes;
+using JaldeZo.Tests.Uninstaller;
 
 namespace JaldeZo.Tests.Recovery;
 
 public sealed class LicenseExtractorTests
 {
     [Fact]
-    public void Slmgr_SpanishOutput_GivesNameChannelKeyAndStatus()
+    public async Task RecoveryService_ReadsTheWindowsLicenceFromSpanishSlmgrOutput()
     {
-        var info = new LicenseExtractor().ParseSlmgrOutput(
+        var runner = new FakeProcessRunner((file, _) => FakeProcessRunner.Ok(file != "cscript.exe" ? "" :
             "Nombre: Windows(R), Professional edition\r\nDescripción: Windows(R) Operating System, OEM_DM channel\r\n" +
-            "Clave de producto parcial: 3V66T\r\nEstado de la licencia: con licencia\r\n");
+            "Clave de producto parcial: 3V66T\r\nEstado de la licencia: con licencia\r\n"));
+        var service = new RecoveryService(runner, new CbsLogParser(), new DismOutputParser(), new LicenseExtractor(),
+            new FakeRegistry(), new FileSystemAccessor());
 
+        var info = (await service.ExtractLicensesAsync())[0];
+
+        Assert.EndsWith("slmgr.vbs\" /dli", runner.Calls[0].Arguments);
         Assert.Equal(("Windows(R), Professional edition", "3V66T", LicenseType.Oem, ActivationStatus.Activated),
             (info.ProductName, info.ProductKey, info.Type, info.ActivationStatus));
     }
