@@ -263,11 +263,11 @@ public sealed class DismOutputParser : IDismOutputParser
             // Empty output is Failed with zeroed figures; resetBase is still echoed back to the
             // caller.
             return new ComponentCleanupResult(
-                SpaceFreedBytes: 0,
-                ComponentsRemoved: 0,
-                ResetBaseApplied: resetBase,
+                SpaceReclaimedBytes: 0,
+                PackagesRemoved: 0,
+                ResetBase: resetBase,
                 Status: RepairStatus.Failed,
-                Details: "No output received from DISM.");
+                Summary: "No output received from DISM.");
         }
 
         long reclaimedBytes = 0;
@@ -309,11 +309,11 @@ public sealed class DismOutputParser : IDismOutputParser
         if (RebootRegex().IsMatch(output))
         {
             return new ComponentCleanupResult(
-                SpaceFreedBytes: reclaimedBytes,
-                ComponentsRemoved: packagesRemovedCount,
-                ResetBaseApplied: resetBase,
+                SpaceReclaimedBytes: reclaimedBytes,
+                PackagesRemoved: packagesRemovedCount,
+                ResetBase: resetBase,
                 Status: RepairStatus.Scheduled,
-                Details: "Component store cleanup completed. System reboot is required.");
+                Summary: "Component store cleanup completed. System reboot is required.");
         }
 
         if (exitCode != 0 || output.Contains("Error:", StringComparison.OrdinalIgnoreCase))
@@ -322,18 +322,18 @@ public sealed class DismOutputParser : IDismOutputParser
             var errorMessage = errorMatch.Success ? errorMatch.Value : $"Exit code {exitCode}";
 
             return new ComponentCleanupResult(
-                SpaceFreedBytes: reclaimedBytes,
-                ComponentsRemoved: packagesRemovedCount,
-                ResetBaseApplied: resetBase,
+                SpaceReclaimedBytes: reclaimedBytes,
+                PackagesRemoved: packagesRemovedCount,
+                ResetBase: resetBase,
                 Status: RepairStatus.Failed,
-                Details: $"Component store cleanup failed: {errorMessage}.");
+                Summary: $"Component store cleanup failed: {errorMessage}.");
         }
 
         return new ComponentCleanupResult(
-            SpaceFreedBytes: reclaimedBytes,
-            ComponentsRemoved: packagesRemovedCount,
-            ResetBaseApplied: resetBase,
+            SpaceReclaimedBytes: reclaimedBytes,
+            PackagesRemoved: packagesRemovedCount,
+            ResetBase: resetBase,
             Status: RepairStatus.Success,
-            Details: "Component store cleanup completed successfully.");
+            Summary: "Component store cleanup completed successfully.");
     }
 }

@@ -85,9 +85,9 @@ public sealed class RecoveryViewModel : ViewModelBase, ITabViewModel
             return;
         }
 
-        Write($"Limpieza de componentes: {SpanishLabels.Repair(result.Status)} · {result.ComponentsRemoved} componentes · " +
-              $"{result.SpaceFreedBytes / (1024 * 1024)} MB liberados{(result.ResetBaseApplied ? " · /ResetBase aplicado" : string.Empty)}");
-        if (!string.IsNullOrWhiteSpace(result.Details)) Write("  " + result.Details);
+        Write($"Limpieza de componentes: {SpanishLabels.Repair(result.Status)} · {result.PackagesRemoved} componentes · " +
+              $"{result.SpaceReclaimedBytes / (1024 * 1024)} MB liberados{(result.ResetBase ? " · /ResetBase aplicado" : string.Empty)}");
+        if (!string.IsNullOrWhiteSpace(result.Summary)) Write("  " + result.Summary);
     }
 
     private async Task CheckDiskAsync(CancellationToken ct) =>
