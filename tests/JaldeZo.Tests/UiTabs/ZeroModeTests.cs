@@ -70,6 +70,7 @@ public sealed class ZeroModeTests
         await session.ForceCloseAsync([survivor.Key], null, CancellationToken.None);
         Assert.Equal(ZeroModeStage.Report, session.Stage);
         ZeroModeReport report = session.Report!;
+        Assert.Equal("Se cerraron 2 apps (1 a la fuerza). Se conservó 1.", report.Summary);
         Assert.Equal(new[] { 10 }, report.Closed.Select(r => r.Process.Process.ProcessId));
         Assert.Equal(new[] { 11 }, report.Forced.Select(r => r.Process.Process.ProcessId));
         Assert.DoesNotContain(fakes.Running, p => p.ProcessId is 10 or 11);
