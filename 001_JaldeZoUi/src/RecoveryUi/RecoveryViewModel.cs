@@ -41,7 +41,6 @@ public sealed class RecoveryViewModel : ViewModelBase, ITabViewModel
         ExtractLicensesCommand = Guarded(ExtractLicensesAsync, "Error al leer las licencias:");
         BackupBrowsersCommand = Guarded(async ct => Append(await _confirmed.BackupBrowserProfilesAsync(BackupDirectory, ct).ConfigureAwait(true)), "Error en la copia:");
         BackupGameSavesCommand = Guarded(async ct => Append(await _confirmed.BackupGameSavesAsync(BackupDirectory, ct).ConfigureAwait(true)), "Error en la copia:");
-        ClearLogCommand = new RelayCommand(() => { _log.Clear(); OnPropertyChanged(nameof(LogText)); });
     }
 
     public IAsyncRelayCommand SfcCommand { get; }
@@ -52,7 +51,6 @@ public sealed class RecoveryViewModel : ViewModelBase, ITabViewModel
     public IAsyncRelayCommand ExtractLicensesCommand { get; }
     public IAsyncRelayCommand BackupBrowsersCommand { get; }
     public IAsyncRelayCommand BackupGameSavesCommand { get; }
-    public IRelayCommand ClearLogCommand { get; }
 
     /// <summary>Registro de resultados (se muestra en TxtRecoveryLogs).</summary>
     public string LogText => _log.ToString();
