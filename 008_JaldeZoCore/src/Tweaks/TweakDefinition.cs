@@ -70,7 +70,7 @@ public enum TweakRisk
     Caution,
     Risky,
     Probado = Safe,
-    Low = Safe,
+    Low = Caution,
     Moderate = Caution,
     High = Risky,
     AdvancedWithRollback = Caution,
