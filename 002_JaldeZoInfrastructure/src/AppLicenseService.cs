@@ -24,7 +24,7 @@ namespace JaldeZo.Infrastructure;
 public class AppLicenseService : IAppLicenseService
 {
     /// <summary>Licencia gratuita, sin caducidad, devuelta cuando no hay nada utilizable en disco.</summary>
-    private static readonly AppLicenseInfo FreeLicense = new() { Tier = LicenseTier.Free, Failure = LicenseFailure.None };
+    private static readonly AppLicenseInfo FreeLicense = new() { Tier = LicenseTier.Free };
 
     private readonly IRegistryAccessor _registry;
     private readonly string _storageFilePath;

@@ -38,7 +38,7 @@ public sealed class AppLicenseServiceTests : IDisposable
 
         Assert.Equal(LicenseTier.Free, license.Tier);
         Assert.False(license.IsActive);
-        Assert.Equal(LicenseFailure.None, license.Failure);
+        Assert.Null(license.Failure);
         Assert.False(await service.IsFeatureUnlockedAsync(ProFeature.Pro));
     }
 
@@ -72,7 +72,7 @@ public sealed class AppLicenseServiceTests : IDisposable
         await File.WriteAllTextAsync(_path, "no es json");
         var unreadable = await NewService().GetCurrentLicenseAsync();
         Assert.False(unreadable.IsActive);
-        Assert.Equal(LicenseFailure.None, unreadable.Failure);
+        Assert.Null(unreadable.Failure);
     }
 
     [Fact]
