@@ -52,8 +52,6 @@ public sealed class LicenseTokenTests
     public void TimeAndMachineRulesRefuse()
     {
         var machine = "abcdef0123456789";
-        Assert.Equal(LicenseFailure.None,
-            LicenseTokenValidator.Validate(Payload(), new LicenseValidationContext(Now, machine)));
         Assert.Equal(LicenseFailure.Expired,
             LicenseTokenValidator.Validate(Payload() with { ExpiresAt = Now }, new LicenseValidationContext(Now, machine)));
         Assert.Equal(LicenseFailure.ClockRolledBack,

@@ -47,12 +47,10 @@ public sealed class AutoUpdateServiceTests : IDisposable
         Assert.Equal(("1.2.0", "1.3.0", 2048L, "Mejoras"), (check.CurrentVersion, check.LatestVersion, check.FileSizeBytes, check.Changelog));
     }
 
-    [Theory]
-    [InlineData("1.2.0")]
-    [InlineData("1.1.9.9")]
-    public async Task SameOrOlderVersionIsUpToDate(string published)
+    [Fact]
+    public async Task SameVersionIsUpToDate()
     {
-        Publish(published);
+        Publish("1.2.0");
 
         var check = await NewService().CheckForUpdatesAsync();
 

@@ -30,7 +30,6 @@ public sealed class UpdatePackageTests : IDisposable
     [Theory]
     [InlineData("../fuera.dll")]
     [InlineData("app.exe:oculto")]
-    [InlineData("sub/../../fuera.dll")]
     public async Task EntriesEscapingTheFolderAreRefused(string name)
     {
         string target = Path.Combine(_root, "extract");

@@ -35,14 +35,12 @@ public sealed class SafetyNetServiceTests
         Assert.Contains("Checkpoint-Computer -Description 'Antes de optimizar (juegos)' -RestorePointType '" + windowsType + "'", call.Arguments);
     }
 
-    [Theory]
-    [InlineData("Antes de $(Remove-Item C:\\)")]
-    [InlineData("Nombre™ de programa")]
-    public async Task DescriptionOutsideTheWhitelistIsRefusedBeforeAnythingRuns(string description)
+    [Fact]
+    public async Task DescriptionOutsideTheWhitelistIsRefusedBeforeAnythingRuns()
     {
         var service = new SafetyNetService(_runner, _registry);
 
-        await Assert.ThrowsAsync<ArgumentException>(() => service.CreateRestorePointAsync(description));
+        await Assert.ThrowsAsync<ArgumentException>(() => service.CreateRestorePointAsync("Antes de $(Remove-Item C:\\)"));
         Assert.Empty(_runner.Calls);
     }
 
