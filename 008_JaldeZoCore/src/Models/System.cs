@@ -55,8 +55,8 @@ public enum SmartAttributeStatus
 public enum RepairStatus
 {
     /// <summary>
-    /// Success and NoProblemFound both mean nothing is left to repair; the last three values mean
-    /// the repair did not finish.
+    /// Success and NoProblemFound both mean nothing is left to repair; RequiresReboot, Cancelled and
+    /// RequiresAdmin mean the repair did not finish.
     /// </summary>
     Success,
     PartialSuccess,
