@@ -31,6 +31,8 @@ public static class SpanishLabels
         RepairStatus.RestartRequired => "Requiere reinicio",
         RepairStatus.Cancelled => "Cancelado",
         RepairStatus.RequiresAdmin => "Requiere administrador",
+        RepairStatus.NeedsAttention => "Requiere atención",
+        RepairStatus.CorruptoNoRecuperable => "Corrupción no recuperable",
         _ => "Desconocido",
     };
 
