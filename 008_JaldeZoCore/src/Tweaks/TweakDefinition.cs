@@ -49,16 +49,16 @@ public enum TweakCategory
     Keyboard = Peripherals,
     Security = SecurityHardening,
     Memory = CpuMemory,
-    Desktop = 10,
-    DesktopExperience = Desktop,
-    Performance,
+    Desktop = WindowsExplorer,
+    DesktopExperience = WindowsExplorer,
+    Shell = WindowsExplorer,
+    Windows11 = WindowsExplorer,
+    Services = Background,
+    RiskyServices = Background,
+    Performance = 10,
     Interface,
     System,
     Updates,
-    RiskyServices,
-    Services,
-    Shell,
-    Windows11,
 }
 
 public enum TweakRisk
