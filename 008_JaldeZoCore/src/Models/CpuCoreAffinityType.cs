@@ -15,6 +15,6 @@ public enum CpuCoreAffinityType
     PerformanceCores = PerformanceCoresOnly,
     PCoresOnly = PerformanceCoresOnly,
     EfficiencyCores = EfficiencyCoresOnly,
-    Generic = 3,
-    Unchanged = Generic,
+    Generic = AllCores,
+    Unchanged = AllCores,
 }
