@@ -31,7 +31,8 @@ public sealed class WindowsNativeMemoryOperations : INativeMemoryOperations
         public ulong AvailExtendedVirtual;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    /// <summary>TOKEN_PRIVILEGES with one LUID_AND_ATTRIBUTES; the LUID is 4-byte aligned, hence Pack = 4.</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct TokenPrivilege
     {
         public uint Count;
