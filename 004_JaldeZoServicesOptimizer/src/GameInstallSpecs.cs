@@ -6,7 +6,7 @@ namespace JaldeZo.Services.Optimizer;
 internal static class GameInstallSpecs
 {
     /// <summary>Ejecutables de Call of Duty que confirman Warzone.</summary>
-    public static IEnumerable<string> WarzoneExecutables { get; } = ["cod.exe", "ModernWarfare.exe"];
+    public static IEnumerable<string> WarzoneExecutables { get; } = ["cod.exe"];
 
     /// <summary>EA SPORTS FC: cualquier <c>FCnn.exe</c>.</summary>
     public static GameInstallSpec EaFc { get; } =

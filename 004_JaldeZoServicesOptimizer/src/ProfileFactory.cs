@@ -5,22 +5,14 @@ namespace JaldeZo.Services.Optimizer;
 
 /// <summary>
 /// Perfiles de optimización armados con los servicios y valores de registro que ya documenta el
-/// catálogo de debloat. Las claves del registro son <c>ruta\nombreDeValor</c> y el valor es texto
-/// que interpreta <see cref="ProfileRegistryValue"/>.
+/// catálogo de debloat; solo Productividad / Estudio lleva ajustes. Las claves del registro son
+/// <c>ruta\nombreDeValor</c> y el valor es texto que interpreta <see cref="ProfileRegistryValue"/>.
 /// </summary>
 public sealed class ProfileFactory : IProfileFactory
 {
     /// <inheritdoc />
     public OptimizationProfile CreateProfile(ProfileType profileType) => profileType switch
     {
-        ProfileType.Gaming => new OptimizationProfile
-        {
-            Name = "Gaming", Type = profileType,
-            Description = "Máximo rendimiento para jugar: plan de Máximo rendimiento y sin algoritmo de Nagle.",
-            ServiceActions = Services(ServiceActionType.SetManual, "services.maps_broker", "services.retail_demo", "services.wmp_network"),
-            PowerPlan = new PowerPlanSettings("Máximo rendimiento", PowerSchemes.Ultimate.ToString("D"), null, null, false, false, null),
-            NetworkTweaks = new NetworkTweaks(true, false, 1, false, true),
-        },
         ProfileType.Productivity => new OptimizationProfile
         {
             Name = "Productividad / Estudio", Type = profileType,
@@ -29,27 +21,8 @@ public sealed class ProfileFactory : IProfileFactory
             RegistryTweaks = Registry("telemetry.advertising_id"),
             PowerPlan = new PowerPlanSettings("Equilibrado", PowerSchemes.Balanced.ToString("D"), 5, 99, false, false, null),
         },
-        ProfileType.LowResources => new OptimizationProfile
-        {
-            Name = "Pocos recursos", Type = profileType,
-            Description = "Equipos modestos: menos servicios en segundo plano.",
-            ServiceActions = Services(ServiceActionType.SetManual, "services.maps_broker", "services.retail_demo", "services.wmp_network",
-                "services.tablet_input", "services.sensor_svc", "services.aj_router"),
-        },
-        ProfileType.PreFormatDiagnostic => new OptimizationProfile
-        {
-            Name = "Diagnóstico previo a formatear", Type = profileType,
-            Description = "Solo revisa el estado del sistema; no cambia nada.",
-        },
-        ProfileType.MaxPrivacy => new OptimizationProfile
-        {
-            Name = "Privacidad máxima", Type = profileType,
-            Description = "Sin telemetría, ubicación, identificador de publicidad ni Copilot.",
-            ServiceActions = Services(ServiceActionType.Disable, "services.dmwappush", "services.wer_svc", "services.remote_registry"),
-            RegistryTweaks = Registry("telemetry.location_sensor", "telemetry.advertising_id", "telemetry.ceip_tasks", "ai.copilot_button", "ai.windows_recall"),
-            ScheduledTasksToDisable = DebloatTweakTables.CeipTasks,
-        },
-        _ => new OptimizationProfile { Name = "Personalizado", Type = ProfileType.Custom, Description = "Perfil vacío para completar a mano." },
+        // Only Productivity has a caller (the Boost tab's study mode); the other types stay empty.
+        _ => new OptimizationProfile { Name = profileType.ToString(), Type = profileType, Description = "Perfil vacío para completar a mano." },
     };
 
     /// <inheritdoc />

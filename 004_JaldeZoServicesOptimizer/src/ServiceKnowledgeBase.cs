@@ -5,39 +5,13 @@ namespace JaldeZo.Services.Optimizer;
 
 /// <summary>
 /// Servicios de Windows conocidos: los del catálogo de debloat (con su riesgo y sus textos) y
-/// los críticos del sistema, que son esenciales y nunca se tocan.
+/// los críticos del sistema, que son esenciales y nunca se tocan. Solo los críticos llevan
+/// categoría (SystemCore); el catálogo no da la de los demás.
 /// </summary>
 public sealed class ServiceKnowledgeBase : IServiceKnowledgeBase
 {
     private const string CriticalDescription = "Servicio crítico del sistema operativo.";
     private const string CriticalRecommendation = "No modificar: Windows lo necesita para funcionar.";
-
-    private static readonly IReadOnlyDictionary<string, ServiceCategory> Categories =
-        new Dictionary<string, ServiceCategory>(StringComparer.OrdinalIgnoreCase)
-        {
-            ["Fax"] = ServiceCategory.Printing,
-            ["Spooler"] = ServiceCategory.Printing,
-            ["bthserv"] = ServiceCategory.Bluetooth,
-            ["WbioSrvc"] = ServiceCategory.Biometric,
-            ["RemoteRegistry"] = ServiceCategory.RemoteAccess,
-            ["RemoteAccess"] = ServiceCategory.RemoteAccess,
-            ["XblAuthManager"] = ServiceCategory.Gaming,
-            ["dmwappushservice"] = ServiceCategory.Telemetry,
-            ["WerSvc"] = ServiceCategory.Telemetry,
-            ["wisvc"] = ServiceCategory.Update,
-            ["wuauserv"] = ServiceCategory.Update,
-            ["WMPNetworkSvc"] = ServiceCategory.Multimedia,
-            ["AudioSrv"] = ServiceCategory.Multimedia,
-            ["lltdsvc"] = ServiceCategory.Networking,
-            ["AJRouter"] = ServiceCategory.Networking,
-            ["Dhcp"] = ServiceCategory.Networking,
-            ["Dnscache"] = ServiceCategory.Networking,
-            ["WinDefend"] = ServiceCategory.Security,
-            ["SecurityHealthService"] = ServiceCategory.Security,
-            ["MpsSvc"] = ServiceCategory.Security,
-            ["CryptSvc"] = ServiceCategory.Security,
-            ["SCardSvr"] = ServiceCategory.Security,
-        };
 
     private readonly Dictionary<string, ServiceKnowledgeEntry> _entries = Build();
 
@@ -70,19 +44,17 @@ public sealed class ServiceKnowledgeBase : IServiceKnowledgeBase
                     DebloatRiskLevel.Medium => ServiceRiskLevel.Medium,
                     _ => ServiceRiskLevel.Low,
                 };
-                entries[name] = new ServiceKnowledgeEntry(name, item.Name, CategoryOf(name), risk, item.IsProtected,
+                entries[name] = new ServiceKnowledgeEntry(name, item.Name, ServiceCategory.Unknown, risk, item.IsProtected,
                     item.Description, item.Recommendation ?? string.Empty);
             }
         }
 
         foreach (var name in Win11DebloatService.CriticalProtectedServices)
         {
-            entries[name] = new ServiceKnowledgeEntry(name, name, CategoryOf(name), ServiceRiskLevel.Critical, true,
+            entries[name] = new ServiceKnowledgeEntry(name, name, ServiceCategory.SystemCore, ServiceRiskLevel.Critical, true,
                 CriticalDescription, CriticalRecommendation);
         }
 
         return entries;
     }
-
-    private static ServiceCategory CategoryOf(string name) => Categories.GetValueOrDefault(name, ServiceCategory.SystemCore);
 }
