@@ -35,7 +35,6 @@ public sealed class GameConfigOptimizerService : IGameConfigOptimizer
         bool HasDir(string relative) => _fs.DirectoryExists(Path.Combine(gameInstallPath, relative));
 
         GameEngineType engine = string.IsNullOrWhiteSpace(gameInstallPath) ? GameEngineType.Custom
-            : Has("GameAssembly.dll") ? GameEngineType.UnityIL2CPP
             : Has("UnityPlayer.dll") ? GameEngineType.Unity
             : Has("re_chunk_000.pak") ? GameEngineType.CapcomREEngine
             : HasDir(Path.Combine("Engine", "Binaries")) ? GameEngineType.UnrealEngine5
