@@ -1,4 +1,5 @@
 using JaldeZo.Services.Hardware;
+using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Hardware;
 
@@ -41,14 +42,15 @@ public sealed class DriverManagerServiceTests
         Signer Name:        Microsoft Windows Hardware Compatibility Publisher
         """;
 
-    private static FakeProcessRunner Runner()
+    private static FakeProcessRunner Runner() => new()
     {
-        var runner = new FakeProcessRunner();
-        runner.Replies["/enum-drivers"] = (0, EnumDrivers);
-        // oem9 (older Realtek) is still used by a device; oem3 (older NVIDIA) is not.
-        runner.Replies["Win32_PnPSignedDriver"] = (0, """{"InUse":["oem7.inf","oem9.inf"],"Sizes":{"oem3.inf":1048576,"oem9.inf":2048}}""");
-        return runner;
-    }
+        Handler = (_, args) => args.Contains("/enum-drivers") ? (0, EnumDrivers)
+            // oem9 (older Realtek) is still used by a device; oem3 (older NVIDIA) is not.
+            : args.Contains("Win32_PnPSignedDriver") ? (0, """{"InUse":["oem7.inf","oem9.inf"],"Sizes":{"oem3.inf":1048576,"oem9.inf":2048}}""")
+            : args.Contains("/delete-driver oem3.inf") ? (0, "Driver package deleted successfully.")
+            : args.Contains("/delete-driver oem11.inf") ? (1, "Failed to delete driver package: One or more devices are presently installed using the specified INF.")
+            : (0, string.Empty),
+    };
 
     [Fact]
     public async Task ScanReadsEveryPackageInAnyLanguageAndOnlyUnusedOlderOnesAreObsolete()
@@ -68,8 +70,6 @@ public sealed class DriverManagerServiceTests
     public async Task PurgeRunsPnputilElevatedOnlyForPublishedNamesAndReportsFailures()
     {
         var runner = Runner();
-        runner.Replies["/delete-driver oem3.inf"] = (0, "Driver package deleted successfully.");
-        runner.Replies["/delete-driver oem11.inf"] = (1, "Failed to delete driver package: One or more devices are presently installed using the specified INF.");
         var service = new DriverManagerService(runner);
         await service.EnumDriversAsync();
 
@@ -80,17 +80,18 @@ public sealed class DriverManagerServiceTests
         Assert.False(result.Success);
         Assert.Contains("presently installed", result.Errors[0]);
         Assert.StartsWith("x.inf & del:", result.Errors[1]);
-        var deletes = runner.Calls.Where(c => c.Command.Contains("/delete-driver")).ToList();
+        var deletes = runner.Calls.Where(c => c.Arguments.Contains("/delete-driver")).ToList();
         Assert.Equal(2, deletes.Count);
-        Assert.All(deletes, c => Assert.True(c.Elevated && c.Command.EndsWith("/force")));
+        Assert.All(deletes, c => Assert.True(c.Elevated && c.Arguments.EndsWith("/force")));
     }
 
     [Fact]
     public async Task UpdatesComeFromWindowsUpdateAndInstallSummarizesTheOutcome()
     {
-        var runner = new FakeProcessRunner();
-        runner.Replies["CreateUpdateInstaller"] = (0, """{"Installed":["NVIDIA - Display - 31.0.15.5222"],"Failed":1,"Reboot":true}""");
-        runner.Replies["Microsoft.Update.Session"] = (0, """{"Title":"NVIDIA - Display - 31.0.15.5222","DeviceName":"NVIDIA GeForce RTX 3070","Version":"2024-05-02","Url":null}""");
+        var runner = new FakeProcessRunner { Handler = (_, script) =>
+            script.Contains("CreateUpdateInstaller") ? (0, """{"Installed":["NVIDIA - Display - 31.0.15.5222"],"Failed":1,"Reboot":true}""")
+            : script.Contains("Microsoft.Update.Session") ? (0, """{"Title":"NVIDIA - Display - 31.0.15.5222","DeviceName":"NVIDIA GeForce RTX 3070","Version":"2024-05-02","Url":null}""")
+            : (0, string.Empty) };
         var service = new DriverManagerService(runner);
 
         var update = Assert.Single(await service.CheckDriverUpdatesAsync());

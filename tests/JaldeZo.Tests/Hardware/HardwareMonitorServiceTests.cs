@@ -47,8 +47,7 @@ public sealed class HardwareMonitorServiceTests
     [Fact]
     public async Task SnapshotComesFromTheCimScript()
     {
-        var runner = new FakeProcessRunner();
-        runner.Replies["Win32_Processor"] = (0, """
+        var runner = new FakeProcessRunner { Handler = (_, script) => script.Contains("Win32_Processor") ? (0, """
             {"Cpu":{"Name":"AMD Ryzen 7 5800X","NumberOfCores":8,"NumberOfLogicalProcessors":16},
              "Gpu":[{"Name":"Microsoft Basic Display Adapter","DriverVersion":"10.0","AdapterRAM":0},
                     {"Name":"NVIDIA GeForce RTX 3070","DriverVersion":"31.0.15.5222","AdapterRAM":4293918720}],
@@ -57,7 +56,7 @@ public sealed class HardwareMonitorServiceTests
              "Board":{"Manufacturer":"ASUS","Product":"TUF B550"},"Bios":{"Manufacturer":"AMI","SMBIOSBIOSVersion":"2803","ReleaseDate":"2022-04-27"},
              "Os":{"Caption":"Windows 11 Pro","BuildNumber":"22631","OSArchitecture":"64 bits","TotalVisibleMemorySize":33476000},
              "Vram":{"Name":"NVIDIA GeForce RTX 3070","Bytes":8589934592}}
-            """);
+            """) : (0, string.Empty) };
         using var session = new HardwareMonitorSession();
 
         var snapshot = await new HardwareMonitorService(session, runner, new FakeRegistry()).GetHardwareSnapshotAsync();

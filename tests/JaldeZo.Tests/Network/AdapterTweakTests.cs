@@ -25,19 +25,19 @@ public sealed class AdapterTweakTests : IDisposable
         var registry = new FakeRegistry();
         registry.SetValue(InterfaceKey, "TcpAckFrequency", 2);
         FileRollbackJournal? journal = null;
-        var runner = new ScriptedProcessRunner(command =>
+        var runner = new FakeProcessRunner { Handler = (_, command) =>
         {
             if (command.Contains("foreach") && command.Contains("Set-NetAdapterAdvancedProperty"))
             {
                 // Every original must be journaled before the set script runs.
                 Assert.Equal(2, journal!.GetPendingAsync().Result.Count(e => e.Kind == RollbackKind.AdapterProperty));
-                return ScriptedProcessRunner.Exit(0, "OK:*EEE\nOK:*FlowControl");
+                return (0, "OK:*EEE\nOK:*FlowControl");
             }
 
-            return ScriptedProcessRunner.Exit(0, command.Contains("Get-NetRoute") ? OfflineProviders.ActiveEthernet
+            return (0, command.Contains("Get-NetRoute") ? OfflineProviders.ActiveEthernet
                 : command.Contains("Get-NetAdapterAdvancedProperty") ? """[{"Keyword":"*EEE","Value":"1"},{"Keyword":"*FlowControl","Value":"3"}]"""
                 : "");
-        });
+        } };
         journal = new FileRollbackJournal(runner, registry, directory: _journalDirectory);
         var service = OfflineProviders.Service(runner, registry, journal);
 
@@ -53,7 +53,7 @@ public sealed class AdapterTweakTests : IDisposable
         Assert.True(restored.Passed, restored.Details);
         Assert.Equal(2, registry.GetValue(InterfaceKey, "TcpAckFrequency"));
         Assert.Null(registry.GetValue(SystemProfile, "SystemResponsiveness"));
-        Assert.Contains(runner.Commands, c => c.Contains("-RegistryKeyword '*EEE' -RegistryValue '1'"));
+        Assert.Contains(runner.Calls, c => c.Arguments.Contains("-RegistryKeyword '*EEE' -RegistryValue '1'"));
         Assert.Empty(await journal.GetPendingAsync());
     }
 
@@ -63,9 +63,9 @@ public sealed class AdapterTweakTests : IDisposable
         var registry = new FakeRegistry();
         registry.SetValue(SystemProfile, "NetworkThrottlingIndex", -1);
         registry.SetValue(SystemProfile, "SystemResponsiveness", 0);
-        var runner = new ScriptedProcessRunner(command => ScriptedProcessRunner.Exit(0, command.Contains("Get-NetRoute")
+        var runner = new FakeProcessRunner { Handler = (_, command) => (0, command.Contains("Get-NetRoute")
             ? OfflineProviders.ActiveEthernet
-            : """[{"Keyword":"*EEE","Value":"Disabled"},{"Keyword":"*FlowControl","Value":"3"}]"""));
+            : """[{"Keyword":"*EEE","Value":"Disabled"},{"Keyword":"*FlowControl","Value":"3"}]""") };
 
         var report = await OfflineProviders.Service(runner, registry).GetAdapterTweaksAsync();
 
@@ -77,14 +77,14 @@ public sealed class AdapterTweakTests : IDisposable
     [Fact]
     public async Task ApplyRefusesWithoutJournal_AndWhenNoAdapterIsActive()
     {
-        var runner = new ScriptedProcessRunner(_ => ScriptedProcessRunner.Exit(0, """[{"Name":"Wi-Fi","Guid":"","Status":"Up","HasDefaultRoute":false}]"""));
+        var runner = new FakeProcessRunner { Handler = (_, _) => (0, """[{"Name":"Wi-Fi","Guid":"","Status":"Up","HasDefaultRoute":false}]""") };
         var withoutJournal = new NetworkDiagnosticService(new OfflineProviders(), new OfflineProviders(), new OfflineProviders(), runner);
         var noActive = OfflineProviders.Service(runner, new FakeRegistry(), new FileRollbackJournal(runner, new FakeRegistry(), directory: _journalDirectory));
 
         Assert.False((await withoutJournal.ApplyGamingAdapterTweaksAsync()).Passed);
-        Assert.Empty(runner.Commands);
+        Assert.Empty(runner.Calls);
         var result = await noActive.ApplyGamingAdapterTweaksAsync();
         Assert.False(result.Passed);
-        Assert.Single(runner.Commands);
+        Assert.Single(runner.Calls);
     }
 }

@@ -1,6 +1,7 @@
 using JaldeZo.Core.Interfaces;
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Network;
+using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Network;
 
@@ -11,7 +12,7 @@ public sealed class NetworkDiagnosticServiceTests
     [InlineData(2, false, NetworkOverallStatus.NoConnectivity)]
     public async Task Diagnosis_ToleratesOneLostPingOfFour(int lost, bool connected, NetworkOverallStatus status)
     {
-        var service = new NetworkDiagnosticService(new OneAdapter(), new LossyPing(lost), new FastDns(), new ScriptedProcessRunner(_ => ScriptedProcessRunner.Exit(1)));
+        var service = new NetworkDiagnosticService(new OneAdapter(), new LossyPing(lost), new FastDns(), new FakeProcessRunner { Handler = (_, _) => (1, "") });
 
         var report = await service.RunDiagnosticsAsync();
 

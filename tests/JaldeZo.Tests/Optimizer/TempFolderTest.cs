@@ -1,6 +1,5 @@
 using JaldeZo.SafetyNet;
 using JaldeZo.Tests.Fakes;
-using JaldeZo.Tests.SafetyNet;
 
 namespace JaldeZo.Tests.Optimizer;
 

@@ -11,9 +11,9 @@ public sealed class LicenseExtractorTests
     [Fact]
     public async Task RecoveryService_ReadsTheWindowsLicenceFromSpanishSlmgrOutput()
     {
-        var runner = new FakeProcessRunner((file, _) => FakeProcessRunner.Ok(file != "cscript.exe" ? "" :
+        var runner = new FakeProcessRunner { Handler = (file, _) => (0, file != "cscript.exe" ? "" :
             "Nombre: Windows(R), Professional edition\r\nDescripción: Windows(R) Operating System, OEM_DM channel\r\n" +
-            "Clave de producto parcial: 3V66T\r\nEstado de la licencia: con licencia\r\n"));
+            "Clave de producto parcial: 3V66T\r\nEstado de la licencia: con licencia\r\n") };
         var service = new RecoveryService(runner, new CbsLogParser(), new DismOutputParser(), new LicenseExtractor(),
             new FakeRegistry(), new FileSystemAccessor());
 

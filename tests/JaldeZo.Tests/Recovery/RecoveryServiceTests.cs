@@ -50,7 +50,7 @@ public sealed class RecoveryServiceTests
         using var temp = new TempFolder();
         var log = temp.File("CBS.log", "2024-05-01 10:00:00, Info CSI 00000002 [SR] Verifying 100 (0x64) components");
 
-        var result = await Build(new FakeProcessRunner((_, _) => FakeProcessRunner.Ok("", exitCode)), cbsLog: log)
+        var result = await Build(new FakeProcessRunner { Handler = (_, _) => (exitCode, "") }, cbsLog: log)
             .RunSystemFileCheckerAsync();
 
         Assert.Equal(expected, result.Status);
@@ -62,7 +62,7 @@ public sealed class RecoveryServiceTests
     [InlineData("Error: 0x800f081f\nThe source files could not be found.", 0x800f081f, RepairStatus.Failed)]
     public async Task DismRestoreHealth_MapsTheToolOutput(string output, uint exitCode, RepairStatus expected)
     {
-        var runner = new FakeProcessRunner((_, _) => FakeProcessRunner.Ok(output, unchecked((int)exitCode)));
+        var runner = new FakeProcessRunner { Handler = (_, _) => (unchecked((int)exitCode), output) };
 
         var result = await Build(runner).RunDismRestoreHealthAsync();
 
@@ -87,7 +87,7 @@ public sealed class RecoveryServiceTests
     [Fact]
     public async Task CheckDisk_ConfirmedFix_RunsScanWithFixAndMapsTheExitCode()
     {
-        var runner = new FakeProcessRunner((_, _) => FakeProcessRunner.Ok("Windows has found problems and fixed them.", 1));
+        var runner = new FakeProcessRunner { Handler = (_, _) => (1, "Windows has found problems and fixed them.") };
 
         var result = await Build(runner).RunCheckDiskAsync("d:", fixErrors: true, confirmFix: true);
 

@@ -1,6 +1,6 @@
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Storage;
-using JaldeZo.Tests.Network;
+using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Storage;
 
@@ -32,13 +32,13 @@ public sealed class StorageAnalyzerServiceTests
     [InlineData(2, DriveHealthStatus.Healthy)]
     public async Task Scan_ParsesSmartctlJson_AndExitBitsOnlyWorsenHealth(int nvmeExitCode, DriveHealthStatus nvmeHealth)
     {
-        var runner = new ScriptedProcessRunner(command => command switch
+        var runner = new FakeProcessRunner { Handler = (file, args) => $"{file} {args}" switch
         {
-            "smartctl.exe --scan --json" => ScriptedProcessRunner.Exit(0, Scan),
-            "smartctl.exe -x --json \"/dev/sda\"" => ScriptedProcessRunner.Exit(0, SataSsd),
-            "smartctl.exe -x --json \"/dev/nvme0\"" => ScriptedProcessRunner.Exit(nvmeExitCode, Nvme),
-            _ => throw new InvalidOperationException(command)
-        });
+            "smartctl.exe --scan --json" => (0, Scan),
+            "smartctl.exe -x --json \"/dev/sda\"" => (0, SataSsd),
+            "smartctl.exe -x --json \"/dev/nvme0\"" => (nvmeExitCode, Nvme),
+            var command => throw new InvalidOperationException(command)
+        } };
 
         var drives = await new StorageAnalyzerService(runner).ScanAllDrivesAsync();
 
@@ -54,9 +54,9 @@ public sealed class StorageAnalyzerServiceTests
     [Fact]
     public async Task WithoutSmartctl_FallsBackToGetPhysicalDisk_AndNeverReportsAnotherDisk()
     {
-        var runner = new ScriptedProcessRunner(command => command.StartsWith("Get-PhysicalDisk")
-            ? ScriptedProcessRunner.Exit(0, """{"DeviceId":"1","FriendlyName":"ST2000","MediaType":"HDD","BusType":"SATA","Size":"2000398934016","HealthStatus":"Unhealthy"}""")
-            : ScriptedProcessRunner.Exit(-1));
+        var runner = new FakeProcessRunner { Handler = (_, command) => command.StartsWith("Get-PhysicalDisk")
+            ? (0, """{"DeviceId":"1","FriendlyName":"ST2000","MediaType":"HDD","BusType":"SATA","Size":"2000398934016","HealthStatus":"Unhealthy"}""")
+            : (-1, "") };
         var service = new StorageAnalyzerService(runner);
 
         var drive = Assert.Single(await service.ScanAllDrivesAsync());

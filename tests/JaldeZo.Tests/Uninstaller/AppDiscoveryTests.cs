@@ -31,10 +31,10 @@ public sealed class AppDiscoveryTests
             Row("Visual Studio Code", "Microsoft.VisualStudioCode", "1.85.0", "winget"),
             Row("Acme Tool", "Acme.Tool", "2.0", "winget"),
             Row("Local Thing", "ARP\\Machine\\X64\\Thing", "1.0", ""));
-        var runner = new FakeProcessRunner((file, args) =>
-            file == "winget.exe" ? FakeProcessRunner.Ok(winget)
-            : args.Contains("Get-AppxPackage") ? FakeProcessRunner.Ok("""{"Name":"Contoso.Photos","Version":"3.1"}""")
-            : FakeProcessRunner.Ok(""));
+        var runner = new FakeProcessRunner { Handler = (file, args) =>
+            file == "winget.exe" ? (0, winget)
+            : args.Contains("Get-AppxPackage") ? (0, """{"Name":"Contoso.Photos","Version":"3.1"}""")
+            : (0, "") };
 
         var apps = await new AppDiscoveryEngine(registry, runner).DiscoverApplicationsAsync();
 

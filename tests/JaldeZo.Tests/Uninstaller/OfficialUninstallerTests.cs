@@ -26,7 +26,7 @@ public sealed class OfficialUninstallerTests
         public Task<ProcessRunResult> RunAsync(string fileName, string arguments, TimeSpan timeout, CancellationToken cancellationToken)
         {
             Files.Add(fileName);
-            return Task.FromResult(FakeProcessRunner.Ok("", exitCode));
+            return Task.FromResult(FakeProcessRunner.Result(exitCode, ""));
         }
     }
 

@@ -1,6 +1,7 @@
 using JaldeZo.Core.Interfaces;
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Uninstaller;
+using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Uninstaller;
 
@@ -87,7 +88,7 @@ public sealed class PurgeTests
     public async Task Uninstall_FailedScanOrUnplannedSelection_IsNotReportedAsACleanSuccess()
     {
         using var quarantine = new TempFolder();
-        var (service, registry, _) = Build(new FakeProcessRunner((_, _) => FakeProcessRunner.Ok("", exitCode: 1)));
+        var (service, registry, _) = Build(new FakeProcessRunner { Handler = (_, _) => (1, "") });
 
         var report = await service.UninstallAsync(App("AcmeToolJz"),
             new ResidualSelection { RegistryKeys = [@"HKCU\SOFTWARE\Other"] },
