@@ -1,5 +1,6 @@
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Storage;
+using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Storage;
 
@@ -15,7 +16,7 @@ public sealed class DeepCleanerServiceTests
     [Fact]
     public async Task Clean_RecyclesOnlyOldDownloads_AndNeverTouchesPathsOutsideTheRoots()
     {
-        var fs = new MemoryFileSystem();
+        var fs = new FakeFileSystem();
         fs.AddFile("C:/jz/temp/a.tmp", 100, Now.AddHours(-1));
         fs.AddFile("C:/jz/dl/old.zip", 200, Now.AddDays(-40));
         fs.AddFile("C:/jz/dl/new.zip", 300, Now.AddDays(-2));
@@ -38,7 +39,7 @@ public sealed class DeepCleanerServiceTests
     [Fact]
     public async Task UnattendedCleanAll_LeavesDownloadsAndPathsThroughJunctions()
     {
-        var fs = new MemoryFileSystem();
+        var fs = new FakeFileSystem();
         fs.AddFile("C:/jz/temp/a.tmp", 100, Now.AddHours(-1));
         fs.AddFile("C:/jz/temp/link", 50, Now.AddHours(-1));
         fs.AddFile("C:/jz/dl/old.zip", 200, Now.AddDays(-40));
@@ -58,7 +59,7 @@ public sealed class DeepCleanerServiceTests
     [Fact]
     public async Task Scan_LeavesOutFilesWhoseAgeIsUnavailable()
     {
-        var fs = new MemoryFileSystem();
+        var fs = new FakeFileSystem();
         fs.AddFile("C:/jz/temp/a.tmp", 100, DateTime.MinValue);
         var cleaner = new DeepCleanerService(fs, Roots, new Links(), new RecordingBin(), () => Now);
 

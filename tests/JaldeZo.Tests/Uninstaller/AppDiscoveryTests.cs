@@ -62,10 +62,10 @@ public sealed class AppDiscoveryTests
         registry.SetValue(@"HKCU\Software\Valve\Steam", "SteamPath", steam);
         registry.SetValue($@"{Hklm}\Steam App 440", "DisplayName", "Team Fortress 2");
         registry.SetValue($@"{Hklm}\Steam App 440", "UninstallString", @"""C:\Program Files (x86)\Steam\steam.exe"" steam://uninstall/440");
-        var files = new InMemoryFiles();
-        files.Files[Path.Combine(steam, "steamapps", "libraryfolders.vdf")] = "\"libraryfolders\" { \"0\" { \"path\" \"D:\\\\Steam\" } }";
-        files.Files[Path.Combine(steam, "steamapps", "appmanifest_440.acf")] =
-            "\"AppState\" { \"appid\" \"440\" \"name\" \"Team Fortress 2\" \"installdir\" \"Team Fortress 2\" \"SizeOnDisk\" \"26000000000\" }";
+        var files = new FakeFileSystem();
+        files.AddFile(Path.Combine(steam, "steamapps", "libraryfolders.vdf"), "\"libraryfolders\" { \"0\" { \"path\" \"D:\\\\Steam\" } }");
+        files.AddFile(Path.Combine(steam, "steamapps", "appmanifest_440.acf"),
+            "\"AppState\" { \"appid\" \"440\" \"name\" \"Team Fortress 2\" \"installdir\" \"Team Fortress 2\" \"SizeOnDisk\" \"26000000000\" }");
         var engine = new AppDiscoveryEngine(registry, new FakeProcessRunner(), gameCatalogProvider: new GameCatalogProvider(registry, files));
 
         var game = Assert.Single(await engine.DiscoverApplicationsAsync());
