@@ -53,8 +53,7 @@ public sealed class PollingWindowCounter
         var nowId = now / _slotTicks;
         var openDone = _openId >= 0 && _openId < nowId;
 
-        long lastSecond = 0;
-        for (var id = nowId - SlotsPerSecond; id < nowId; id++) lastSecond += CountOf(id);
+        var lastSecond = SecondEndingAt(nowId - 1);
 
         var recent = new List<int>(HistorySlots);
         for (var id = nowId - HistorySlots; id < nowId; id++)
