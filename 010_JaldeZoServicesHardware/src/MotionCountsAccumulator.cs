@@ -9,9 +9,7 @@ namespace JaldeZo.Services.Hardware;
 /// </summary>
 public sealed class MotionCountsAccumulator
 {
-    // Upper bound of each histogram bucket but the last, and the value that stands for each
-    // bucket when the median is estimated.
-    private static readonly long[] BucketUpper = [1, 2, 4, 8, 16];
+    // The value that stands for each histogram bucket when the median is estimated.
     private static readonly double[] BucketValue = [1, 2, 3.5, 6.5, 12.5, 17];
 
     private readonly long _ticksPerSecond;
@@ -64,11 +62,15 @@ public sealed class MotionCountsAccumulator
         };
     }
 
-    private static int BucketOf(long counts)
+    private static int BucketOf(long counts) => counts switch
     {
-        var index = Array.FindIndex(BucketUpper, upper => counts <= upper);
-        return index >= 0 ? index : BucketUpper.Length;
-    }
+        <= 1 => 0,
+        <= 2 => 1,
+        <= 4 => 2,
+        <= 8 => 3,
+        <= 16 => 4,
+        _ => 5,
+    };
 
     // The bucket holding the middle report gives the estimate, e.g. most reports of 3-4 counts
     // give 3.5.
