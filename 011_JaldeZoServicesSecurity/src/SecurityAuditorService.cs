@@ -104,14 +104,13 @@ public sealed class SecurityAuditorService : ISecurityAuditorService
             foreach (AnomalyAssessment assessment in _detector.AnalyzeAll(metadata).Where(keep))
             {
                 ProcessMetadata m = assessment.Metadata;
-                signatures.TryGetValue(m.ExecutablePath, out SignatureVerificationResult? signature);
                 audit.Add(new ProcessAuditInfo
                 {
                     ProcessId = m.ProcessId,
                     ProcessName = m.ProcessName,
                     ExecutablePath = m.ExecutablePath,
                     CommandLine = m.CommandLine,
-                    Publisher = signature?.SignerName,
+                    Publisher = m.SignerName,
                     HasValidSignature = m.HasValidSignature,
                     Sha256Hash = await HashAsync(m.ExecutablePath, hashes, ct).ConfigureAwait(false),
                     ThreatLevel = assessment.ThreatLevel,
