@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using JaldeZo.Core.Interfaces;
 using JaldeZo.Core.Models;
+using JaldeZo.Infrastructure;
 
 namespace JaldeZo.SafetyNet;
 
@@ -199,17 +200,7 @@ public sealed class FileRollbackJournal : IRollbackJournal
             throw new IOException("No se pudo asegurar la ACL de la carpeta del journal: " + _directory);
         }
 
-        Directory.CreateDirectory(_directory);
-        string temp = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            await File.WriteAllBytesAsync(temp, JsonSerializer.SerializeToUtf8Bytes(entries), ct).ConfigureAwait(false);
-            File.Move(temp, _path, overwrite: true);
-        }
-        finally
-        {
-            File.Delete(temp);
-        }
+        await AtomicFile.WriteAllBytesAsync(_path, JsonSerializer.SerializeToUtf8Bytes(entries), ct).ConfigureAwait(false);
 
         // The in-memory copy changes only once the file holds the same list.
         _entries = entries;
