@@ -82,7 +82,7 @@ public sealed class BrowserBackupHarvester : IBrowserBackupHarvester
             foreach (var (name, root) in _browsers.Where(b => _fileSystem.DirectoryExists(b.Root)))
             {
                 session.AddDiscovered(name);
-                CopyProfile(root, Path.Combine(target, "Browsers", name), session, cancellationToken);
+                session.CopyDirectoryFiles(root, Path.Combine(target, "Browsers", name), cancellationToken);
             }
         }
         catch (OperationCanceledException)
@@ -91,21 +91,5 @@ public sealed class BrowserBackupHarvester : IBrowserBackupHarvester
         }
 
         return session.Build(BackupCategory.Browsers, target, stopwatch.Elapsed);
-    }
-
-    private void CopyProfile(string root, string destination, HarvestSession session, CancellationToken cancellationToken)
-    {
-        try
-        {
-            foreach (var file in _fileSystem.GetFiles(root, "*", true))
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                session.CopyFile(file, Path.Combine(destination, Path.GetRelativePath(root, file)));
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            session.AddError($"Failed to harvest files from '{root}': {ex.Message}");
-        }
     }
 }

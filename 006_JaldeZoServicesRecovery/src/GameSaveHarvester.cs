@@ -160,7 +160,7 @@ public sealed class GameSaveHarvester : IGameSaveHarvester
                 if (IsGameSaveDirectory(dir, dirName))
                 {
                     session.AddDiscovered($"LocalAppData/{dirName}");
-                    CopyDirectoryFiles(dir, Path.Combine(target, "GameSaves", "LocalAppData", dirName), session, cancellationToken);
+                    session.CopyDirectoryFiles(dir, Path.Combine(target, "GameSaves", "LocalAppData", dirName), cancellationToken);
                 }
             }
         }
@@ -203,7 +203,7 @@ public sealed class GameSaveHarvester : IGameSaveHarvester
                 cancellationToken.ThrowIfCancellationRequested();
                 var dirName = Path.GetFileName(subDir);
                 session.AddDiscovered($"{subCategory}/{dirName}");
-                CopyDirectoryFiles(subDir, Path.Combine(target, "GameSaves", subCategory, dirName), session, cancellationToken);
+                session.CopyDirectoryFiles(subDir, Path.Combine(target, "GameSaves", subCategory, dirName), cancellationToken);
             }
 
             // Loose files in the root are copied flat into the subcategory folder, beside the
@@ -217,25 +217,6 @@ public sealed class GameSaveHarvester : IGameSaveHarvester
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             session.AddError($"Failed to scan '{rootDir}': {ex.Message}");
-        }
-    }
-
-    private void CopyDirectoryFiles(string sourceDir, string destDir, HarvestSession session, CancellationToken cancellationToken)
-    {
-        try
-        {
-            foreach (var file in _fileSystem.GetFiles(sourceDir, "*", true))
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                // The relative path keeps the source's tree layout under the destination, e.g.
-                // "Game\Profiles\1.sav" lands at destDir\Profiles\1.sav.
-                var relativePath = Path.GetRelativePath(sourceDir, file);
-                session.CopyFile(file, Path.Combine(destDir, relativePath));
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            session.AddError($"Failed to harvest files from '{sourceDir}': {ex.Message}");
         }
     }
 }

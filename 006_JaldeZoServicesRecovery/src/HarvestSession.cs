@@ -61,6 +61,27 @@ internal sealed class HarvestSession
         }
     }
 
+    /// <summary>Copies every file under <paramref name="sourceDir"/> into <paramref name="destDir"/>
+    /// through <see cref="CopyFile"/>; a folder that cannot be listed is recorded as an error.</summary>
+    public void CopyDirectoryFiles(string sourceDir, string destDir, CancellationToken cancellationToken)
+    {
+        try
+        {
+            foreach (var file in _fileSystem.GetFiles(sourceDir, "*", true))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                // The relative path keeps the source's tree layout under the destination, e.g.
+                // "Game\Profiles\1.sav" lands at destDir\Profiles\1.sav.
+                var relativePath = Path.GetRelativePath(sourceDir, file);
+                CopyFile(file, Path.Combine(destDir, relativePath));
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AddError($"Failed to harvest files from '{sourceDir}': {ex.Message}");
+        }
+    }
+
     /// <summary>
     /// Success means no errors at all; a run that found nothing to copy still succeeds.
     /// </summary>
