@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using JaldeZo.Core.Interfaces;
 using JaldeZo.Core.Models;
+using JaldeZo.SafetyNet;
 
 namespace JaldeZo.Services.Uninstaller;
 
@@ -30,8 +31,6 @@ public sealed class DeepUninstallerService : IDeepUninstallerService
     private static readonly Regex SteamEntryKey = new(
         @"\\Uninstall\\Steam App (?<id>\d+)$",
         RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
-
-    private const int MaxRestorePointDescription = 100;
 
     /// <summary>Characters the restore point service refuses in a description.</summary>
     private static readonly Regex DescriptionUnsafeChars = new(
@@ -371,7 +370,7 @@ public sealed class DeepUninstallerService : IDeepUninstallerService
     private static string RestorePointDescription(string displayName)
     {
         var text = "Before uninstalling " + DescriptionUnsafeChars.Replace(displayName, string.Empty);
-        return text[..Math.Min(text.Length, MaxRestorePointDescription)].Trim();
+        return text[..Math.Min(text.Length, RestorePointScripts.MaxDescriptionLength)].Trim();
     }
 
     private static ResidualQuery QueryFor(InstalledApplication app)
