@@ -1,11 +1,12 @@
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Optimizer;
+using JaldeZo.Services.Uninstaller;
 
 namespace JaldeZo.Tests.Optimizer;
 
 public sealed class GameOptimizerServiceTests : TempFolderTest
 {
-    private readonly DiskFileSystem _fs = new();
+    private readonly FileSystemAccessor _fs = new();
 
     private string Dir(string name) => Directory.CreateDirectory(Path.Combine(Folder, name)).FullName;
 

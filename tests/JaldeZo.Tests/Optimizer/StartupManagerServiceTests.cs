@@ -1,5 +1,6 @@
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Optimizer;
+using JaldeZo.Services.Uninstaller;
 using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Optimizer;
@@ -14,7 +15,7 @@ public sealed class StartupManagerServiceTests : TempFolderTest
         Registry.SetValue(UserRun, "Discord", "\"C:\\Users\\a\\AppData\\Local\\Discord\\Update.exe\" --processStart Discord.exe");
         Directory.CreateDirectory(Folder);
         File.WriteAllText(Path.Combine(Folder, "Notas.lnk"), string.Empty);
-        var service = new StartupManagerService(Registry, new DiskFileSystem(), Folder, Path.Combine(Folder, "none"));
+        var service = new StartupManagerService(Registry, new FileSystemAccessor(), Folder, Path.Combine(Folder, "none"));
 
         var entries = await service.GetAllStartupEntriesAsync();
         var discord = Assert.Single(entries, e => e.Name == "Discord");
