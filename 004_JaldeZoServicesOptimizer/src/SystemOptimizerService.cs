@@ -19,7 +19,7 @@ public sealed class SystemOptimizerService : ISystemOptimizerService
     private readonly IPowerPlanService? _power;
     private readonly IRollbackJournal? _journal;
     private ProfileChangeRecorder? _lastRecorder;
-    private (Guid Scheme, ProcessorStateCap Caps)? _previousPower;
+    private (Guid Scheme, int MinState, int MaxState)? _previousPower;
 
     public SystemOptimizerService(
         IServiceAuditor auditor,
@@ -99,7 +99,7 @@ public sealed class SystemOptimizerService : ISystemOptimizerService
         if (_previousPower is { } previous && _power is not null)
         {
             powerRestored = await _power.SetActiveSchemeAsync(previous.Scheme, cancellationToken).ConfigureAwait(false)
-                && await _power.SetProcessorStateCapsAsync(previous.Caps.MinState, previous.Caps.MaxState, cancellationToken).ConfigureAwait(false);
+                && await _power.SetProcessorStateCapsAsync(previous.MinState, previous.MaxState, cancellationToken).ConfigureAwait(false);
         }
 
         _lastRecorder = null;
@@ -170,9 +170,10 @@ public sealed class SystemOptimizerService : ISystemOptimizerService
         }
 
         var current = await _power.GetCurrentProfileAsync(ct).ConfigureAwait(false);
+        // The current profile already carries the processor caps it read.
         if (current.IsDetected && Guid.TryParse(current.SchemeGuid, out var scheme))
         {
-            _previousPower = (scheme, await _power.GetProcessorStateCapsAsync(ct).ConfigureAwait(false));
+            _previousPower = (scheme, current.MinProcessorState, current.MaxProcessorState);
         }
 
         bool ok = Guid.TryParse(plan.PlanGuid, out var target)
