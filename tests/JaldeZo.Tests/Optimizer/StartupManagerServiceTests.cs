@@ -1,7 +1,6 @@
 using JaldeZo.Core.Models;
 using JaldeZo.Services.Optimizer;
 using JaldeZo.Services.Uninstaller;
-using JaldeZo.Tests.Fakes;
 
 namespace JaldeZo.Tests.Optimizer;
 

@@ -1,9 +1,6 @@
-using JaldeZo.Core.Models;
 using JaldeZo.SafetyNet;
 using JaldeZo.Services.Optimizer.Tweaks;
 using JaldeZo.Services.Optimizer.Tweaks.Catalog;
-using JaldeZo.Tests.Fakes;
-using JaldeZo.Tests.SafetyNet;
 
 namespace JaldeZo.Tests.Optimizer;
 

@@ -1,8 +1,5 @@
 using JaldeZo.Core.Interfaces;
-using JaldeZo.SafetyNet;
 using JaldeZo.Services.Optimizer;
-using JaldeZo.Tests.Fakes;
-using JaldeZo.Tests.SafetyNet;
 
 namespace JaldeZo.Tests.Optimizer;
 
