@@ -11,7 +11,7 @@ public sealed class WindowsProcessActions : IProcessActions
         try
         {
             using var process = Process.GetProcessById(processId);
-            return new ProcessIdentity(processId, process.StartTime.ToUniversalTime(), TryGetPath(process));
+            return TryReadIdentity(process);
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception or NotSupportedException)
         {
@@ -34,7 +34,8 @@ public sealed class WindowsProcessActions : IProcessActions
 
         using (process)
         {
-            var current = TryGetIdentity(identity.ProcessId);
+            // Read from the process already opened, not by looking the PID up a second time.
+            var current = TryReadIdentity(process);
             if (current is null)
             {
                 return ProcessKillOutcome.Unverifiable;
@@ -68,6 +69,18 @@ public sealed class WindowsProcessActions : IProcessActions
 
     private static void Explorer(string arguments) =>
         Process.Start(new ProcessStartInfo("explorer.exe", arguments) { UseShellExecute = true })?.Dispose();
+
+    private static ProcessIdentity? TryReadIdentity(Process process)
+    {
+        try
+        {
+            return new ProcessIdentity(process.Id, process.StartTime.ToUniversalTime(), TryGetPath(process));
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or NotSupportedException)
+        {
+            return null;
+        }
+    }
 
     private static string? TryGetPath(Process process)
     {
