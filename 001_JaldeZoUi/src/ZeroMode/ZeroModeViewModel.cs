@@ -107,9 +107,8 @@ public sealed class ZeroModeViewModel : ViewModelBase, ITabViewModel
 
     private async Task ReviewAsync(CancellationToken ct)
     {
-        if (Stage is ZeroModeStage.ForceDecision)
-            _session.FinishWithoutForcing();
-        if (Stage is ZeroModeStage.Report)
+        // Reset también descarta una decisión de forzar pendiente, sin construir un informe que se tiraría.
+        if (Stage is ZeroModeStage.ForceDecision or ZeroModeStage.Report)
             _session.Reset();
 
         await _session.ReviewAsync(ct).ConfigureAwait(true);
@@ -193,8 +192,6 @@ public sealed class ZeroModeViewModel : ViewModelBase, ITabViewModel
 
     private void Reset()
     {
-        if (Stage is ZeroModeStage.ForceDecision)
-            _session.FinishWithoutForcing();
         _session.Reset();
         Rows = Array.Empty<ZeroModeRowViewModel>();
         Survivors = Array.Empty<ZeroModeSurvivorViewModel>();
