@@ -30,7 +30,7 @@ public sealed class AppliedTweaksViewModel : ViewModelBase
         _journal = journal ?? throw new ArgumentNullException(nameof(journal));
         _dialogs = dialogs ?? throw new ArgumentNullException(nameof(dialogs));
 
-        RefreshCommand = CreateGuardedCommand(ct => RunExclusiveAsync(LoadAsync, "No se pudo leer los ajustes aplicados:", ct));
+        RefreshCommand = CreateGuardedCommand(RefreshAsync);
         var revert = new AsyncRelayCommand<TweakAppliedItem>(
             item => RunExclusiveAsync(ct => RevertAsync(item, ct), "No se pudo revertir el ajuste:"),
             item => item is not null && IsNotExecuting);
