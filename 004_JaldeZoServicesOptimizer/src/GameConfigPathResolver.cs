@@ -86,6 +86,8 @@ public sealed class GameConfigPathResolver
           continue;
         }
 
+        if (!_fs.DirectoryExists(r))
+          continue;
         var subdirs = _fs.GetDirectories(r, "*", false) ?? Array.Empty<string>();
         next.AddRange(subdirs);
       }

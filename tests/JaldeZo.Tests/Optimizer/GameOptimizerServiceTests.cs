@@ -41,6 +41,15 @@ public sealed class GameOptimizerServiceTests : TempFolderTest
     }
 
     [Fact]
+    public async Task ScanListsInstalledGamesWhenAWildcardConfigFolderIsMissing()
+    {
+        // Elden Ring's config sits under AppData\EldenRing\*; that folder does not exist here.
+        IReadOnlyList<DetectedGame> games = await NewService().ScanSupportedGamesAsync();
+
+        Assert.Contains(games, g => g.GameProfile.Id == "Rust" && g.IsInstalled);
+    }
+
+    [Fact]
     public async Task EngineGamePreviewsCurrentValuesAndAppliesOnlyTheChosenTweak()
     {
         string engineIni = Path.Combine(Dir(Path.Combine("local", "ShooterGame", "Saved", "Config", "Windows")), "Engine.ini");
