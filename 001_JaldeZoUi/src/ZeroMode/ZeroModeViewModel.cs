@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
 using JaldeZo.Ui.Dialogs;
+using JaldeZo.Ui.Licensing;
 using JaldeZo.Ui.Logging;
 using JaldeZo.Ui.Platform;
 using JaldeZo.Ui.ViewModels;
@@ -15,6 +16,7 @@ public sealed class ZeroModeViewModel : ViewModelBase, ITabViewModel
     private readonly ZeroModeSession _session;
     private readonly IZeroModeSettingsStore _settings;
     private readonly IUserDialogs _dialogs;
+    private readonly IProGate _pro;
 
     private IReadOnlyList<ZeroModeRowViewModel> _rows = Array.Empty<ZeroModeRowViewModel>();
     private IReadOnlyList<ZeroModeSurvivorViewModel> _survivors = Array.Empty<ZeroModeSurvivorViewModel>();
@@ -22,12 +24,13 @@ public sealed class ZeroModeViewModel : ViewModelBase, ITabViewModel
     private ZeroModeReviewSummary _summary = new(string.Empty, string.Empty);
     private string _progressText = string.Empty;
 
-    public ZeroModeViewModel(ZeroModeSession session, IZeroModeSettingsStore settings, IUserDialogs dialogs, IAppLogger logger, IUiDispatcher? ui = null)
+    public ZeroModeViewModel(ZeroModeSession session, IZeroModeSettingsStore settings, IUserDialogs dialogs, IProGate pro, IAppLogger logger, IUiDispatcher? ui = null)
         : base(logger, ui)
     {
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
         _dialogs = dialogs ?? throw new ArgumentNullException(nameof(dialogs));
+        _pro = pro ?? throw new ArgumentNullException(nameof(pro));
 
         ReviewCommand = CreateGuardedCommand(ct => RunExclusiveAsync(ReviewAsync, "No se pudo revisar las apps abiertas:", ct));
         CloseCommand = CreateGuardedCommand(ct => RunExclusiveAsync(CloseAsync, "No se pudo cerrar las apps:", ct));
@@ -36,7 +39,7 @@ public sealed class ZeroModeViewModel : ViewModelBase, ITabViewModel
         KeepVisibleCommand = CreateGuardedCommand(() => ChangeSelection(_session.KeepAllWithVisibleWindow));
         KeepEssentialsCommand = CreateGuardedCommand(() => ChangeSelection(_session.KeepOnlyEssentials));
         ForgetChoicesCommand = CreateGuardedCommand(ForgetChoices);
-        ReopenCommand = CreateGuardedCommand(Reopen);
+        ReopenCommand = CreateGuardedCommand(ct => RunExclusiveAsync(ReopenAsync, "No se pudo reabrir las apps:", ct));
         ResetCommand = CreateGuardedCommand(Reset);
         CancelCommand = new RelayCommand(CancelCurrent);
         StatusText = ZeroModeText.StageText(ZeroModeStage.Idle);
@@ -49,7 +52,7 @@ public sealed class ZeroModeViewModel : ViewModelBase, ITabViewModel
     public IRelayCommand KeepVisibleCommand { get; }
     public IRelayCommand KeepEssentialsCommand { get; }
     public IRelayCommand ForgetChoicesCommand { get; }
-    public IRelayCommand ReopenCommand { get; }
+    public IAsyncRelayCommand ReopenCommand { get; }
     public IRelayCommand ResetCommand { get; }
     public IRelayCommand CancelCommand { get; }
 
@@ -140,7 +143,7 @@ public sealed class ZeroModeViewModel : ViewModelBase, ITabViewModel
 
     private async Task ForceAsync(CancellationToken ct)
     {
-        if (Stage != ZeroModeStage.ForceDecision)
+        if (Stage != ZeroModeStage.ForceDecision || !await _pro.EnsureProUnlockedAsync(LicenseOffer.ZeroModeForceFeature, ct).ConfigureAwait(true))
             return;
 
         List<string> keys = Survivors.Where(s => s.AllowForce).SelectMany(s => s.Keys).ToList();
@@ -180,8 +183,11 @@ public sealed class ZeroModeViewModel : ViewModelBase, ITabViewModel
             ? "Se olvidaron las apps que elegiste mantener abiertas."
             : "No se pudieron olvidar las elecciones guardadas.";
 
-    private void Reopen()
+    private async Task ReopenAsync(CancellationToken ct)
     {
+        if (!await _pro.EnsureProUnlockedAsync(LicenseOffer.ZeroModeReopenFeature, ct).ConfigureAwait(true))
+            return;
+
         List<ReopenCandidate> current = ReopenItems.Select(r => r.Current).ToList();
         _session.SaveReopenProfile(current);
         IReadOnlyList<ReopenResult> results = _session.ReopenSelected(current.Where(c => c.IsMarked));
