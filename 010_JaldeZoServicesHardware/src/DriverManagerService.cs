@@ -148,7 +148,7 @@ public sealed partial class DriverManagerService : IDriverManagerService
     public async Task<bool> BackupDriversAsync(string destinationFolder, CancellationToken ct = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(destinationFolder);
-        var result = await _processRunner.RunAsync(PnpUtil, $"/export-driver * \"{destinationFolder.TrimEnd('\\')}\"", UpdateTimeout, true, ct).ConfigureAwait(false);
+        var result = await _processRunner.RunAsync(PnpUtil, $"/export-driver * \"{destinationFolder.TrimEnd('\\')}\"", UpdateTimeout, false, ct).ConfigureAwait(false);
         return result.IsSuccess;
     }
 
