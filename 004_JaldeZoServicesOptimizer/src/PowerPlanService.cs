@@ -101,7 +101,7 @@ public sealed class PowerPlanService : IPowerPlanService
     /// <inheritdoc />
     public async Task<bool> SetActiveSchemeAsync(Guid schemeGuid, CancellationToken cancellationToken = default) =>
         schemeGuid != Guid.Empty
-        && await RunAsync("/setactive " + schemeGuid.ToString("D"), true, cancellationToken).ConfigureAwait(false) is not null;
+        && await RunAsync("/setactive " + schemeGuid.ToString("D"), false, cancellationToken).ConfigureAwait(false) is not null;
 
     private static PowerProfileInfo Describe(Guid guid, string name, bool active, int min, int max) => new()
     {
