@@ -373,6 +373,10 @@ public sealed class ProcessLassoEngine : IProcessLassoEngine, IDisposable
         // A process whose priority can't be read is skipped entirely, so nothing is recorded that
         // could not be restored.
         if (originalPriority == null) return;
+        // A process Pro Balance still throttles takes its saved priority and leaves that list, so
+        // the release does not undo the boost and the restore puts back the real original.
+        if (_throttledProcesses.Remove(pid, out var throttled))
+            originalPriority = throttled.OriginalPriority;
 
         var settings = _settings;
 
