@@ -6,7 +6,10 @@ namespace JaldeZo.Ui.Diagnostics.Crash;
 /// <summary>
 /// Volcado de desbordamiento de pila: un manejador vectorial de excepciones de Windows que, ante
 /// <c>EXCEPTION_STACK_OVERFLOW</c>, deja en la carpeta de diagnóstico las últimas acciones antes
-/// de que el proceso muera (un desbordamiento no pasa por los manejadores .NET). Solo Windows.
+/// de que el proceso muera (un desbordamiento no pasa por los manejadores .NET). Se registra el
+/// último, después del manejador del runtime (entrar en código .NET antes que él es un error fatal):
+/// solo ve lo que el runtime deja pasar, como un desbordamiento en código nativo; uno en código .NET
+/// puede terminarlo el propio runtime antes de llegar aquí. Solo Windows.
 /// </summary>
 public static class StackOverflowDumper
 {
@@ -40,7 +43,7 @@ public static class StackOverflowDumper
 
         s_directory = directory;
         s_trail = trail;
-        s_handle = AddVectoredExceptionHandler(1, s_handler);
+        s_handle = AddVectoredExceptionHandler(0, s_handler);
         return s_handle != 0;
     }
 
