@@ -12,7 +12,7 @@ public sealed class SingleInstanceGuard : IDisposable
     private const string ActivationSuffix = ".Activar";
 
     private readonly string _name;
-    private readonly Mutex _mutex;
+    private readonly Mutex? _mutex;
     private readonly EventWaitHandle? _activation;
     private readonly RegisteredWaitHandle? _activationWait;
     private bool _disposed;
@@ -25,7 +25,16 @@ public sealed class SingleInstanceGuard : IDisposable
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
         _name = name;
-        _mutex = new Mutex(false, name);
+        try
+        {
+            _mutex = new Mutex(false, name);
+        }
+        catch (UnauthorizedAccessException)
+        {
+            // The lock exists but cannot be opened (an elevated copy holds it): another copy is running.
+            return;
+        }
+
         try
         {
             IsFirstInstance = _mutex.WaitOne(waitForPrevious);
@@ -100,7 +109,7 @@ public sealed class SingleInstanceGuard : IDisposable
         {
             try
             {
-                _mutex.ReleaseMutex();
+                _mutex!.ReleaseMutex();
             }
             catch (ApplicationException)
             {
@@ -108,6 +117,6 @@ public sealed class SingleInstanceGuard : IDisposable
             }
         }
 
-        _mutex.Dispose();
+        _mutex?.Dispose();
     }
 }
