@@ -188,6 +188,8 @@ public sealed class ZeroModeRowViewModel : ObservableObject
     /// <summary>Whether the checkbox is offered at all.</summary>
     public bool CanToggle => Program.CanChange;
     public bool ShouldClose { get => !IsProtected; set => IsProtected = !value; }
+    /// <summary>Which of the two the row is in, with the words of <see cref="ZeroModeText.CloseConfirmation"/>.</summary>
+    public string ChoiceText => ShouldClose ? "Cerrar" : "Mantener abierta";
     public bool IsDynamic => Program.IsDynamic;
 
     public bool IsProtected
@@ -206,6 +208,7 @@ public sealed class ZeroModeRowViewModel : ObservableObject
             {
                 SetProperty(ref _isProtected, value);
                 OnPropertyChanged(nameof(ShouldClose));
+                OnPropertyChanged(nameof(ChoiceText));
                 _changed?.Invoke();
                 return;
             }
