@@ -1,7 +1,9 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Windows;
+using System.Windows.Markup;
 using System.Windows.Threading;
 using JaldeZo.Ui.Bootstrap;
 using JaldeZo.Ui.Diagnostics;
@@ -135,6 +137,11 @@ public partial class App : Application
         // The signal may arrive on a non-UI thread; BeginInvoke moves the window call to the
         // dispatcher. Null before the window exists, so early signals do nothing.
         _singleInstance.ActivationRequested += () => Dispatcher.BeginInvoke(() => _mainWindow?.BringToFront());
+
+        // WPF da formato en en-US a fechas y números enlazados salvo que se fije el idioma: se usa
+        // la cultura actual.
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
+            new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
 
         // Un fallo al construir o mostrar la ventana se registra, se avisa al usuario y el
         // proceso se cierra con StartupGuard.FailureExitCode.
