@@ -657,7 +657,7 @@ public sealed class OptimizeViewModel : ViewModelBase, ITabViewModel
             // The confirmation is reset after every batch, so the next risky apply needs fresh
             // consent.
             ResetConfirmation();
-        }, ct).ConfigureAwait(true);
+        }).ConfigureAwait(true);
 
         StatusText = BuildStatus(results, batch);
 
