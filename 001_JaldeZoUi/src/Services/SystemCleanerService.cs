@@ -32,7 +32,8 @@ public sealed class SystemCleanerService : ISystemCleaner
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct SHQUERYRBINFO
     {
-        public int cbSize;
+        // Pointer-sized so the 64-bit layout gets the native padding after the DWORD.
+        public nint cbSize;
         public long i64Size;
         public long i64NumItems;
     }
@@ -701,8 +702,9 @@ public sealed class SystemCleanerService : ISystemCleaner
         {
             try
             {
-                // cbSize must be set before the call. With Pack = 4 the struct is 4 + 8 + 8 = 20
-                // bytes, and the shell uses this field to recognize the layout.
+                // cbSize must be set before the call. With a pointer-sized cbSize and Pack = 4 the
+                // struct is 20 bytes in a 32-bit process and 24 in a 64-bit one, and the shell uses
+                // this field to recognize the layout.
                 var rbInfo = new SHQUERYRBINFO { cbSize = Marshal.SizeOf<SHQUERYRBINFO>() };
                 // A null root queries the recycle bins of all drives together.
                 int hr = SHQueryRecycleBin(null, ref rbInfo);
