@@ -152,7 +152,7 @@ public static class PackageSwapper
         // Restoring runs newest first, so the last install is undone before the earlier ones.
         // ToArray forces every TryRestore to run before All inspects the results, so one failure
         // does not stop the remaining files from being restored.
-        return swapped.Reverse().ToArray().Select(TryRestore).All(ok => ok);
+        return swapped.Reverse().Select(TryRestore).ToArray().All(ok => ok);
     }
 
     /// <summary>Instala un archivo y devuelve lo que hay que saber para deshacerlo.</summary>

@@ -72,7 +72,9 @@ public sealed class UpdatePackageTests : IDisposable
         Assert.True(swap.Success, swap.Error);
         Assert.Equal("nueva", await File.ReadAllTextAsync(target));
         Assert.Equal([target + ".old"], swap.Backups);
-        Assert.True(PackageSwapper.Rollback(swap.Swapped));
+        // A later file whose backup cannot be put back does not keep the earlier ones from being restored.
+        var lost = new SwappedFile(Path.Combine(_root, "lost.dll"), Path.Combine(_root, "lost.dll.old"));
+        Assert.False(PackageSwapper.Rollback([.. swap.Swapped, lost]));
         Assert.Equal("vieja", await File.ReadAllTextAsync(target));
     }
 
