@@ -169,7 +169,11 @@ public sealed class FileSystemQuarantineStore : IQuarantineStore
         {
             Directory.Move(source, destination); // rápido en el mismo volumen
         }
-        catch (IOException) when (!Directory.Exists(destination))
+        catch (IOException) when (!Directory.Exists(destination) &&
+            !string.Equals(
+                Path.GetPathRoot(Path.GetFullPath(source)),
+                Path.GetPathRoot(Path.GetFullPath(destination)),
+                StringComparison.OrdinalIgnoreCase))
         {
             // Cross-volume directory moves fail in Directory.Move, so the tree is copied and then
             // the source is deleted. The source is removed only after a complete copy.
