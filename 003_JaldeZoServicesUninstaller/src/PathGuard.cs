@@ -78,9 +78,9 @@ public sealed class PathGuard
         reason = string.Empty;
         var candidate = path.Trim();
 
-        // Both UNC shares and device prefixes such as \\?\ start with two backslashes; rejecting
-        // them first keeps them out of GetFullPath, which would accept them as fully qualified.
-        if (candidate.StartsWith("\\\\", StringComparison.Ordinal))
+        // Both UNC shares and device prefixes such as \\?\ start with two separators (either slash);
+        // rejecting them first keeps them out of GetFullPath, which would accept them as fully qualified.
+        if (candidate.Replace('/', '\\').StartsWith("\\\\", StringComparison.Ordinal))
         {
             reason = $"Rutas UNC o con prefijo de dispositivo no permitidas: {candidate}";
             return null;
