@@ -151,7 +151,7 @@ public static class UninstallCommandParser
     }
 
     /// <summary>
-    /// Unquoted: an executable path may itself contain spaces, so the shortest prefix that
+    /// Unquoted: an executable path may itself contain spaces, so the longest prefix that
     /// names an existing absolute file is taken as the program and the rest as
     /// arguments.
     /// <para>
@@ -161,16 +161,16 @@ public static class UninstallCommandParser
     /// </summary>
     private static (string File, string Args)? SplitUnquoted(string text, Func<string, bool> fileExists)
     {
-        // Every cut point, shortest candidate first. Only an ABSOLUTE candidate may run —
+        // Every cut point, longest candidate first. Only an ABSOLUTE candidate may run —
         // resolving a relative one depends on the working directory.
-        for (var end = 0; end <= text.Length; end++)
+        for (var end = text.Length; end >= 0; end--)
         {
             // Cuts happen only at spaces or at the end of the text. For example "C:\Program
-            // Files\a.exe /S" tries "C:\Program", then "C:\Program Files\a.exe".
+            // Files\a.exe /S" tries "C:\Program Files\a.exe", then "C:\Program".
             if (end < text.Length && text[end] != ' ') continue;
 
-            // The shortest existing prefix wins, so if both "C:\Program" and the longer path
-            // exist, the shorter one runs.
+            // The longest existing prefix wins, so if both "C:\Program" and the longer path
+            // exist, the longer one runs.
             var resolved = text[..end] is var program && Path.IsPathFullyQualified(program)
                 ? ResolveExisting(program, fileExists)
                 : null;

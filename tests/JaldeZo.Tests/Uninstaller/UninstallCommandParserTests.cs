@@ -16,6 +16,12 @@ public sealed class UninstallCommandParserTests
         Assert.True(result.IsValid);
         Assert.Equal(Uninstaller + ".exe", result.Command!.FileName);
         Assert.Equal("/SILENT /REMOVE", result.Command.Arguments);
+
+        // The main program beside its uninstaller is a shorter existing prefix; the uninstaller still runs.
+        var app = Path.Combine(Path.GetDirectoryName(Uninstaller)!, "Acme");
+        var beside = UninstallCommandParser.Parse($"{app} Uninstall.exe /S", p => p == app + ".exe" || p == app + " Uninstall.exe");
+        Assert.Equal(app + " Uninstall.exe", beside.Command!.FileName);
+        Assert.Equal("/S", beside.Command.Arguments);
     }
 
     [Fact]
