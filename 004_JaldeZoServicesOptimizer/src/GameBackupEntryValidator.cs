@@ -158,7 +158,7 @@ internal sealed class GameBackupEntryValidator
     {
         var raw = path?.Trim() ?? string.Empty;
         if (raw.Length == 0
-            || raw.StartsWith(@"\\", StringComparison.Ordinal)
+            || raw.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal)
             || !Path.IsPathFullyQualified(raw)
             || raw.Split('\\', '/').Contains("..")
             || raw.IndexOf(':', 2) >= 0)
