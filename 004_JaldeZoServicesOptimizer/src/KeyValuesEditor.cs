@@ -26,7 +26,7 @@ public static class KeyValuesEditor
             // The key is regex-escaped, but it must be a quoted key followed directly by a quoted
             // string, so keys that open a { block never match.
             Regex leaf = new(
-                $"\"{Regex.Escape(tweak.Key)}\"\\s+\"[^\"]*\"",
+                $"\"{Regex.Escape(tweak.Key)}\"\\s+\"(?:[^\"\\\\]|\\\\.)*\"",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             // The key and value are written as given, without escaping, and separated by two tabs.
             string pair = $"\"{tweak.Key}\"\t\t\"{tweak.Value}\"";
