@@ -14,7 +14,7 @@ namespace JaldeZo.Services.Optimizer
         /// An interface subkey may only contain letters, digits, braces and hyphens, at most 80
         /// characters; a backslash is not allowed, so no deeper key can match.
         /// </summary>
-        private static readonly Regex InterfaceSegment = new(@"^[A-Za-z0-9{}\-]{1,80}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex InterfaceSegment = new(@"^[A-Za-z0-9{}\-]{1,80}\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
         private static readonly string[] FixedKeys = [Tcpip, SystemProfile, GameBar, GameConfigStore, GameDvr];
         private const string InterfacesPrefix = Tcpip + "\\Interfaces\\";
         private const int MaxValueNameLength = 255;
