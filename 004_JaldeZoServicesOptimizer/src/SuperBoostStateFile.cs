@@ -192,6 +192,7 @@ public sealed class SuperBoostStateFile : ISuperBoostStateStore
             using var doc = JsonDocument.Parse(text);
             if (doc.RootElement.ValueKind == JsonValueKind.Object
                 && doc.RootElement.TryGetProperty("schemaVersion", out var v)
+                && v.ValueKind == JsonValueKind.Number
                 && v.TryGetInt32(out var version))
                 return version;
             return null;

@@ -35,11 +35,13 @@ public sealed class SuperBoostRecoveryTests : TempFolderTest
         Assert.False(File.Exists(StatePath));
     }
 
-    [Fact]
-    public async Task TamperedStateIsSetAsideWithAWarningInsteadOfBeingTrusted()
+    [Theory]
+    [InlineData("{\"schemaVersion\":1,\"snapshotId\":\"../../x\"}")]
+    [InlineData("{\"schemaVersion\":\"1\"}")]
+    public async Task TamperedStateIsSetAsideWithAWarningInsteadOfBeingTrusted(string content)
     {
         Directory.CreateDirectory(Folder);
-        File.WriteAllText(StatePath, "{\"schemaVersion\":1,\"snapshotId\":\"../../x\"}");
+        File.WriteAllText(StatePath, content);
 
         var orchestrator = NewOrchestrator();
 
