@@ -118,7 +118,7 @@ public static class PrivacyTweaks
             Title = "No pedir comentarios sobre Windows",
             Description = "Windows deja de preguntarte con ventanas emergentes si estás satisfecho con el sistema. Puedes seguir enviando comentarios a mano desde la aplicación Centro de opiniones.",
             Effect = TweakEffect.Both, Requirements = CatalogBuilders.UserOnly(),
-            Operations = CatalogBuilders.Ops(CatalogBuilders.UserDword(@"Software\Microsoft\Siuf\Rules", "NumberOfSIUFInSeconds", 0)),
+            Operations = CatalogBuilders.Ops(CatalogBuilders.UserDword(@"Software\Microsoft\Siuf\Rules", "NumberOfSIUFInPeriod", 0)),
             Sources = CatalogBuilders.Src(),
             SearchTerms = CatalogBuilders.Terms("comentarios", "feedback", "encuestas", "siuf"),
         },
