@@ -74,14 +74,13 @@ internal static class ChkdskResultMapper
     }
 
     /// <summary>
-    /// Detects an unanswered chkdsk yes/no confirm prompt: any question mark or a
-    /// "(Y/N)"/"(S/N)" token in the output.
+    /// Detects an unanswered chkdsk yes/no confirm prompt: a "(Y/N)"/"(S/N)" token in the output.
     /// </summary>
     private static bool IsUnansweredPrompt(string output)
     {
-        // Any question mark counts as a prompt, not only the "(Y/N)" or "(S/N)" token.
+        // Only the "(Y/N)" or "(S/N)" token counts as a prompt; a bare question mark does not.
         return !string.IsNullOrEmpty(output)
-            && (output.Contains('?') || YesNoPrompt.IsMatch(output));
+            && YesNoPrompt.IsMatch(output);
     }
 
     /// <summary>
