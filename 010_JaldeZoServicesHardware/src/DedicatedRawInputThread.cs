@@ -75,7 +75,9 @@ public sealed class DedicatedRawInputThread : IRawInputRegistrar, IDisposable
         {
             // A second Register while the thread runs returns the earlier result instead of
             // starting another thread.
-            if (_thread is not null) return _startResult;
+            if (_thread is not null && _stopping) StopLocked();
+            if (_thread is not null)
+                return _stopping ? new RawInputRegistrationResult(false, -3, "Unregister (Join agotado)") : _startResult;
             _ready.Reset();
             _stopping = false;
             _foregroundAcquired = false;
@@ -112,16 +114,16 @@ public sealed class DedicatedRawInputThread : IRawInputRegistrar, IDisposable
     {
         var thread = _thread;
         if (thread is null) return new RawInputRegistrationResult(true, 0, "Unregister");
-        _thread = null;
         // Set before posting WM_CLOSE so WM_DESTROY can tell a requested stop from the user
         // closing the visible window.
         _stopping = true;
         var hwnd = _hwnd;
         if (hwnd != IntPtr.Zero) RawInputNative.PostMessage(hwnd, WmClose, IntPtr.Zero, IntPtr.Zero);
-        // On join timeout the thread is already detached from _thread, so a later Register can
-        // start a new one.
+        // On join timeout the thread stays in _thread, so a later Register cannot start a second
+        // one while it still runs.
         if (!thread.Join(JoinTimeoutMs))
             return new RawInputRegistrationResult(false, -3, "Unregister (Join agotado)");
+        _thread = null;
         return _stopResult;
     }
 
