@@ -146,9 +146,9 @@ public sealed class FileSystemQuarantineStore : IQuarantineStore
     private static void RequireLocalAbsolute(string path)
     {
         string trimmed = path?.Trim() ?? string.Empty;
-        // UNC paths starting with "\\", relative paths and paths with ".." segments are rejected.
+        // UNC paths starting with two slashes of either kind, relative paths and paths with ".." segments are rejected.
         // Whitespace-only or null input also fails.
-        if (trimmed.Length == 0 || trimmed.StartsWith(@"\\", StringComparison.Ordinal) ||
+        if (trimmed.Length == 0 || trimmed.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal) ||
             !Path.IsPathFullyQualified(trimmed) ||
             trimmed.Split('\\', '/').Contains(".."))
         {
