@@ -14,11 +14,11 @@ internal static class DebloatGuards
 {
     /// <summary>Un token simple: letras, dígitos, punto, guion y guion bajo, sin comodines.</summary>
     private static readonly Regex PackageToken = new(
-        @"^[A-Za-z0-9][A-Za-z0-9._-]{2,63}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"^[A-Za-z0-9][A-Za-z0-9._-]{2,63}\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>Nombre de servicio de Windows: letras, dígitos, punto, subrayado y guion.</summary>
     private static readonly Regex ServiceName = new(
-        @"^[A-Za-z0-9_.\-]{1,256}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"^[A-Za-z0-9_.\-]{1,256}\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Fragmentos de los paquetes protegidos. Se comparan por subcadena con el token pedido

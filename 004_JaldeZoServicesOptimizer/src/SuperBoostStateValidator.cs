@@ -22,8 +22,8 @@ internal static partial class SuperBoostStateValidator
     /// The SnapshotId only allows letters, digits, underscore and hyphen, 1 to 100 characters, so
     /// the value is safe to use in names and paths.
     /// </summary>
-    private static readonly Regex SnapshotId = new(@"^[A-Za-z0-9_\-]{1,100}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly Regex ProcessName = new(@"^[\w\-. ()\[\]]{1,128}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex SnapshotId = new(@"^[A-Za-z0-9_\-]{1,100}\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex ProcessName = new(@"^[\w\-. ()\[\]]{1,128}\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly HashSet<string> Kinds = new(StringComparer.Ordinal)
     { nameof(RegistryValueKind.DWord), nameof(RegistryValueKind.QWord), nameof(RegistryValueKind.String), nameof(RegistryValueKind.ExpandString), nameof(RegistryValueKind.MultiString), nameof(RegistryValueKind.Binary) };
 

@@ -32,12 +32,12 @@ internal sealed class RollbackExecutor
     private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(30);
 
     private static readonly Regex ServiceName = new(
-        @"^[A-Za-z0-9_.\-]{1,256}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"^[A-Za-z0-9_.\-]{1,256}\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex Guid = new(
-        @"^[0-9a-fA-F]{8}(-[0-9a-fA-F]{4}){3}-[0-9a-fA-F]{12}$",
+        @"^[0-9a-fA-F]{8}(-[0-9a-fA-F]{4}){3}-[0-9a-fA-F]{12}\z",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex Keyword = new(
-        @"^[*A-Za-z0-9_]{1,128}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"^[*A-Za-z0-9_]{1,128}\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly string[] StartTypes =
     [
         "auto", "demand", "disabled",

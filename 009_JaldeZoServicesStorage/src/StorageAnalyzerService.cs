@@ -20,7 +20,7 @@ public sealed partial class StorageAnalyzerService : IStorageAnalyzerService
 
     // Only plain device identifiers may reach smartctl as a device argument, so a name
     // such as "-dtest" can never be taken as an option.
-    [GeneratedRegex(@"^(/dev/\w+|\\\\\.\\PhysicalDrive\d+)$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^(/dev/\w+|\\\\\.\\PhysicalDrive\d+)\z", RegexOptions.CultureInvariant)]
     private static partial Regex DevicePathRegex();
 
     internal static bool IsValidDevicePath(string? devicePath)

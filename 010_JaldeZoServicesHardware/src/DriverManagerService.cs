@@ -228,7 +228,7 @@ public sealed partial class DriverManagerService : IDriverManagerService
             ?? $"código de salida {result.ExitCode}";
     }
 
-    [GeneratedRegex(@"^oem\d+\.inf$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^oem\d+\.inf\z", RegexOptions.IgnoreCase)]
     private static partial Regex PublishedName();
 
     [GeneratedRegex(@"^\{[0-9a-f-]{36}\}$", RegexOptions.IgnoreCase)]

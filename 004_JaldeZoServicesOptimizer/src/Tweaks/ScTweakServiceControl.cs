@@ -15,7 +15,7 @@ public sealed class ScTweakServiceControl : ITweakServiceControl
     /// Names are limited to letters, digits, '_', '.' and '-' because they are placed unquoted in
     /// the sc.exe arguments and the registry path.
     /// </summary>
-    private static readonly Regex NamePattern = new("^[A-Za-z0-9_.\\-]{1,256}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex NamePattern = new("^[A-Za-z0-9_.\\-]{1,256}\\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Only these four types are ever written; boot and system are reported by GetStartType but
