@@ -180,7 +180,7 @@ public sealed class GameCatalogProvider : IGameCatalogProvider
                 var displayName = root.TryGetProperty("DisplayName", out var displayNameElem) ? displayNameElem.GetString() : null;
                 var installLocation = root.TryGetProperty("InstallLocation", out var installLocElem) ? installLocElem.GetString() : null;
                 // Missing or non-integer sizes become zero rather than failing the manifest.
-                var installSize = root.TryGetProperty("InstallSize", out var installSizeElem) && installSizeElem.TryGetInt64(out var parsedSize) ? parsedSize : 0L;
+                var installSize = root.TryGetProperty("InstallSize", out var installSizeElem) && installSizeElem.ValueKind == System.Text.Json.JsonValueKind.Number && installSizeElem.TryGetInt64(out var parsedSize) ? parsedSize : 0L;
                 var appName = root.TryGetProperty("AppName", out var appNameElem) ? appNameElem.GetString() : null;
 
                 // Entries lacking either a display name or an install location are skipped.
