@@ -23,7 +23,7 @@ internal static class ChkdskResultMapper
     };
 
     /// <summary>
-    /// KTD-025/M-011: matches a chkdsk /F yes/no confirm prompt. Console chkdsk ends the
+    /// Matches a chkdsk /F yes/no confirm prompt. Console chkdsk ends the
     /// locked-volume prompt with "(Y/N)" in English and "(S/N)" in Spanish; case-insensitive
     /// so "(y/n)" still registers as a prompt.
     /// </summary>
@@ -41,7 +41,7 @@ internal static class ChkdskResultMapper
         // through output rather than through a distinct code.
         if (MentionsScheduling(result.StandardOutput))
         {
-            // KTD-025/M-011: chkdsk wrote "next boot" text but the volume was locked, so
+            // Chkdsk wrote "next boot" text but the volume was locked, so
             // JaldeZo could not answer the interactive "(S/N)" confirm itself. The scan never
             // ran, so report an actionable state instead of a soft "scheduled" notice.
             if (IsUnansweredPrompt(result.StandardOutput))

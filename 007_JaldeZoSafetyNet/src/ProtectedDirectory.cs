@@ -6,7 +6,7 @@ using System.Security.Principal;
 namespace JaldeZo.SafetyNet;
 
 /// <summary>
-/// Asegura la ACL de las carpetas de estado de JaldeZo (Fase 3.2).
+/// Asegura la ACL de las carpetas de estado de JaldeZo.
 ///
 /// El motor de políticas corre como Administrador. El journal, las
 /// quarantine y las claves CustomFile guardan dentro waypoints de rollback;
@@ -28,7 +28,7 @@ public static class ProtectedDirectory
 
     /// <summary>
     /// Asegura la carpeta para el cliente estándar desatendido: ACL estricta
-    /// SYSTEM y Administrators (fase 3.2).
+    /// SYSTEM y Administrators.
     /// No lanza por fallos de ACL (avisa por Trace).
     /// </summary>
     public static ProtectedDirectoryResult EnsureSecure(string path)

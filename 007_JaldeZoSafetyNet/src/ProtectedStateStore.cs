@@ -3,7 +3,7 @@ using JaldeZo.Core.Interfaces;
 namespace JaldeZo.SafetyNet;
 
 /// <summary>
-/// Adaptador de producción de <see cref="IProtectedStateStore"/> (F3.2).
+/// Adaptador de producción de <see cref="IProtectedStateStore"/>.
 /// </summary>
 public sealed class ProtectedStateStore : IProtectedStateStore
 {

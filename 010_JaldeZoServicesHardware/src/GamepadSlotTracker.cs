@@ -1,7 +1,7 @@
 namespace JaldeZo.Services.Hardware;
 
 /// <summary>
-/// Per-slot observed polling state (PLAN §5 / W2): packet cadence, jitter and
+/// Per-slot observed polling state: packet cadence, jitter and
 /// input→read latency for one Xbox-API gamepad slot, LatencyFleX-style
 /// measured evidence rather than a fabricated “latency” number.
 /// </summary>

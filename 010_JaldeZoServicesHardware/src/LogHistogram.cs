@@ -3,8 +3,7 @@ using System.Numerics;
 namespace JaldeZo.Services.Hardware;
 
 /// <summary>
-/// Fixed-memory log-bucketed integer histogram (PLAN §17, "p99.9 display-timing
-/// accountant"): four sub-buckets per octave, so high percentiles can be read
+/// Fixed-memory log-bucketed integer histogram: four sub-buckets per octave, so high percentiles can be read
 /// from a session of any length in constant memory — the replacement for the
 /// bounded 8192-sample trace window. One instance per session, drained and
 /// reset by the analysis lane at session end; it belongs to the provider's

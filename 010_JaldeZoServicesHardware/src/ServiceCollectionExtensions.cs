@@ -3,7 +3,7 @@ using JaldeZo.Core.Interfaces;
 
 namespace JaldeZo.Services.Hardware;
 
-/// <summary>Registro DI de Fase 2.1: telemetría de pantalla y periféricos.</summary>
+/// <summary>Registro DI de la telemetría de pantalla y periféricos.</summary>
 public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddDisplayTelemetryService(this IServiceCollection services)

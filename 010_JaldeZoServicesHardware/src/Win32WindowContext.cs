@@ -1,7 +1,7 @@
 namespace JaldeZo.Services.Hardware;
 
 /// <summary>
-/// Per-window evidence for the snapshot's HOST block (PLAN §9) and the
+/// Per-window evidence for the snapshot's HOST block and the
 /// varying-input detector: whether the game's window owns the foreground and
 /// whether the cursor sits inside its client rectangle. Sampled on the existing
 /// 125 Hz capture thread, so the captured session itself starts none of this

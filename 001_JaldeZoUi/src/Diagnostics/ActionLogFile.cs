@@ -3,13 +3,13 @@ using System.IO;
 namespace JaldeZo.Ui.Diagnostics;
 
 /// <summary>
-/// Registro persistente de la acción del usuario (B5): <c>acciones.log</c> en el directorio de
+/// Registro persistente de la acción del usuario: <c>acciones.log</c> en el directorio de
 /// diagnóstico. Append con write-through por línea, leyenda de omitidas, cap de tasa por segundo
 /// y rotación <c>.old</c> a 96 KB.
 /// </summary>
 public sealed class ActionLogFile
 {
-    /// <summary>Nombre del fichero: cada línea es una acción de usuario (B5).</summary>
+    /// <summary>Nombre del fichero: cada línea es una acción de usuario.</summary>
     public const string FileName = "acciones.log";
 
     /// <summary>Umbral de rotación: 96 KB por fichero activo; el <c>.old</c> absorbe lo retirado.</summary>

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace JaldeZo.Ui.Diagnostics;
 
 /// <summary>
-/// Nombres legibles de los métodos de comando (B5): el nombre que el compilador genera para una
+/// Nombres legibles de los métodos de comando: el nombre que el compilador genera para una
 /// lambda (<c>&lt;Metodo&gt;b__43_0</c>) se reduce a <c>Metodo.lambda</c>; los demás nombres
 /// pasan tal cual.
 /// </summary>

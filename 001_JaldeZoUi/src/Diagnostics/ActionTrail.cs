@@ -3,13 +3,13 @@ using System.Runtime.CompilerServices;
 namespace JaldeZo.Ui.Diagnostics;
 
 /// <summary>
-/// Registro circular de las últimas acciones del usuario (B5): navegación, clics y comandos.
+/// Registro circular de las últimas acciones del usuario: navegación, clics y comandos.
 /// Captura en memoria siempre; si hay un <see cref="ActionLogFile"/> ligado, cada acción se
 /// añade también al registro persistente.
 /// </summary>
 public sealed class ActionTrail
 {
-    /// <summary>Capacidad por defecto: últimas 40 acciones (decisión de B5).</summary>
+    /// <summary>Capacidad por defecto: últimas 40 acciones.</summary>
     public const int DefaultCapacity = 40;
 
     /// <summary>Etiqueta de la pestaña activa cuando ninguna se ha abierto.</summary>

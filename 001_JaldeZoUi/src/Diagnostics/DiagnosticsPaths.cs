@@ -3,7 +3,7 @@ using System.IO;
 namespace JaldeZo.Ui.Diagnostics;
 
 /// <summary>
-/// Rutas canónicas de los sensores de Lote B. Todo va bajo
+/// Rutas canónicas de los sensores de diagnóstico. Todo va bajo
 /// <c>%LOCALAPPDATA%\JaldeZo\diagnostico\</c>, salvo que la variable de entorno
 /// <see cref="DirectoryVariable"/> traiga otra ruta, que entonces se usa tal cual.
 /// </summary>
@@ -12,7 +12,7 @@ public static class DiagnosticsPaths
     /// <summary>Variable de entorno para redirigir el directorio en tests.</summary>
     public const string DirectoryVariable = "JALDEZO_DIAG_DIR";
 
-    /// <summary>Prefijo de los informes de última voluntad (B6): <c>ultima-voluntad-&lt;fecha&gt;.txt</c>.</summary>
+    /// <summary>Prefijo de los informes de última voluntad: <c>ultima-voluntad-&lt;fecha&gt;.txt</c>.</summary>
     public const string ReportPrefix = "ultima-voluntad-";
 
     public static string DefaultDirectory()

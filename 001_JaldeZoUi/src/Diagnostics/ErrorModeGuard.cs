@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace JaldeZo.Ui.Diagnostics;
 
 /// <summary>
-/// Guardarraíl previo (B2): añade <c>SEM_FAILCRITICALERRORS | SEM_NOGPFAULTERRORBOX</c> al modo
+/// Guardarraíl previo: añade <c>SEM_FAILCRITICALERRORS | SEM_NOGPFAULTERRORBOX</c> al modo
 /// de error actual vía <c>SetErrorMode</c> antes de cualquier ventana, de modo que un fallo
 /// crítico no despliegue un diálogo modal del sistema. Se llama una sola vez al arranque.
 /// </summary>

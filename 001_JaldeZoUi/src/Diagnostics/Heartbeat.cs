@@ -3,7 +3,7 @@ using System.IO;
 namespace JaldeZo.Ui.Diagnostics;
 
 /// <summary>
-/// Latido de vida del proceso (B5): una línea a <c>latido.log</c> en el directorio de diagnóstico
+/// Latido de vida del proceso: una línea a <c>latido.log</c> en el directorio de diagnóstico
 /// cada 30 s con métricas del proceso, pestaña activa y última acción, con rotación <c>.old</c>
 /// a 128 KB. Si el fichero deja de crecer, el proceso ya no estaba vivo.
 /// </summary>
@@ -15,7 +15,7 @@ public sealed class Heartbeat : IDisposable
     /// <summary>Umbral de rotación: lo antiguo a <c>latido.log.old</c>.</summary>
     public const long MaxBytes = 128L * 1024;
 
-    /// <summary>Periodo entre latidos (decisión de B5: 30 s).</summary>
+    /// <summary>Periodo entre latidos (30 s).</summary>
     public static readonly TimeSpan DefaultInterval = TimeSpan.FromSeconds(30);
 
     private readonly string _directory;

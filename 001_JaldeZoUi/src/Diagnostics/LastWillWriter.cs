@@ -4,7 +4,7 @@ using System.Threading;
 namespace JaldeZo.Ui.Diagnostics;
 
 /// <summary>
-/// Informe de última voluntad (B6): escribe a disco una fotografía del proceso — versión, hora,
+/// Informe de última voluntad: escribe a disco una fotografía del proceso — versión, hora,
 /// tipo, hilo, métricas del proceso, SO, la excepción con la pila abreviada (primeras 30 y
 /// últimas 10 líneas) y las últimas acciones —. Un informe en vuelo a la vez, tope de 24.000
 /// caracteres, escritura write-through y retención de los más recientes.

@@ -1,7 +1,7 @@
 namespace JaldeZo.Ui.Diagnostics;
 
 /// <summary>
-/// Sonda de memoria opcional (B6). Desactivada por defecto: sin la variable
+/// Sonda de memoria opcional. Desactivada por defecto: sin la variable
 /// <see cref="EnvironmentVariable"/> no hace nada.
 /// <para>
 /// Con la variable, que trae la ruta del fichero, el arranque escribe la cabecera CSV y arranca

@@ -56,7 +56,7 @@ public sealed class GameProfileChoiceViewModel : ObservableObject
 }
 
 /// <summary>
-/// Estado del preview de perfil de juego (L2.7). Presenta los ajustes (recomendado / dudoso,
+/// Estado del preview de perfil de juego. Presenta los ajustes (recomendado / dudoso,
 /// marcado por defecto según <c>SelectedByDefault</c>) y expone <c>SelectedIds</c> tras el
 /// cierre. El usuario decide; la vista nunca escribe nada.
 /// </summary>

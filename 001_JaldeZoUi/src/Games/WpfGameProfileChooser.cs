@@ -6,7 +6,7 @@ using JaldeZo.Ui.Views;
 namespace JaldeZo.Ui.Games;
 
 /// <summary>
-/// Abre el preview de perfil de juego (L2.7) como diálogo modal y devuelve los ajustes que el
+/// Abre el preview de perfil de juego como diálogo modal y devuelve los ajustes que el
 /// usuario deja marcados, o <c>null</c> si cancela.
 /// </summary>
 public sealed class WpfGameProfileChooser : IGameProfileChooser

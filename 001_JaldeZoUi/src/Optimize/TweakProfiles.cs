@@ -5,8 +5,8 @@ namespace JaldeZo.Ui.Optimize;
 ///
 /// Un paquete no es una sección nueva sobre los catálogos actuales: es un simple
 /// subconjunto de ajustes existentes (por su Id) al que se le aplica la misma
-/// lógica de un clic que a los demás. Los textos usan la voz de la guía §0
-/// (verbo de acción + beneficio; sin jerga).
+/// lógica de un clic que a los demás. Los textos usan verbo de acción + beneficio,
+/// sin jerga.
 /// </summary>
 public static class TweakProfiles
 {

@@ -1,8 +1,7 @@
 namespace JaldeZo.Ui.Optimize;
 
 /// <summary>
-/// Lo que se le cuenta a la persona sobre el estado actual de un ajuste en su PC
-/// (guion del paso «Estado actual» y su tratamiento de la celda de estado).
+/// Lo que se le cuenta a la persona sobre el estado actual de un ajuste en su PC.
 ///
 /// Comprobando → Activo / Inactivo / Parcial cuando la detección es fiable;
 /// No aplicable solo si el ajuste no procede en esta edición o hardware (caso aparte);

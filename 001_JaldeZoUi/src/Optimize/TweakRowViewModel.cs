@@ -10,7 +10,7 @@ namespace JaldeZo.Ui.Optimize;
 /// Empieza en «Comprobando…»: el VM no llama a la lectura real (eso hace el
 /// código que cablea la pestaña, con los servicios reales). La fila expone
 /// texto ya resuelto para pintar — título, explicación, etiqueta de riesgo
-/// legible y estado con palabras de la guía — y nada de códigos internos.
+/// legible y estado en palabras llanas — y nada de códigos internos.
 /// La selección solo es posible cuando el ajuste procede en este equipo
 /// (Activo, Inactivo o Parcial).
 /// </summary>

@@ -8,7 +8,7 @@ namespace JaldeZo.Ui.Optimize;
 /// <summary>
 /// Lee el valor ACTUAL de cada operación del catálogo —registro, servicio,
 /// tarea programada o plan de energía— y lo devuelve como frase de diario
-/// (guía §0): qué se lee, sobre qué valor, y si ese valor existe o no en el
+/// qué se lee, sobre qué valor, y si ese valor existe o no en el
 /// equipo. Solo inspecciona en vivo; no cambia nada.
 /// </summary>
 public interface ITweakValueReader

@@ -78,8 +78,7 @@ public sealed class PurgeDialogView {
 }
 
 /// <summary>
-/// Builds the framework-only confirmation window for residual purge
-/// (<c>front.window_toolkit</c>). Reference shape: <c>HistoryDialogBuilder</c>; themed colors
+/// Builds the framework-only confirmation window for residual purge. Themed colors
 /// come from <c>Theme/Brushes.xaml</c> first so this window matches the rest of the shell.
 ///
 /// Selection contract: Confirm is enabled exactly when at least one check box is checked, and

@@ -16,7 +16,7 @@ using JaldeZo.Services.Optimizer;
 
 namespace JaldeZo.Ui.ViewModels;
 
-/// <summary>Sintonización de títulos eSports (REQ-eSports). Escanea, optimiza y revierte juegos sin tocar la GPU.</summary>
+/// <summary>Sintonización de títulos eSports. Escanea, optimiza y revierte juegos sin tocar la GPU.</summary>
 public sealed class ESportsViewModel : ViewModelBase, ITabViewModel, IDisposable
 {
     /// <summary>

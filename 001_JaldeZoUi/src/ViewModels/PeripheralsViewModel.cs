@@ -9,7 +9,7 @@ using JaldeZo.Ui.Platform;
 namespace JaldeZo.Ui.ViewModels;
 
 /// <summary>
-/// Tab "Peripheral & Display Telemetry" (C-1): display telemetry, mouse polling rate,
+/// Tab "Peripheral & Display Telemetry": display telemetry, mouse polling rate,
 /// keyboard telemetry, gamepad telemetry and the synthetic-lag latency matrix. This ViewModel
 /// only orchestrates acquisition and publishes UI-thread-safe results.
 ///
@@ -26,7 +26,7 @@ namespace JaldeZo.Ui.ViewModels;
 ///     background task exposed as <see cref="StopMonitorsTask"/>.
 public sealed class PeripheralsViewModel : ViewModelBase, ITabViewModel, IDisposable
 {
-    // ~20 Hz cap for high-frequency peripheral UI updates (C-3). The Raw Input mouse poll
+    // ~20 Hz cap for high-frequency peripheral UI updates. The Raw Input mouse poll
     // worker and the gamepad thread emit events continuously (raw mouse report rate), but the
     // bench readouts only need a modest refresh rate: a 50 ms floor coalesces a thousands-of-Hz
     // event stream into ~20 repaints/s instead of dispatching one UI write per event.
@@ -109,7 +109,7 @@ public sealed class PeripheralsViewModel : ViewModelBase, ITabViewModel, IDispos
     public Func<nint>? WindowHandleProvider { get; set; }
 
     /// <summary>
-    /// Per-device polling rows (D10): one row per Raw-Input-reported mouse/keyboard plus
+    /// Per-device polling rows: one row per Raw-Input-reported mouse/keyboard plus
     /// connected gamepads. Snapshot taken and re-assigned on the UI thread per throttled
     /// event, so the bindable view is always the newest snapshot.
     /// </summary>
@@ -635,7 +635,7 @@ public sealed class PeripheralsViewModel : ViewModelBase, ITabViewModel, IDispos
     }
 
     /// <summary>
-    /// UI throttle for high-frequency mouse stat events (C-3): at most one repaint every
+    /// UI throttle for high-frequency mouse stat events: at most one repaint every
     /// <see cref="UiThrottleInterval"/> (50 ms). Events arriving while the throttle is closed
     /// are dropped; the next accepted event carries the newest stats.
     /// </summary>
@@ -656,14 +656,14 @@ public sealed class PeripheralsViewModel : ViewModelBase, ITabViewModel, IDispos
         {
             ApplyMouseStats(stats);
 
-            // Per-device sub-row refresh (D10): re-snapshot on the same throttled UI
+            // Per-device sub-row refresh: re-snapshot on the same throttled UI
             // tick, reusing _mouseThrottle so no per-device timer or throttle is added.
             RefreshDevices();
         }, Logger, nameof(ApplyMouseStats));
     }
 
     /// <summary>
-    /// Snapshots the monitor's per-device polling rates into <see cref="Devices"/> (D10) —
+    /// Snapshots the monitor's per-device polling rates into <see cref="Devices"/> —
     /// UI thread only (fed by the already-throttled <c>OnMouseStatsUpdated</c> /
     /// <c>OnGamepadStatsUpdated</c> ticks). The snapshot list is replaced wholesale, so the
     /// bound ItemsControl repaints the newest snapshot.

@@ -8,7 +8,7 @@ using JaldeZo.Ui.Platform;
 namespace JaldeZo.Ui.ViewModels;
 
 /// <summary>
-/// Base de los ViewModels de esta fase: aporta logging (vía <see cref="IAppLogger"/>), el estado común
+/// Base de los ViewModels: aporta logging (vía <see cref="IAppLogger"/>), el estado común
 /// de ejecución (<see cref="IsExecuting"/>, <see cref="StatusText"/>) y un helper para ejecutar operaciones
 /// exclusivas (<see cref="RunExclusiveAsync"/>) con cancelación.
 /// El overload con <see cref="IUiDispatcher"/> es opcional.
@@ -297,7 +297,7 @@ public abstract class ViewModelBase : ObservableObject
     /// si no fija <see cref="IsExecuting"/>, captura errores y publica el resultado en <see cref="StatusText"/>.
     /// </summary>
     /// <remarks>
-    /// Destino <b>estándar</b>: toda fase con una sola acción larga principal debe orquestarla con este
+    /// Destino <b>estándar</b>: todo ViewModel con una sola acción larga principal debe orquestarla con este
     /// helper en lugar de replicar el patrón a mano.
     /// </remarks>
     protected async Task<bool> RunExclusiveAsync(

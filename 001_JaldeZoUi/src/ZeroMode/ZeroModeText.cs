@@ -4,7 +4,7 @@ namespace JaldeZo.Ui.ZeroMode;
 /// place so the copy can be reviewed (and localized) without hunting through views.</summary>
 public static class ZeroModeText
 {
-    /// <summary>Always visible while the mode is open (GEN-110).</summary>
+    /// <summary>Always visible while the mode is open.</summary>
     public const string SaveWorkWarning = "Guarda tu trabajo: los programas pueden pedirte guardar y lo que no guardes se perderá.";
 
     /// <summary>Shown before the first display close pass.</summary>

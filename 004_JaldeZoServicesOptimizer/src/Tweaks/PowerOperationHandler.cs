@@ -5,7 +5,7 @@ using JaldeZo.Core.Tweaks;
 namespace JaldeZo.Services.Optimizer.Tweaks;
 
 /// <summary>
-/// Ajuste de energía (v0.2.0, top-5 temática 3): el plan <b>activo</b> del momento, dos filas
+/// Ajuste de energía: el plan <b>activo</b> del momento, dos filas
 /// gemelas (AC y DC — la invariante del motor), y la reaplicación del plan activo tras la
 /// escritura para que el cambio surta efecto. El objetivo de la fila es
 /// <c>"esquema|subgrupo|ajuste"</c>: la coalescencia conserva así la ponderación DC de un

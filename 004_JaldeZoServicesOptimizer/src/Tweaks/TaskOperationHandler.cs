@@ -4,7 +4,7 @@ using JaldeZo.Core.Tweaks;
 namespace JaldeZo.Services.Optimizer.Tweaks;
 
 /// <summary>
-/// Tarea programada (v0.2.0, top-5 temática 3). La reversión solo escribe el valor guardado
+/// Tarea programada. La reversión solo escribe el valor guardado
 /// si la tarea no está ya en él.
 /// </summary>
 internal sealed class TaskOperationHandler : IExtraOperationHandler

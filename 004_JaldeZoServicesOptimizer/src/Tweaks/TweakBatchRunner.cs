@@ -5,7 +5,7 @@ using JaldeZo.Core.Tweaks;
 namespace JaldeZo.Services.Optimizer.Tweaks;
 
 /// <summary>
-/// Aplica varios ajustes como una sola operación (BATCH_OPT_3): un punto de
+/// Aplica varios ajustes como una sola operación: un punto de
 /// restauración antes del lote, progreso, cancelación limpia y errores por ajuste.
 /// </summary>
 /// <remarks>

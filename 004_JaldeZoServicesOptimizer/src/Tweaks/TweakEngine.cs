@@ -6,7 +6,7 @@ namespace JaldeZo.Services.Optimizer.Tweaks;
 
 /// <summary>
 /// Motor genérico de ajustes: aplica y revierte un <see cref="TweakDefinition"/>
-/// sin saber qué hace cada uno (COL_3).
+/// sin saber qué hace cada uno.
 /// </summary>
 /// <remarks>
 /// <para>Orquesta, no modifica: la mecánica registro/servicio vive en
@@ -99,7 +99,7 @@ public sealed class TweakEngine : ITweakEngine
         string origin = ITweakEngine.OriginOf(tweak.Id);
         var recorded = new List<RollbackEntry>();
 
-        // 1) Registrar TODO el estado previo ANTES de mutar; si no se puede, no se escribe (COL_3).
+        // 1) Registrar TODO el estado previo ANTES de mutar; si no se puede, no se escribe.
         try
         {
             // Entries still pending for this origin come from an earlier apply; covered operations

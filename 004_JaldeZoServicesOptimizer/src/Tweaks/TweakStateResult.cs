@@ -12,7 +12,7 @@ public enum TweakState
     /// <summary>Hay parte aplicada y parte no.</summary>
     Partial,
 
-    /// <summary>No aplica con método probado en este equipo (COL_3). No es un error.</summary>
+    /// <summary>No aplica con método probado en este equipo. No es un error.</summary>
     NotApplicable,
 
     /// <summary>No se pudo determinar.</summary>

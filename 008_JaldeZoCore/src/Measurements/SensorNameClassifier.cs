@@ -108,7 +108,7 @@ public static class SensorNameClassifier
 }
 
 /// <summary>
-/// Diagnóstico del driver de sensores (PawnIO / LibreHardwareMonitor) — Gate 8e.
+/// Diagnóstico del driver de sensores (PawnIO / LibreHardwareMonitor).
 /// Puro: toma el estado observado del equipo y devuelve un mensaje accionable.
 /// NUNCA se ofrece una descarga como vía principal: los consejos son ejecutar
 /// como administrador, comprobar PawnIO (ser opcional, no instalarlo) y revisar
@@ -175,14 +175,14 @@ public static class SensorDriverAdvisor
     };
 }
 
-/// <summary>Resultado de comprobar el driver de sensores (Gate 8e).</summary>
+/// <summary>Resultado de comprobar el driver de sensores.</summary>
 public sealed record SensorDriverDiagnosis(bool HasProblem, string Message, bool PawnIoMissing = false, bool NotElevated = false)
 {
     /// <summary>Sin problema y sin mensaje: el caso normal.</summary>
     public static SensorDriverDiagnosis None { get; } = new(false, string.Empty);
 }
 
-/// <summary>Estado observado del equipo al comprobar los sensores (Gate 8e). Cada campo nullable es "no comprobado".</summary>
+/// <summary>Estado observado del equipo al comprobar los sensores. Cada campo nullable es "no comprobado".</summary>
 public sealed record SensorEnvironment(
     bool? IsElevated,
     bool? PawnIoInstalled,
@@ -191,7 +191,7 @@ public sealed record SensorEnvironment(
     string MonitorFailure);
 
 /// <summary>
-/// Atribución de una medida cuando hay varias fuentes (Gate 10): el resultado
+/// Atribución de una medida cuando hay varias fuentes: el resultado
 /// ELEGIDO y, si dos fuentes difieren más de lo admisible, la discrepancia
 /// registrada bajo la métrica.
 /// </summary>
@@ -199,5 +199,5 @@ public sealed record SourceComparison(
     MeasurementResult<double> Chosen,
     string? Discrepancy);
 
-/// <summary>Una muestra de un sensor con el % de uso PROPIO que ese sensor reporta en el mismo latido — 10a (verificación cruzada).</summary>
+/// <summary>Una muestra de un sensor con el % de uso PROPIO que ese sensor reporta en el mismo latido (verificación cruzada).</summary>
 public sealed record SensorSample(double Value, double? LoadPercent);

@@ -3,7 +3,7 @@ namespace JaldeZo.Core.Measurements;
 using System.Globalization;
 
 /// <summary>
-/// Auto-diagnóstico de sensores (Gate 8). Toda comprobación devuelve un
+/// Auto-diagnóstico de sensores. Toda comprobación devuelve un
 /// <see cref="MeasurementResult{T}"/> con estado y razón: nunca adivina y jamás
 /// escribe un 0 que la interfaz pueda presentar como dato real.
 /// </summary>
@@ -86,7 +86,7 @@ public static class SensorSelfCheck
     }
 
     /// <summary>
-    /// VRAM usada (Gate 8b): validada contra la VRAM total del equipo. Total ≤ 0
+    /// VRAM usada: validada contra la VRAM total del equipo. Total ≤ 0
     /// o usada negativa ⇒ `NotAvailable` (nunca se muestra como "0 B de 0 B");
     /// usada mayor que la total ⇒ `Suspect` con el porqué.
     /// </summary>
@@ -108,7 +108,7 @@ public static class SensorSelfCheck
     }
 
     /// <summary>
-    /// Gate 8d: ante dos fuentes, se queda con la primaria si tiene dato y
+    /// Ante dos fuentes, se queda con la primaria si tiene dato y
     /// registra la discrepancia si la diferencia supera
     /// <paramref name="maxDelta"/>; si la primaria no tiene dato se queda con la
     /// secundaria. Si ninguna tiene dato, devuelve la primaria.

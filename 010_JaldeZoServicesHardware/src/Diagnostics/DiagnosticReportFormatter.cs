@@ -5,10 +5,9 @@ using JaldeZo.Core.Models;
 namespace JaldeZo.Services.Hardware.Diagnostics;
 
 /// <summary>
-/// Assembles the structured diagnostic output described by
-/// docs/DISENO_DIAGNOSTICO_8KHZ.md §4: the once-per-second block (§4.1),
-/// the global summary with per-device breakdown and verdict (§4.2) and the
-/// frozen-schema CSV export (§6). The formatter is stateless and pure -- it
+/// Assembles the structured diagnostic output: the once-per-second block,
+/// the global summary with per-device breakdown and verdict and the
+/// frozen-schema CSV export. The formatter is stateless and pure -- it
 /// never reads a clock -- so every string is directly testable; the monitor
 /// feeds it the deltas between consecutive snapshots.
 /// </summary>
@@ -20,12 +19,12 @@ public static class DiagnosticReportFormatter
     /// </summary>
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    /// <summary>CSV header row for the frozen diagnostic export schema (doc §6.1).</summary>
+    /// <summary>CSV header row for the frozen diagnostic export schema.</summary>
     public static string CsvHeader => "second,device,device_path,interface,vid_pid,kind,host,window_is_foreground,cursor_inside_window,current_hz,avg_hz,peak_hz,sustained_1s_hz,p95_hz,near_max_fraction,device_reports,wm_input,total_reports,motion_reports,no_motion_reports,mean_batch,proc_mean_us,proc_max_us,proc_p99_us,gap_mean_us,gap_max_us,gap_p99_us,buffer_empty_calls,errors,last_second_motion,peak_second_motion,counts_total,mean_counts_per_report,counts_per_s_last,counts_per_s_peak,hist_1,hist_2,hist_3_4,hist_5_8,hist_9_16,hist_17p,absolute_reports";
 
     /// <summary>
     /// One CSV data row for a device in one completed second. The host, window
-    /// and cursor columns (WP-7.4) default to the legacy unavailable context
+    /// and cursor columns default to the legacy unavailable context
     /// when no context is given.
     /// </summary>
     public static string CsvRow(int second, DevicePollingInfo device, RawInputCaptureDiagnostics capture, HostCsvContext? context = null)
@@ -66,10 +65,10 @@ public static class DiagnosticReportFormatter
         => DeviceBreakdownFormatter.OrderByReports(devices).Select(d => CsvRow(second, d, capture, context)).ToList();
 
     /// <summary>
-    /// The once-per-second block (doc §4.1, ~3 lines per second): the global
+    /// The once-per-second block (~3 lines per second): the global
     /// WM_INPUT / report / batch / error line, then only the devices that
     /// received informes in that second, each with its CNT histogram.
-    /// <paramref name="context"/> (WP-7.4) appends the host and, when known, the
+    /// <paramref name="context"/> appends the host and, when known, the
     /// foreground and cursor fractions; legacy callers omit it unchanged.
     /// </summary>
     public static IReadOnlyList<string> FormatSecondBlock(RawInputCaptureDiagnostics previous, RawInputCaptureDiagnostics current, IReadOnlyList<DevicePollingInfo>? devices = null, double? dpi = null, HostCsvContext? context = null)
@@ -142,7 +141,7 @@ public static class DiagnosticReportFormatter
         => value is { } v ? v.ToString("F2", Inv) : string.Empty;
 
     /// <summary>
-    /// The global summary (doc §4.2): the Capture table, then a per-device
+    /// The global summary: the Capture table, then a per-device
     /// breakdown, finishing with the automated verdict — one pass per device
     /// over <see cref="PollingDiagnosisEngine"/> — and the queue settings.
     /// </summary>
@@ -197,7 +196,7 @@ public static class DiagnosticReportFormatter
     }
 
     /// <summary>
-    /// The host comparison block for a two-host session (WP-7.4): one finding
+    /// The host comparison block for a two-host session: one finding
     /// per device, produced by <c>DiagnosisEngine.CompareHosts</c>. Rendered
     /// in addition to the regular summary, never instead of it.
     /// </summary>
@@ -258,7 +257,7 @@ public static class DiagnosticReportFormatter
     }
 
     /// <summary>
-    /// One device's commentary block (docs/DISENO_MOVIMIENTO.md §6.3): rate statistics
+    /// One device's commentary block: rate statistics
     /// and, for mice, the motion summary lines — without a verdict.
     /// </summary>
     private static IEnumerable<string> DeviceBlock(DevicePollingInfo d, double? dpi, double? expectHz)
@@ -291,8 +290,7 @@ public static class DiagnosticReportFormatter
 
     /// <summary>
     /// The automated verdict for one device: its label, then every finding of
-    /// <see cref="PollingDiagnosisEngine.Evaluate"/>, one indented line per message line
-    /// (doc §4.2, §5.3).
+    /// <see cref="PollingDiagnosisEngine.Evaluate"/>, one indented line per message line.
     /// </summary>
     private static IEnumerable<string> VerdictLines(DevicePollingInfo device, IReadOnlyList<DevicePollingInfo> peers, RawInputCaptureDiagnostics capture, MouseQueueSettings queue, double? expectHz, double? dpi)
     {

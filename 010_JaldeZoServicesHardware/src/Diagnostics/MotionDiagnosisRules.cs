@@ -3,8 +3,8 @@ using JaldeZo.Core.Models;
 namespace JaldeZo.Services.Hardware.Diagnostics;
 
 /// <summary>
-/// The device-RATE findings (ABSOLUTA / INSUFICIENTE / BAJA / AMBIGUO), the pure-rules
-/// tier of WP-7.2. They read the device's motion pattern and count statistics
+/// The device-RATE findings (ABSOLUTA / INSUFICIENTE / BAJA / AMBIGUO), computed by
+/// pure rules. They read the device's motion pattern and count statistics
 /// against the declared rate.
 /// </summary>
 internal static class MotionDiagnosisRules

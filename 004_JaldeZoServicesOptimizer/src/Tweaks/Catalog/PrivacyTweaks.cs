@@ -2,7 +2,7 @@ using JaldeZo.Core.Tweaks;
 
 namespace JaldeZo.Services.Optimizer.Tweaks.Catalog;
 
-// Spec 11 — la galería de privacidad (es-MX). Casi todos son por usuario, reversibles y sin riesgo;
+// La galería de privacidad (es-MX). Casi todos son por usuario, reversibles y sin riesgo;
 // el historial de actividades y la ubicación son del equipo y de riesgo bajo. Los que se apoyan en una directiva documentada enlazan la fuente.
 public static class PrivacyTweaks
 {

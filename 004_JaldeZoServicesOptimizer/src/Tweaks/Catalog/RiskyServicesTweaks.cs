@@ -2,7 +2,7 @@ using JaldeZo.Core.Tweaks;
 
 namespace JaldeZo.Services.Optimizer.Tweaks.Catalog;
 
-// Spec 27 — los servicios opcionales que el optimizador marca como riesgosos. Deshabilitarlos
+// Los servicios opcionales que el optimizador marca como riesgosos. Deshabilitarlos
 // reduce superficie de ataque o carga de fondo, pero puede romper algo que el usuario sí usa: por
 // eso cada uno va con su efecto real detallado (rompe / no mejora / por quién) y da
 // admin + reinicio obligatorio porque apaga un servicio del equipo.
