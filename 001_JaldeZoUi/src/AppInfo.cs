@@ -15,12 +15,12 @@ public static class AppInfo
     public static string WindowTitle { get; } = $"JaldeZo {VersionText} — By Selleria";
 
     /// <summary>
-    /// Takes the assembly version, not the informational version; the name notwithstanding.
+    /// Takes the assembly version, not the informational version.
     /// </summary>
     private static string ReadVersion()
     {
-        var informational = typeof(AppInfo).Assembly.GetName().Version;
+        var version = typeof(AppInfo).Assembly.GetName().Version;
         // Without a version the text is "0.0.0", so VersionText becomes "v0.0.0".
-        return informational is not null ? informational.ToString(3) : "0.0.0";
+        return version is not null ? version.ToString(3) : "0.0.0";
     }
 }

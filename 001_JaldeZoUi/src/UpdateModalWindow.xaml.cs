@@ -164,9 +164,9 @@ public partial class UpdateModalWindow : Window
                 {
                     _dialogs.Error("Error de Actualización", "Ocurrió un error inesperado durante la actualización:\n\n" + ex.Message);
                 }
-                catch (Exception ex2)
+                catch (Exception dialogException)
                 {
-                    System.Diagnostics.Trace.TraceError("UpdateModalWindow: error al mostrar diálogo de error: {0}", ex2);
+                    System.Diagnostics.Trace.TraceError("UpdateModalWindow: error al mostrar diálogo de error: {0}", dialogException);
                 }
             }
         }

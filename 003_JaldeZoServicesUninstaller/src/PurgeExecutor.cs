@@ -336,8 +336,8 @@ public sealed class PurgeExecutor
         {
             // Name is unique within the run, e.g. stamp "20240305140709123" with the 7th item
             // gives "20240305140709123_0007"; the counter increases even when the move fails.
-            var originalName = $"{run.Stamp}_{++run.Counter:D4}";
-            var entry = await _quarantine.MoveAsync(path, run.Folder, originalName, ct);
+            var uniquePrefix = $"{run.Stamp}_{++run.Counter:D4}";
+            var entry = await _quarantine.MoveAsync(path, run.Folder, uniquePrefix, ct);
             run.Manifest.Items.Add(entry);
             if (entry.IsDirectory)
             {

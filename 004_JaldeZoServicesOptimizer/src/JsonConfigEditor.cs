@@ -150,8 +150,8 @@ public static class JsonConfigEditor
             // Because lookups ignore case, "name" and "value" also match "Name" and "Value".
             if (obj.TryGetPropertyValue("name", out JsonNode? nameNode) &&
                 nameNode is JsonValue nameValue &&
-                nameValue.TryGetValue<string>(out string? name2) &&
-                string.Equals(name2, key, StringComparison.OrdinalIgnoreCase) &&
+                nameValue.TryGetValue<string>(out string? entryName) &&
+                string.Equals(entryName, key, StringComparison.OrdinalIgnoreCase) &&
                 obj.ContainsKey("value"))
             {
                 onFound?.Invoke(obj["value"]!);

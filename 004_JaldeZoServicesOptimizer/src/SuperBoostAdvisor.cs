@@ -25,8 +25,8 @@ namespace JaldeZo.Services.Optimizer
             "Se devuelve a su valor anterior con «Revertir Super Boost» (en bloque, no ajuste por ajuste).";
 
         private const string GameBar = "HKCU\\Software\\Microsoft\\GameBar";
-        private const string Dvr1 = "HKCU\\System\\GameConfigStore";
-        private const string Dvr2 = "HKCU\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\GameDVR";
+        private const string GameConfigStore = "HKCU\\System\\GameConfigStore";
+        private const string GameDvr = "HKCU\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\GameDVR";
 
         public static SuperBoostGamerOptions ToOptions(IReadOnlyCollection<string> selectedIds, IReadOnlyList<string> gameProcessNames)
         {
@@ -58,7 +58,7 @@ namespace JaldeZo.Services.Optimizer
                 new(Power, "Plan de energía de máximo rendimiento", "Activa el plan Gamer Ultimate: núcleos sin aparcar y sin bajar la frecuencia.", now.PowerPlan, "Gamer Ultimate", true, null, "Más calor, ruido y consumo; en portátiles baja la autonomía.", true, RevertAll),
                 new(Lasso, "Prioridad alta y núcleos de rendimiento para el juego", "Sube la prioridad del juego y lo manda a los núcleos de rendimiento.", now.Lasso, "Prioridad Alta y núcleos P activos", false, "Cambiar prioridad y afinidad puede perjudicar a otros programas y la ganancia no está demostrada.", "Puede dar problemas con algunos anticheat o dejar sin recursos a programas en segundo plano.", true, RevertAll),
                 new(GameMode, "Modo Juego de Windows activado", "Marca el Modo Juego como activo; en versiones recientes de Windows ya suele estarlo.", "AllowAutoGameMode = " + now.Registry(GameBar, "AllowAutoGameMode"), "AllowAutoGameMode = 1", true, null, null, true, RevertAll),
-                new(Dvr, "Apagar la grabación en segundo plano de Xbox Game Bar", "Desactiva la captura automática de clips.", "GameDVR_Enabled = " + now.Registry(Dvr1, "GameDVR_Enabled") + "; AppCaptureEnabled = " + now.Registry(Dvr2, "AppCaptureEnabled"), "GameDVR_Enabled = 0; AppCaptureEnabled = 0", true, null, "Pierdes la grabación de clips con Win+G.", true, RevertAll),
+                new(Dvr, "Apagar la grabación en segundo plano de Xbox Game Bar", "Desactiva la captura automática de clips.", "GameDVR_Enabled = " + now.Registry(GameConfigStore, "GameDVR_Enabled") + "; AppCaptureEnabled = " + now.Registry(GameDvr, "AppCaptureEnabled"), "GameDVR_Enabled = 0; AppCaptureEnabled = 0", true, null, "Pierdes la grabación de clips con Win+G.", true, RevertAll),
                 new(Network, "Ajustes de red para juegos", "Cambia 4 valores globales de red y multimedia (y el de cada adaptador).", network, "NetworkThrottlingIndex = 4294967295; SystemResponsiveness = 0; TcpAckFrequency = 1; TCPNoDelay = 1", false, "NetworkThrottlingIndex y SystemResponsiveness no tienen efecto demostrado en juegos, y TcpAckFrequency y TCPNoDelay no afectan a los juegos que usan UDP, que son la mayoría.", "Cambia el comportamiento de todas las conexiones del equipo.", true, RevertAll),
                 new(Standby, "Vaciar la memoria en espera", "Libera la lista de espera de la RAM justo al activar.", "No aplica (acción de un solo uso)", "Se vacía la memoria en espera", false, "Esa memoria es el caché que Windows usa para leer más rápido; vaciarla puede causar más lecturas del disco y el beneficio no está demostrado.", "El juego y otros programas pueden tardar más en volver a leer datos del disco.", false, "No se puede deshacer: la memoria liberada no se devuelve."),
             };

@@ -282,8 +282,8 @@ public sealed class DismOutputParser : IDismOutputParser
             {
                 // With no unit captured, the value is taken as bytes; "Bytes" and "B" also fall
                 // through to a factor of 1.
-                var multiplier = reclaimedMatch.Groups[2].Success ? reclaimedMatch.Groups[2].Value.ToUpperInvariant() : "B";
-                long factor = multiplier switch
+                var unit = reclaimedMatch.Groups[2].Success ? reclaimedMatch.Groups[2].Value.ToUpperInvariant() : "B";
+                long factor = unit switch
                 {
                     "GB" => 1024L * 1024 * 1024,
                     "MB" => 1024L * 1024,

@@ -228,10 +228,10 @@ internal sealed class RollbackExecutor
             throw new InvalidOperationException("Entrada powercfg no válida en el journal.");
         }
 
-        string adapter = isAc ? "/setacvalueindex" : "/setdcvalueindex";
+        string indexSwitch = isAc ? "/setacvalueindex" : "/setdcvalueindex";
 
         ProcessRunResult result = await _processRunner.RunAsync(
-            @"powercfg.exe", $"{adapter} {parts[0]} {parts[1]} {parts[2]} {original}",
+            @"powercfg.exe", $"{indexSwitch} {parts[0]} {parts[1]} {parts[2]} {original}",
             CommandTimeout, requiresElevation: true, ct);
         return Require(result, "Ajuste de energía restaurado.");
     }

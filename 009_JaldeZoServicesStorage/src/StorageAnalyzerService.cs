@@ -135,10 +135,10 @@ public sealed partial class StorageAnalyzerService : IStorageAnalyzerService
         try
         {
             var info = SmartDataParser.ParseDriveInfo(result.StandardOutput);
-            var override_ = SmartctlExitCode.MinimumHealth(result.ExitCode);
+            var exitCodeHealth = SmartctlExitCode.MinimumHealth(result.ExitCode);
             // The exit-code health is only ever allowed to make the parsed status worse, never
             // better.
-            return override_ is null ? info : info with { HealthStatus = SmartctlExitCode.Worse(info.HealthStatus, override_.Value) };
+            return exitCodeHealth is null ? info : info with { HealthStatus = SmartctlExitCode.Worse(info.HealthStatus, exitCodeHealth.Value) };
         }
         catch (JsonException ex)
         {

@@ -148,9 +148,9 @@ internal sealed class NativeDisplayConfigSource : IDisplayConfigSource
                             // bits hold.
                             if (DisplayConfigGetDeviceInfo(ref colorInfoRequest) == ErrorSuccess)
                             {
-                                bool advancedColorSupported = (colorInfoRequest.value & 0x2) != 0;
-                                bool advancedColorEnabled = (colorInfoRequest.value & 0x4) != 0;
-                                isHdrEnabled = advancedColorSupported && !advancedColorEnabled;
+                                bool advancedColorEnabled = (colorInfoRequest.value & 0x2) != 0;
+                                bool wideColorEnforced = (colorInfoRequest.value & 0x4) != 0;
+                                isHdrEnabled = advancedColorEnabled && !wideColorEnforced;
                                 return true;
                             }
                         }

@@ -108,11 +108,11 @@ public sealed class OptimizeViewModel : ViewModelBase, ITabViewModel
     /// </summary>
     public async Task ActivateAsync(CancellationToken cancellationToken)
     {
-        Task stateTask = Applied.ActivateAsync(cancellationToken);
+        Task appliedTask = Applied.ActivateAsync(cancellationToken);
         // The list loads only while nothing has been loaded yet. Later activations refresh just
         // the applied-tweaks panel, and the two run in parallel.
         Task listTask = _allRows.Count == 0 ? LoadCommand.ExecuteAsync(null) : Task.CompletedTask;
-        await Task.WhenAll(listTask, stateTask).ConfigureAwait(true);
+        await Task.WhenAll(listTask, appliedTask).ConfigureAwait(true);
     }
 
     private async Task LoadAsync(CancellationToken ct)

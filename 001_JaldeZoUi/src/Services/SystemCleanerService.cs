@@ -352,8 +352,8 @@ public sealed class SystemCleanerService : ISystemCleaner
     {
         // The root is normalized to exactly one trailing backslash. This is the form both
         // IsPathUnderRoot and the top-level enumeration expect.
-        string trimmedRae = rootPath.TrimEnd('\\', '/');
-        string normalizedRootWithBackslash = trimmedRae + "\\";
+        string trimmedRoot = rootPath.TrimEnd('\\', '/');
+        string normalizedRootWithBackslash = trimmedRoot + "\\";
 
         var summary = summaryOverride ?? new DriveSpaceSummary
         {

@@ -30,7 +30,7 @@ public sealed class HardwareViewModel : ViewModelBase, ITabViewModel
     private static readonly TimeSpan PollLogInterval = TimeSpan.FromMinutes(1);
     private DateTime? _lastPollLogUtc;
 
-    // Igual que WorkTabViewModel.Clock: en producción = UtcNow.
+    // En producción = UtcNow.
     internal Func<DateTime> Clock { get; set; } = () => DateTime.UtcNow;
 
     public HardwareViewModel(IHardwareMonitorService hardware, HardwareSnapshotCache snapshotCache, IUserDialogs dialogs, IAppLogger logger, IUiDispatcher? ui = null, IElevationService? elevation = null)

@@ -15,7 +15,7 @@ namespace JaldeZo.Ui.ViewModels;
 ///
 /// Threading: <see cref="LoadAsync"/> awaits the display service and reads the keyboard and
 /// gamepad snapshots before touching any bound property; the already-computed values are then
-/// applied on the UI thread through <see cref="UiOnlyViewModelBase.DispatchToUiAsync"/>.
+/// applied on the UI thread through <see cref="ViewModelBase.DispatchToUiAsync"/>.
 /// </summary>
 /// Lifetime / dispose order:
 ///   * The Raw Input window, gamepad thread and mouse poll thread live in
@@ -354,11 +354,11 @@ public sealed class PeripheralsViewModel : ViewModelBase, ITabViewModel, IDispos
 
         // Each call starts a new stop task and overwrites StopMonitorsTask, so awaiting the
         // property only observes the latest call.
-        StopMonitorsTask = StopMonitorsBlocking(_monitor);
+        StopMonitorsTask = StopMonitorsInBackground(_monitor);
         return StopMonitorsTask;
     }
 
-    private Task StopMonitorsBlocking(IPeripheralMonitorService monitor)
+    private Task StopMonitorsInBackground(IPeripheralMonitorService monitor)
     {
         return Task.Run(async () =>
         {
@@ -414,7 +414,7 @@ public sealed class PeripheralsViewModel : ViewModelBase, ITabViewModel, IDispos
         _monitor.GamepadStatsUpdated -= OnGamepadStatsUpdated;
 
         // Stop the monitor off the UI thread; the task is kept so a caller can await it and any stop fault is logged.
-        StopMonitorsTask = StopMonitorsBlocking(_monitor);
+        StopMonitorsTask = StopMonitorsInBackground(_monitor);
     }
 
     private async Task LoadAsync(CancellationToken ct)

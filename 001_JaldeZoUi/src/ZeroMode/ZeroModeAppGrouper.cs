@@ -200,15 +200,15 @@ internal static class ZeroModeAppGrouper
             // Parent != i stops a process listed as its own parent from joining itself.
             if (CanJoin(child) && byPid.TryGetValue(child.Process.ParentProcessId, out int parent) && parent != i)
             {
-                var caller = list[parent];
+                var parentProcess = list[parent];
                 // An unknown start time (DateTime.MinValue) on either side counts as older, so
                 // missing data never blocks the join.
-                bool callerIsOlder = caller.Process.StartTimeUtc == DateTime.MinValue
+                bool parentIsOlder = parentProcess.Process.StartTimeUtc == DateTime.MinValue
                                      || child.Process.StartTimeUtc == DateTime.MinValue
-                                     || caller.Process.StartTimeUtc <= child.Process.StartTimeUtc;
+                                     || parentProcess.Process.StartTimeUtc <= child.Process.StartTimeUtc;
                 // A child process whose PID was reused is not taken in: the parent must have
                 // started before it.
-                if (caller.Category != ZeroModeCategory.PlatformComponent && callerIsOlder)
+                if (parentProcess.Category != ZeroModeCategory.PlatformComponent && parentIsOlder)
                 {
                     Union(root, i, parent);
                 }

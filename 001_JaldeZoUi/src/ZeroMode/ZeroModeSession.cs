@@ -217,21 +217,21 @@ public sealed class ZeroModeSession
             .Select(g =>
             {
                 // A group starts as kept only if the grouper judges the whole app protected.
-                var allProtected = ZeroModeAppGrouper.IsAppProtected(g);
+                var appProtected = ZeroModeAppGrouper.IsAppProtected(g);
                 // The group's own program entry names the group when present; otherwise the first
                 // process stands in.
-                var any = g.FirstOrDefault(c => c.ProgramKey == g.Key) ?? g.First();
+                var representative = g.FirstOrDefault(c => c.ProgramKey == g.Key) ?? g.First();
                 return new ZeroModeProgram(
                     Key: g.Key,
-                    Name: any.Process.Name,
-                    Path: any.Process.ExecutablePath ?? string.Empty,
-                    Category: any.Category,
-                    Reason: any.Reason,
-                    IsProtected: allProtected,
+                    Name: representative.Process.Name,
+                    Path: representative.Process.ExecutablePath ?? string.Empty,
+                    Category: representative.Category,
+                    Reason: representative.Reason,
+                    IsProtected: appProtected,
                     IsLocked: g.Any(c => c.IsLocked),
                     IsDynamic: g.Any(c => c.IsDynamic),
                     Processes: g.ToList(),
-                    DisplayName: any.DisplayAppName,
+                    DisplayName: representative.DisplayAppName,
                     CanChange: true);
             })
             .OrderBy(p => p.DisplayName, StringComparer.OrdinalIgnoreCase)
@@ -306,7 +306,7 @@ public sealed class ZeroModeSession
             var byPid = result.ToDictionary(r => r.Process.Process.ProcessId, r => r);
             // Forced results replace the graceful results for the same process id; every other
             // result, kept ones included, stays as it was.
-            _results = _results.Select(r => byPid.TryGetValue(r.Process.Process.ProcessId, out var r2) ? r2 : r).ToList();
+            _results = _results.Select(r => byPid.TryGetValue(r.Process.Process.ProcessId, out var forced) ? forced : r).ToList();
             BuildReport(cancelled: cancellationToken.IsCancellationRequested);
         }
         catch

@@ -119,12 +119,12 @@ public static class SensorSelfCheck
         ArgumentNullException.ThrowIfNull(primary);
         ArgumentNullException.ThrowIfNull(secondary);
 
-        var ap = primary.Status == MeasurementStatus.Ok;
-        var as_ = secondary.Status == MeasurementStatus.Ok;
+        var primaryOk = primary.Status == MeasurementStatus.Ok;
+        var secondaryOk = secondary.Status == MeasurementStatus.Ok;
         // When the primary has no data the secondary is chosen if it is Ok; otherwise the failed
         // primary is returned so its own reason survives.
-        if (!ap) return new SourceComparison(as_ ? secondary : primary, null);
-        if (!as_) return new SourceComparison(primary, null);
+        if (!primaryOk) return new SourceComparison(secondaryOk ? secondary : primary, null);
+        if (!secondaryOk) return new SourceComparison(primary, null);
 
         // The primary is always chosen when both are Ok; the delta only decides whether a
         // discrepancy note is attached. Primary 71.3 and secondary 64.0 with maxDelta 5 give a

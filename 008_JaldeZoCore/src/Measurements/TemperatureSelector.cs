@@ -80,18 +80,18 @@ public static class TemperatureSelector
             // competes with a live reading.
             if (SensorNameClassifier.IsThresholdPart(part)) continue;
 
-            var k = rank(hw, part);
+            var sensorRank = rank(hw, part);
             // The value check comes after ranking. As a result, only sensors that would have
             // qualified can set the zeros flag.
-            if (k == 0) continue;
+            if (sensorRank == 0) continue;
             // Una temperatura cero o no finita no es una lectura válida.
             if (r.Value <= 0 || float.IsNaN(r.Value) || float.IsInfinity(r.Value)) { soloCeros = true; continue; }
 
             // Ties keep the first reading seen, because only a strictly lower rank replaces the
             // current best.
-            if (k >= bestRank) continue;
+            if (sensorRank >= bestRank) continue;
             best = r;
-            bestRank = k;
+            bestRank = sensorRank;
         }
 
         if (best is null)

@@ -9,7 +9,7 @@ namespace JaldeZo.Services.Hardware.Diagnostics;
 /// </summary>
 internal static class MotionDiagnosisRules
 {
-    private const double Inch = 2.54;
+    private const double CentimetresPerInch = 2.54;
 
     /// <summary>Native motion findings only; outcomes without a finding yield <c>null</c>.</summary>
     public static DiagnosisFinding? Evaluate(DiagnosisInput input)

@@ -163,15 +163,15 @@ public static class PollingDiagnosisEngine
 
     private static DiagnosisFinding? SharedCaptureNote(DiagnosisInput input)
     {
-        // Despite its name, this value is the device's own share, not that of the others. For
+        // The device's own share of the motion reports. For
         // example, 1,500 of 10,000 motion reports prints 15 %.
-        double othersPercent = input.Capture.MotionReports > 0L
+        double devicePercent = input.Capture.MotionReports > 0L
             ? 100.0 * input.Device.TotalReports / input.Capture.MotionReports
             : 0.0;
         return new DiagnosisFinding(
             DiagnosisCode.Informative,
             $"Los contadores de captura (lotes, huecos) son globales y otros dispositivos aportan la mayor parte de los informes "
-            + $"(el ratón solo el {othersPercent:F0} %): no se aplica la regla del ~1 kHz. Desconecta o deja quieto el mando para un diagnóstico limpio.");
+            + $"(el ratón solo el {devicePercent:F0} %): no se aplica la regla del ~1 kHz. Desconecta o deja quieto el mando para un diagnóstico limpio.");
     }
 
     private static DiagnosisFinding? BufferLoss(RawInputCaptureDiagnostics capture)
