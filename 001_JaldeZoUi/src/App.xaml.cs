@@ -163,7 +163,7 @@ public partial class App : Application
                       $"Sesión anterior con cierre limpio: {!previousSession.EndedAbnormally}.");
 
         // El rastro de acciones se vuelca también a su propio archivo.
-        ActionTrail.Shared.AttachLog(new ActionLogFile(diagnosticsDirectory, 96 * 1024));
+        ActionTrail.Shared.AttachLog(new ActionLogFile(diagnosticsDirectory, ActionLogFile.DefaultMaxBytes));
 
         // En Release el volcado está apagado; WD_CRASH_DUMP=1 lo reenciende.
         if (StackDumpMode.ShouldInstallNow())

@@ -16,7 +16,7 @@ internal static class ShellTokenNative
     private const uint ProcessQueryLimitedInformation = 0x1000;
     private const uint TokenDuplicate = 0x0002;
     /// <summary>TOKEN_QUERY | TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_ADJUST_DEFAULT | TOKEN_ADJUST_SESSIONID.</summary>
-    private const uint PrimaryTokenAccess = 0x0008 | 0x0001 | 0x0002 | 0x0080 | 0x0100;
+    private const uint PrimaryTokenAccess = 0x0008 | 0x0001 | TokenDuplicate | 0x0080 | 0x0100;
     private const int SecurityImpersonation = 2;
     private const int TokenPrimary = 1;
 

@@ -29,7 +29,7 @@ public sealed class GameBoosterService : IGameBoosterService
     /// Restoring always switches to this fixed scheme rather than to whatever plan was active
     /// before Game Mode was enabled.
     /// </summary>
-    private static readonly Guid BalancedPlanGuid = Guid.Parse("381b4222-f694-41f0-9685-ff5bb260df2e");
+    private static readonly Guid BalancedPlanGuid = PowerSchemes.Balanced;
     internal static readonly (string Key, string Name)[] GameDvrValues =
     [
         (@"HKCU\System\GameConfigStore", "GameDVR_Enabled"),

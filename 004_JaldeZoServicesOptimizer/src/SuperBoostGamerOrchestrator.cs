@@ -553,8 +553,7 @@ public sealed class SuperBoostGamerOrchestrator : ISuperBoostGamerOrchestrator
 
     private string ReadLassoText()
     {
-        var settings = _lassoEngine.CurrentSettings;
-        return settings.EnableForegroundBoost
+        return _lassoEngine.CurrentSettings.EnableForegroundBoost
             ? "Prioridad del juego ya elevada"
             : "Sin cambios de prioridad ni afinidad";
     }

@@ -160,7 +160,7 @@ public sealed class SuperBoostStateFile : ISuperBoostStateStore
         if (version is null) return Quarantine(SuperBoostStateLoadStatus.Corrupt, "JSON ilegible o sin version de esquema.");
         // A known but different version gets its own status so callers can tell a newer format
         // apart from damage.
-        if (version != 1)
+        if (version != SuperBoostPersistedState.CurrentSchemaVersion)
             return Quarantine(SuperBoostStateLoadStatus.UnsupportedSchema, $"Version de esquema desconocida: {version}.");
 
         return Deserialize(text);

@@ -25,7 +25,7 @@ internal static class SuperBoostStateMapper
         var tweaks = state.PendingRegistry.Select(t =>
             SuperBoostRegistryTweakState.Capture(t.KeyPath, t.ValueName, t.Existed, t.PreviousValue, t.Kind)).ToList();
         return new SuperBoostPersistedState(
-            1,
+            SuperBoostPersistedState.CurrentSchemaVersion,
             nowUtc,
             appVersion,
             state.Snapshot.SnapshotId,

@@ -37,7 +37,7 @@ internal static partial class SuperBoostStateValidator
     {
         // This is checked again here because the validator can be called on states that did not
         // come through ReadSchemaVersion.
-        if (s.SchemaVersion != 1) return "Version de esquema no soportada.";
+        if (s.SchemaVersion != SuperBoostPersistedState.CurrentSchemaVersion) return "Version de esquema no soportada.";
         if (s.Original is null || s.PendingRegistry is null || s.Processes is null) return "Faltan secciones obligatorias.";
         if (string.IsNullOrEmpty(s.SnapshotId) || !SnapshotId.IsMatch(s.SnapshotId)) return "Identificador de snapshot invalido.";
         // The two copies of the snapshot id must match, or the pending changes would be reverted

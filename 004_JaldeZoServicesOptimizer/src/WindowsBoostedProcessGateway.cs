@@ -56,10 +56,9 @@ namespace JaldeZo.Services.Optimizer
         {
             try
             {
-                var rawStartTime = process.StartTime;
                 // Converted to UTC so it can be compared with a start time stored earlier,
                 // whatever the local time zone.
-                return rawStartTime.ToUniversalTime();
+                return process.StartTime.ToUniversalTime();
             }
             catch (Exception exception) when (
                 exception is Win32Exception or InvalidOperationException or NotSupportedException)

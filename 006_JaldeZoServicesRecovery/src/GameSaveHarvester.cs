@@ -179,12 +179,10 @@ public sealed class GameSaveHarvester : IGameSaveHarvester
 
         // A folder qualifies by publisher name, by "Game" or "Saved" anywhere in its name, or by
         // holding a typical save subfolder; for example "MyGameStudio" matches on the substring.
-        bool isKnownGame = KnownPublishers.Contains(dirName) ||
-                           dirName.Contains("Game", StringComparison.OrdinalIgnoreCase) ||
-                           dirName.Contains("Saved", StringComparison.OrdinalIgnoreCase) ||
-                           Array.Exists(SaveSubfolders, s => _fileSystem.DirectoryExists(Path.Combine(dir, s)));
-
-        return isKnownGame;
+        return KnownPublishers.Contains(dirName) ||
+               dirName.Contains("Game", StringComparison.OrdinalIgnoreCase) ||
+               dirName.Contains("Saved", StringComparison.OrdinalIgnoreCase) ||
+               Array.Exists(SaveSubfolders, s => _fileSystem.DirectoryExists(Path.Combine(dir, s)));
     }
 
     private void HarvestFolder(string rootDir, string subCategory, string target, HarvestSession session, CancellationToken cancellationToken)

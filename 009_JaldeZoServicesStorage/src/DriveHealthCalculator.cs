@@ -47,11 +47,11 @@ public static class DriveHealthCalculator
         if (attributes.Any(a => a.Threshold > 0 && a.CurrentValue <= a.Threshold))
             return DriveHealthStatus.Critical;
 
-        long realloc = GetRawValue(attributes, 5);
-        long pending = GetRawValue(attributes, 197);
-        long offline = GetRawValue(attributes, 198);
-        long uncorrect = GetRawValue(attributes, 187);
-        long spinRetry = GetRawValue(attributes, 10);
+        long realloc = GetRawValue(attributes, ReallocatedSectorsId);
+        long pending = GetRawValue(attributes, CurrentPendingSectorId);
+        long offline = GetRawValue(attributes, OfflineUncorrectableId);
+        long uncorrect = GetRawValue(attributes, ReportedUncorrectableId);
+        long spinRetry = GetRawValue(attributes, SpinRetryCountId);
 
         // Raw counts over these limits are degraded; for example 101 reallocated sectors is
         // degraded, while 1 to 100 gives a warning.

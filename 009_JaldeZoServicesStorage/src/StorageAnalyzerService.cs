@@ -294,7 +294,7 @@ public sealed partial class StorageAnalyzerService : IStorageAnalyzerService
         foreach (var sensor in sensors)
         {
             // Null, NaN and infinite readings are skipped so they can never win a slot.
-            if (sensor.Value is not { } rawValue || !float.IsFinite(rawValue))
+            if (sensor.Value is not { } value || !float.IsFinite(value))
             {
                 continue;
             }
@@ -304,7 +304,6 @@ public sealed partial class StorageAnalyzerService : IStorageAnalyzerService
             {
                 continue;
             }
-            var value = rawValue;
 
             if (sensor.SensorType == SensorTypeTemperature)
             {

@@ -266,14 +266,13 @@ public sealed class TrayActionQueue : IDisposable
 
         if (item is not null)
         {
-            PendingAction current = item;
-            if (!current.Command.CanExecute(null))
+            if (!item.Command.CanExecute(null))
             {
-                await RetryOrDiscardAsync(current).ConfigureAwait(true);
+                await RetryOrDiscardAsync(item).ConfigureAwait(true);
             }
             else
             {
-                await RunQueuedCommandAsync(current.Label, current.Command).ConfigureAwait(true);
+                await RunQueuedCommandAsync(item.Label, item.Command).ConfigureAwait(true);
             }
         }
     }

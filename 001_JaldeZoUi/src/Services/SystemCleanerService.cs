@@ -46,7 +46,7 @@ public sealed class SystemCleanerService : ISystemCleaner
     private readonly Func<nint, string, uint, int>? _emptyRecycleBin;
 
     public SystemCleanerService(JaldeZo.Ui.Platform.IUiDispatcher? ui = null)
-        : this(ui, (Func<nint, string, uint, int>?)null)
+        : this(ui, null)
     {
     }
 
@@ -198,7 +198,7 @@ public sealed class SystemCleanerService : ISystemCleaner
         List<CleaningCategoryItem> targets = GetStandardCleaningTargets();
         // The effective paths are read here, on the calling thread, so that the background phase
         // works only on plain strings and never touches the item objects.
-        var specs = targets.Select(item => (item, item.Id, item.Name, Paths: (IReadOnlyList<string>)item.GetEffectivePaths())).ToList();
+        var specs = targets.Select(item => (item, item.Id, item.Name, Paths: item.GetEffectivePaths())).ToList();
 
         // 2) Fase costosa en segundo plano puro: medición por paths y planes de estado ya decididos.
         List<ScanOutcome> outcomes = await Task.Run(() =>
@@ -244,7 +244,7 @@ public sealed class SystemCleanerService : ISystemCleaner
         // 1) Snapshot: los items seleccionados y sus datos de purga (los valores exigidos se leen
         //    aquí, en el thread de la UI, para que la fase costosa no toque objetos de la UI).
         var workItems = itemsToClean.Where(i => i.IsSelected && i.SizeBytes > 0)
-            .Select(i => (i, i.Id, i.Name, i.Category, i.SizeBytes, i.FileCount, Paths: (IReadOnlyList<string>)i.GetEffectivePaths())).ToList();
+            .Select(i => (i, i.Id, i.Name, i.Category, i.SizeBytes, i.FileCount, Paths: i.GetEffectivePaths())).ToList();
 
         // 2) Fase costosa en segundo plano puro: vaciado de la papelera y borrado por paths.
         (List<CleanItemOutcome> outcomes, long totalFreed, int totalDeleted, int totalSkipped, List<string> logs) = await Task.Run(() =>

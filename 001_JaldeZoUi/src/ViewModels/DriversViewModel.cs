@@ -271,8 +271,7 @@ public sealed class DriversViewModel : ViewModelBase, ITabViewModel
                 // After a partial purge the service does not say which IDs were removed, so the
                 // list is read again from the DriverStore. The full-success branch can filter
                 // locally instead.
-                IReadOnlyList<DriverPackageInfo> updated = await _drivers.EnumDriversAsync(ct);
-                Packages = updated;
+                Packages = await _drivers.EnumDriversAsync(ct);
             }
 
             double recoveredMb = result.FreedSizeBytes / BytesPerMegabyte;

@@ -52,8 +52,7 @@ public sealed class StorageViewModel : ViewModelBase, ITabViewModel
     {
         // The scan runs on the thread pool so it cannot block the UI. ConfigureAwait(true) brings
         // execution back so Drives is set on the UI context.
-        var drives = await Task.Run(() => _storage.ScanAllDrivesAsync(ct), ct).ConfigureAwait(true);
-        Drives = drives;
+        Drives = await Task.Run(() => _storage.ScanAllDrivesAsync(ct), ct).ConfigureAwait(true);
         // This is set only after Drives is assigned, so a scan that fails is retried when the tab
         // is next activated.
         HasLoaded = true;

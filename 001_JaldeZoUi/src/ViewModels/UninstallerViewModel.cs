@@ -383,8 +383,7 @@ public sealed class UninstallerViewModel : ViewModelBase, ITabViewModel
             return; // nothing loaded yet; applies once the load finishes
         }
 
-        var filtered = _allApps.Where(Matches).ToList();
-        ReplaceVisible(filtered);
+        ReplaceVisible(_allApps.Where(Matches).ToList());
     }
 
     private void ReplaceVisible(IReadOnlyList<AppViewModel> items)

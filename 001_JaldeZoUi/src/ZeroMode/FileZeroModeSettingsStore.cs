@@ -139,7 +139,7 @@ public sealed class FileZeroModeSettingsStore : IZeroModeSettingsStore
 
         // Accepts 1 to 120 seconds; anything else, including a missing value read as 0, becomes
         // 10.
-        var wait = dto.WaitSeconds is >= 1 and <= 120 ? dto.WaitSeconds : 10;
+        var wait = dto.WaitSeconds is >= 1 and <= 120 ? dto.WaitSeconds : ZeroModeSettings.DefaultWaitSeconds;
         return new ZeroModeSettings(overrides, reopen, wait);
     }
 

@@ -83,8 +83,7 @@ internal static class ZeroModeAppGrouper
         string? choiceNote = null;
         if (!hasLocked && !hasDynamic && AcceptsChoice(main.Category) && overrides is not null)
         {
-            bool? fromChoice = FindChoice(members, appKey, overrides);
-            if (fromChoice is bool continueRunning)
+            if (FindChoice(members, appKey, overrides) is bool continueRunning)
             {
                 keep = continueRunning;
                 choiceNote = continueRunning

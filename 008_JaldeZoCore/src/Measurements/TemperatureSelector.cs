@@ -112,7 +112,7 @@ public static class TemperatureSelector
         var sensed = ToUtcOffset(r.Timestamp);
         // The self check runs first, and the Tctl adjustment below applies only if it left the
         // status Ok. A reading it already flagged keeps its own reason.
-        var v = SensorSelfCheck.Temperature(r.Value, Source, sensed, confidence, maxCelsius: 125d);
+        var v = SensorSelfCheck.Temperature(r.Value, Source, sensed, confidence, maxCelsius: SensorSelfCheck.MaxCpuGpuCelsius);
 
         var sensor = Split(r.SensorName, r.HardwareComponent).Part;
 
@@ -127,8 +127,7 @@ public static class TemperatureSelector
         }
 
         // The age check runs last, so it applies to every outcome, including Suspect readings.
-        v = v.WithStalenessCheck(now, maxAge);
-        return v;
+        return v.WithStalenessCheck(now, maxAge);
     }
 
     // -------------------------------------------------------------- rankings ---
