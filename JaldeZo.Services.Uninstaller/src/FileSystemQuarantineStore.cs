@@ -148,7 +148,7 @@ public sealed class FileSystemQuarantineStore : IQuarantineStore
         string trimmed = path?.Trim() ?? string.Empty;
         // UNC paths starting with two slashes of either kind, relative paths and paths with ".." segments are rejected.
         // Whitespace-only or null input also fails.
-        if (trimmed.Length == 0 || trimmed.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal) ||
+        if (trimmed.Length == 0 || PathGuard.IsUncOrDevicePath(trimmed) ||
             !Path.IsPathFullyQualified(trimmed) ||
             trimmed.Split('\\', '/').Contains(".."))
         {

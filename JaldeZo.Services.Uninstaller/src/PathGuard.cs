@@ -78,9 +78,9 @@ public sealed class PathGuard
         reason = string.Empty;
         var candidate = path.Trim();
 
-        // Both UNC shares and device prefixes such as \\?\ start with two separators (either slash);
-        // rejecting them first keeps them out of GetFullPath, which would accept them as fully qualified.
-        if (candidate.Replace('/', '\\').StartsWith("\\\\", StringComparison.Ordinal))
+        // Rejecting UNC and device paths first keeps them out of GetFullPath, which would accept
+        // them as fully qualified.
+        if (IsUncOrDevicePath(candidate))
         {
             reason = $"Rutas UNC o con prefijo de dispositivo no permitidas: {candidate}";
             return null;
@@ -164,6 +164,12 @@ public sealed class PathGuard
     internal static bool IsSameOrUnder(string path, string root)
         => string.Equals(path, root, StringComparison.OrdinalIgnoreCase) ||
            path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Both UNC shares and device prefixes such as \\?\ start with two separators, either slash.
+    /// </summary>
+    internal static bool IsUncOrDevicePath(string path) =>
+        path.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal);
 
     /// <summary>
     /// Normalizes to full path without trailing separator, or null when the

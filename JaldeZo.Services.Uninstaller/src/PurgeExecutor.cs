@@ -743,7 +743,7 @@ internal sealed class PurgeManifestValidator
         // Se rechazan rutas UNC, relativas o con "..": esto corre con permisos de
         // administrador y el manifiesto lo escribe el propio usuario.
         if (trimmed.Length == 0
-            || trimmed.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal)
+            || PathGuard.IsUncOrDevicePath(trimmed)
             || !Path.IsPathFullyQualified(trimmed)
             || trimmed.Split('\\', '/').Contains(".."))
         {
