@@ -73,11 +73,16 @@ public sealed class DedicatedRawInputThread : IRawInputRegistrar, IDisposable
     {
         lock (_gate)
         {
+            // A thread whose stop timed out is joined again first; while it still runs, that
+            // stop's result is returned instead of starting another thread.
+            if (_thread is not null && _stopping)
+            {
+                var stop = StopLocked();
+                if (_thread is not null) return stop;
+            }
             // A second Register while the thread runs returns the earlier result instead of
             // starting another thread.
-            if (_thread is not null && _stopping) StopLocked();
-            if (_thread is not null)
-                return _stopping ? new RawInputRegistrationResult(false, -3, "Unregister (Join agotado)") : _startResult;
+            if (_thread is not null) return _startResult;
             _ready.Reset();
             _stopping = false;
             _foregroundAcquired = false;
