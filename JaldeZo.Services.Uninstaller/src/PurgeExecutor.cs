@@ -85,7 +85,7 @@ public sealed class PurgeExecutor
         // Same instant without separators, used as the prefix of every quarantined item name in
         // this run.
         run.Stamp = now.ToString("yyyyMMddHHmmssfff", System.Globalization.CultureInfo.InvariantCulture);
-        run.Manifest = new PurgeManifest { AppName = appName, TimestampUtc = now, QuarantineFolder = run.Folder };
+        run.Manifest = new PurgeManifest { AppName = appName, Guids = guids.ToList(), TimestampUtc = now, QuarantineFolder = run.Folder };
 
         // Nothing is deleted unless the folder, every key export and the first manifest write all
         // succeed; the outcome is then marked aborted with no phases.
@@ -450,7 +450,7 @@ public sealed class PurgeExecutor
             try
             {
                 var problem = validator.ValidateBackupFile(file)
-                              ?? PurgeManifestValidator.ValidateRegContent(await _fileSystem.ReadAllTextAsync(file, ct));
+                              ?? PurgeManifestValidator.ValidateRegContent(await _fileSystem.ReadAllTextAsync(file, ct), manifest.Guids);
                 if (problem is not null)
                 {
                     System.Diagnostics.Trace.TraceError($"Rollback: respaldo de registro rechazado, no se importa: {problem}");
@@ -637,10 +637,10 @@ internal sealed class PurgeManifestValidator
     /// <summary>
     /// Un respaldo legítimo son claves no marcadas a borrar (sin el "-" inicial que
     /// ordenaría un <c>reg import</c>) y, además, borrables por <see cref="RegistryKeyGuard"/>:
-    /// el propio ámbito de la clave cuenta, así que un respaldo puede restaurar las claves
-    /// de app propias y no puede escribir fuera de ellas.
+    /// cuenta cualquier prefijo de la clave, con los CLSID limitados a los GUID de la ejecución,
+    /// así que un respaldo puede restaurar las claves de app propias y no los CLSID de otros.
     /// </summary>
-    public static string? ValidateRegContent(string content)
+    public static string? ValidateRegContent(string content, IReadOnlyCollection<string> guids)
     {
         // Empty or headerless content is refused so a meaningless backup is never counted as a
         // success.
@@ -663,7 +663,7 @@ internal sealed class PurgeManifestValidator
                 return $"el respaldo intenta borrar una clave: {header}";
             }
 
-            if (!IsRestorableKey(header))
+            if (!IsRestorableKey(header, guids))
             {
                 return $"el respaldo contiene una clave protegida: {header}";
             }
@@ -708,16 +708,16 @@ internal sealed class PurgeManifestValidator
         return null;
     }
 
-    private static bool IsRestorableKey(string key)
+    private static bool IsRestorableKey(string key, IReadOnlyCollection<string> guids)
     {
         var segments = key.Split('\\', StringSplitOptions.RemoveEmptyEntries);
-        // Tries each prefix from longest to shortest, using its last segment as the identifier;
+        // Tries each prefix from longest to shortest, with the run's GUIDs as the CLSID scope;
         // the key is restorable if any prefix is deletable.
         for (var scopeDepth = segments.Length; scopeDepth > 0; scopeDepth--)
         {
             if (RegistryKeyGuard.IsDeletable(
                 string.Join('\\', segments.Take(scopeDepth)),
-                [segments[scopeDepth - 1]]))
+                guids))
             {
                 return true;
             }

@@ -9,6 +9,7 @@ public sealed record PurgeManifest
     /// </summary>
     public int Version { get; init; } = 2;
     public string AppName { get; init; } = string.Empty;
+    public List<string> Guids { get; init; } = new();
     public DateTime TimestampUtc { get; init; }
     public string QuarantineFolder { get; init; } = string.Empty;
     public List<string> RegistryBackupFiles { get; init; } = new();

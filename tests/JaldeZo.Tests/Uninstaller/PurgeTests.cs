@@ -70,6 +70,22 @@ public sealed class PurgeTests
     }
 
     [Fact]
+    public async Task Rollback_BackupRewrittenWithAnotherProgramsClsid_IsRefused()
+    {
+        using var quarantine = new TempFolder();
+        var (service, registry, _) = Build(new FakeProcessRunner());
+        var report = await service.UninstallAsync(App("AcmeToolJz"), new ResidualSelection { RegistryKeys = [AppKey] },
+            new DeepUninstallOptions { QuarantineRoot = quarantine.Path });
+        const string ForeignClsid = @"HKCU\SOFTWARE\Classes\CLSID\{0D43FE01-F093-11CF-8940-00A0C9054228}";
+        var backup = Path.Combine(Path.GetDirectoryName(report.Result.RollbackFilePath)!, "registry_000.reg");
+        File.AppendAllLines(backup, [$"[{ForeignClsid}]", "\"\"=\"other\""]);
+
+        // The app declared no GUID, so no CLSID key is in its scope.
+        Assert.False(await service.RollbackUninstallAsync(report.Result.RollbackFilePath!));
+        Assert.False(registry.KeyExists(ForeignClsid));
+    }
+
+    [Fact]
     public async Task Uninstall_NameWithSymbolsAndLength_StillGetsAValidRestorePointDescription()
     {
         using var quarantine = new TempFolder();
