@@ -41,7 +41,7 @@ internal sealed class ProtectedAcl
 public sealed record ProtectedDirectoryResult(ProtectedDirectoryStatus Status, string? Error = null)
 {
     /// <summary>Convenience: true for the statuses that count as protected.</summary>
-    public bool IsProtected => Status is ProtectedDirectoryStatus.Protected
-        or ProtectedDirectoryStatus.Unprotected
-        or ProtectedDirectoryStatus.Missing;
+    public bool IsProtected => Status is ProtectedDirectoryStatus.Secured
+        or ProtectedDirectoryStatus.Repaired
+        or ProtectedDirectoryStatus.AlreadySecure;
 }
